@@ -1,0 +1,20 @@
+using Autodesk.AutoCAD.Runtime;
+using CadRoadReferenceCenterline.Plugin;
+
+namespace CadRoadReferenceCenterline.Commands
+{
+    /// <summary>
+    /// 会车分段设置命令入口。
+    /// </summary>
+    public sealed class PririvelPassingBayCommand
+    {
+        [CommandMethod("RDWEIDIPASSINGBAY", CommandFlags.Modal)]
+        public void Run()
+        {
+            using (PririvelPassingBayDialog dialog = new PririvelPassingBayDialog())
+            {
+                dialog.ShowDialog();
+            }
+        }
+    }
+}
