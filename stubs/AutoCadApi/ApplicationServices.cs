@@ -15,19 +15,19 @@ namespace Autodesk.AutoCAD.ApplicationServices
     public delegate void CommandEventHandler(object sender, CommandEventArgs e);
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
 
-    public sealed class DocumentCollectionEventArgs : EventArgs
+    public sealed partial class DocumentCollectionEventArgs : EventArgs
     {
         public DocumentCollectionEventArgs(Document document) { Document = document; }
         public Document Document { get; }
     }
 
-    public sealed class CommandEventArgs : EventArgs
+    public sealed partial class CommandEventArgs : EventArgs
     {
         public CommandEventArgs(string globalCommandName) { GlobalCommandName = globalCommandName; }
         public string GlobalCommandName { get; }
     }
 
-    public sealed class SystemVariableChangedEventArgs : EventArgs
+    public sealed partial class SystemVariableChangedEventArgs : EventArgs
     {
         public SystemVariableChangedEventArgs(string name, bool changed) { Name = name; Changed = changed; }
         public string Name { get; }
@@ -35,19 +35,19 @@ namespace Autodesk.AutoCAD.ApplicationServices
     }
 
     /// <summary>A host window: the stand-in has no windows of its own, so its handle is zero.</summary>
-    public class Window
+    public partial class Window
     {
         public IntPtr Handle => IntPtr.Zero;
         public bool Visible { get; set; } = true;
         public string Text { get; set; } = "AutoCAD";
     }
 
-    public sealed class DocumentLock : IDisposable
+    public sealed partial class DocumentLock : IDisposable
     {
         public void Dispose() { }
     }
 
-    public sealed class Document
+    public sealed partial class Document
     {
         internal Document(Database database, string name)
         {
@@ -85,7 +85,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
     }
 
-    public sealed class DocumentCollection : IEnumerable
+    public sealed partial class DocumentCollection : IEnumerable
     {
         private readonly List<Document> _documents = new List<Document>();
         private Document _active;
@@ -152,7 +152,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
     }
 
     /// <summary>The AutoCAD application (acmgd): shares its state with Core.Application.</summary>
-    public static class Application
+    public static partial class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
         public static Version Version => Core.Application.Version;
@@ -174,7 +174,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
-    public static class Application
+    public static partial class Application
     {
         private static readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {

@@ -3,7 +3,7 @@ namespace Autodesk.AutoCAD.Colors
 {
     public enum ColorMethod { ByBlock = 192, ByLayer = 193, ByColor = 194, ByAci = 195, ByPen = 196, Foreground = 197, None = 200 }
 
-    public sealed class Color
+    public sealed partial class Color
     {
         private Color(ColorMethod method, short index) { ColorMethod = method; ColorIndex = index; }
         public ColorMethod ColorMethod { get; }

@@ -43,7 +43,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + Handle + ")";
     }
 
-    public class ObjectIdCollection : IEnumerable<ObjectId>
+    public partial class ObjectIdCollection : IEnumerable<ObjectId>
     {
         private readonly List<ObjectId> _ids = new List<ObjectId>();
         public ObjectIdCollection() { }
@@ -58,7 +58,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class DBObject : RXObject
+    public abstract partial class DBObject : RXObject
     {
         internal Database OwnerDatabase;
         internal long HandleValue;
@@ -88,12 +88,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public abstract class SymbolTableRecord : DBObject
+    public abstract partial class SymbolTableRecord : DBObject
     {
         public string Name { get; set; }
     }
 
-    public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
+    public abstract partial class SymbolTable : DBObject, IEnumerable<ObjectId>
     {
         internal readonly List<SymbolTableRecord> Records = new List<SymbolTableRecord>();
         public bool Has(string name) => Find(name) != null;
@@ -122,11 +122,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public sealed class LayerTable : SymbolTable { }
-    public sealed class TextStyleTable : SymbolTable { }
-    public sealed class BlockTable : SymbolTable { }
+    public sealed partial class LayerTable : SymbolTable { }
+    public sealed partial class TextStyleTable : SymbolTable { }
+    public sealed partial class BlockTable : SymbolTable { }
 
-    public sealed class LayerTableRecord : SymbolTableRecord
+    public sealed partial class LayerTableRecord : SymbolTableRecord
     {
         public LayerTableRecord() { Color = Color.FromColorIndex(ColorMethod.ByAci, 7); }
         public bool IsOff { get; set; }
@@ -137,7 +137,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Color Color { get; set; }
     }
 
-    public sealed class TextStyleTableRecord : SymbolTableRecord
+    public sealed partial class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "txt";
         public string BigFontFileName { get; set; } = "";
@@ -145,7 +145,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double XScale { get; set; } = 1;
     }
 
-    public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
+    public sealed partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";
@@ -169,7 +169,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public sealed class Database : DisposableWrapper
+    public sealed partial class Database : DisposableWrapper
     {
         private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
         private long _nextHandle = 0x10;
@@ -281,7 +281,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
 
-    public sealed class TransactionManager
+    public sealed partial class TransactionManager
     {
         private readonly Database _database;
         private readonly List<Transaction> _stack = new List<Transaction>();
@@ -322,7 +322,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// Objects are live in memory; a transaction that is disposed without Commit removes the objects it added and
     /// restores those it erased (changes to properties of existing objects are kept).
     /// </summary>
-    public sealed class Transaction : DisposableWrapper
+    public sealed partial class Transaction : DisposableWrapper
     {
         private readonly TransactionManager _manager;
         private bool _ended;
@@ -355,7 +355,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected override void OnDispose() => Abort();
     }
 
-    public class HostApplicationServices
+    public partial class HostApplicationServices
     {
         private static readonly HostApplicationServices Instance = new HostApplicationServices();
         public static HostApplicationServices Current => Instance;

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace AcCoreConsoleStandIn
 {
-    internal static class DialogWatcher
+    internal static partial class DialogWatcher
     {
         private static readonly HashSet<Form> Seen = new HashSet<Form>();
 

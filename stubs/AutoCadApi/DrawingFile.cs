@@ -20,7 +20,7 @@ using AcException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    internal sealed class DrawingRecord
+    internal sealed partial class DrawingRecord
     {
         private readonly List<KeyValuePair<string, string>> _fields = new List<KeyValuePair<string, string>>();
         public DrawingRecord(string kind) { Kind = kind; }
@@ -73,26 +73,32 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    internal static class DrawingFile
+    /// <summary>Names the record kind of an entity class in the drawing file.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    internal sealed partial class DrawingKindAttribute : Attribute
+    {
+        public DrawingKindAttribute(string kind) { Kind = kind; }
+        public string Kind { get; }
+        public string DxfName { get; set; }
+    }
+
+    internal static partial class DrawingFile
     {
         public const string Header = "AUTOCAD-STANDIN-DRAWING 1";
 
-        /// <summary>Record kind of each entity class; other parts of the stand-in add theirs.</summary>
-        public static readonly Dictionary<string, Type> Kinds = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "LINE", typeof(Line) }, { "CIRCLE", typeof(Circle) }, { "ARC", typeof(Arc) }, { "LWPOLYLINE", typeof(Polyline) },
-            { "TEXT", typeof(DBText) }, { "MTEXT", typeof(MText) }, { "POINT", typeof(DBPoint) },
-        };
+        /// <summary>Record kind of each entity class, from its [DrawingKind] attribute.</summary>
+        public static readonly Dictionary<string, Type> Kinds = typeof(DrawingFile).Assembly.GetTypes()
+            .Where(t => t.GetCustomAttributes(typeof(DrawingKindAttribute), false).Length > 0)
+            .ToDictionary(t => ((DrawingKindAttribute)t.GetCustomAttributes(typeof(DrawingKindAttribute), false)[0]).Kind, t => t, StringComparer.OrdinalIgnoreCase);
 
-        public static string KindOf(Entity entity) => Kinds.First(k => k.Value == entity.GetType()).Key;
+        public static string KindOf(Entity entity) =>
+            ((DrawingKindAttribute)entity.GetType().GetCustomAttributes(typeof(DrawingKindAttribute), false)[0]).Kind;
 
-        /// <summary>DXF names where they differ from the record kind (selection filters use DXF names).</summary>
-        public static readonly Dictionary<string, string> DxfNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-
+        /// <summary>The DXF name that selection filters use (the record kind unless the attribute names another).</summary>
         public static string DxfNameOf(Entity entity)
         {
-            string kind = KindOf(entity);
-            return DxfNames.TryGetValue(kind, out string dxf) ? dxf : kind;
+            DrawingKindAttribute a = (DrawingKindAttribute)entity.GetType().GetCustomAttributes(typeof(DrawingKindAttribute), false)[0];
+            return a.DxfName ?? a.Kind;
         }
 
         public static DrawingRecord ToRecord(Entity entity)

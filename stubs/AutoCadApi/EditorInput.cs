@@ -14,52 +14,52 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public enum PromptStatus { OK = 5100, Cancel = -5002, None = 5000, Error = -5001, Keyword = -5005, Modeless = 5027, Other = 5028 }
 
-    public class PromptResult
+    public partial class PromptResult
     {
         internal PromptResult(PromptStatus status, string text) { Status = status; StringResult = text; }
         public PromptStatus Status { get; }
         public string StringResult { get; }
     }
 
-    public sealed class PromptPointResult : PromptResult
+    public sealed partial class PromptPointResult : PromptResult
     {
         internal PromptPointResult(PromptStatus status, string text, Point3d value) : base(status, text) { Value = value; }
         public Point3d Value { get; }
     }
 
-    public sealed class PromptEntityResult : PromptResult
+    public sealed partial class PromptEntityResult : PromptResult
     {
         internal PromptEntityResult(PromptStatus status, string text, ObjectId id, Point3d picked) : base(status, text) { ObjectId = id; PickedPoint = picked; }
         public ObjectId ObjectId { get; }
         public Point3d PickedPoint { get; }
     }
 
-    public sealed class PromptDoubleResult : PromptResult
+    public sealed partial class PromptDoubleResult : PromptResult
     {
         internal PromptDoubleResult(PromptStatus status, string text, double value) : base(status, text) { Value = value; }
         public double Value { get; }
     }
 
-    public sealed class PromptIntegerResult : PromptResult
+    public sealed partial class PromptIntegerResult : PromptResult
     {
         internal PromptIntegerResult(PromptStatus status, string text, int value) : base(status, text) { Value = value; }
         public int Value { get; }
     }
 
-    public sealed class PromptSelectionResult
+    public sealed partial class PromptSelectionResult
     {
         internal PromptSelectionResult(PromptStatus status, SelectionSet value) { Status = status; Value = value; }
         public PromptStatus Status { get; }
         public SelectionSet Value { get; }
     }
 
-    public sealed class SelectedObject
+    public sealed partial class SelectedObject
     {
         internal SelectedObject(ObjectId id) { ObjectId = id; }
         public ObjectId ObjectId { get; }
     }
 
-    public sealed class SelectionSet : IEnumerable, IDisposable
+    public sealed partial class SelectionSet : IEnumerable, IDisposable
     {
         private readonly List<ObjectId> _ids;
         internal SelectionSet(IEnumerable<ObjectId> ids) { _ids = ids.ToList(); }
@@ -80,7 +80,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public object Value { get; }
     }
 
-    public sealed class SelectionFilter
+    public sealed partial class SelectionFilter
     {
         public SelectionFilter(TypedValue[] values) { Values = values; }
         internal TypedValue[] Values { get; }
@@ -96,7 +96,7 @@ namespace Autodesk.AutoCAD.EditorInput
         }
     }
 
-    public sealed class Keyword
+    public sealed partial class Keyword
     {
         internal Keyword(string global, string local, string display) { GlobalName = global; LocalName = local; DisplayName = display; }
         public string GlobalName { get; }
@@ -106,7 +106,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool Enabled { get; set; } = true;
     }
 
-    public sealed class KeywordCollection : IEnumerable
+    public sealed partial class KeywordCollection : IEnumerable
     {
         private readonly List<Keyword> _items = new List<Keyword>();
         public void Add(string globalName) => Add(globalName, globalName, globalName);
@@ -132,7 +132,7 @@ namespace Autodesk.AutoCAD.EditorInput
         }
     }
 
-    public abstract class PromptOptions
+    public abstract partial class PromptOptions
     {
         protected PromptOptions(string message) { Message = message; }
         public string Message { get; set; }
@@ -152,7 +152,7 @@ namespace Autodesk.AutoCAD.EditorInput
             ? Message.TrimEnd(':', ' ', '：') + " " + Keywords.GetDisplayString(true) + ": " : Message;
     }
 
-    public class PromptPointOptions : PromptOptions
+    public partial class PromptPointOptions : PromptOptions
     {
         public PromptPointOptions(string message) : base(message) { }
         public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
@@ -163,12 +163,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool LimitsChecked { get; set; }
     }
 
-    public sealed class PromptCornerOptions : PromptPointOptions
+    public sealed partial class PromptCornerOptions : PromptPointOptions
     {
         public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; UseBasePoint = true; }
     }
 
-    public sealed class PromptEntityOptions : PromptOptions
+    public sealed partial class PromptEntityOptions : PromptOptions
     {
         private readonly List<KeyValuePair<Type, bool>> _allowed = new List<KeyValuePair<Type, bool>>();
         private string _reject = "\nInvalid selection.";
@@ -183,7 +183,7 @@ namespace Autodesk.AutoCAD.EditorInput
             _allowed.Any(a => a.Value ? entity.GetType() == a.Key : a.Key.IsInstanceOfType(entity));
     }
 
-    public sealed class PromptSelectionOptions
+    public sealed partial class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; }
         public string MessageForRemoval { get; set; }
@@ -195,7 +195,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 
-    public class PromptDoubleOptions : PromptOptions
+    public partial class PromptDoubleOptions : PromptOptions
     {
         public PromptDoubleOptions(string message) : base(message) { }
         public PromptDoubleOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
@@ -206,7 +206,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowArbitraryInput { get; set; }
     }
 
-    public sealed class PromptDistanceOptions : PromptDoubleOptions
+    public sealed partial class PromptDistanceOptions : PromptDoubleOptions
     {
         public PromptDistanceOptions(string message) : base(message) { }
         public Point3d BasePoint { get; set; }
@@ -214,7 +214,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseDashedLine { get; set; }
     }
 
-    public sealed class PromptIntegerOptions : PromptOptions
+    public sealed partial class PromptIntegerOptions : PromptOptions
     {
         public PromptIntegerOptions(string message) : base(message) { }
         public bool AllowNegative { get; set; } = true;
@@ -225,14 +225,14 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseDefaultValue { get; set; }
     }
 
-    public sealed class PromptKeywordOptions : PromptOptions
+    public sealed partial class PromptKeywordOptions : PromptOptions
     {
         public PromptKeywordOptions(string message) : base(message) { }
         public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public bool AllowArbitraryInput { get; set; }
     }
 
-    public sealed class PromptStringOptions : PromptOptions
+    public sealed partial class PromptStringOptions : PromptOptions
     {
         public PromptStringOptions(string message) : base(message) { }
         public bool AllowSpaces { get; set; } = true;
@@ -240,10 +240,10 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseDefaultValue { get; set; }
     }
 
-    public sealed class PointMonitorEventArgs : EventArgs { }
+    public sealed partial class PointMonitorEventArgs : EventArgs { }
     public delegate void PointMonitorEventHandler(object sender, PointMonitorEventArgs e);
 
-    public sealed class Editor
+    public sealed partial class Editor
     {
         private readonly Document _document;
         private ObjectId[] _implied = new ObjectId[0];
@@ -417,7 +417,7 @@ namespace Autodesk.AutoCAD.EditorInput
     }
 
     /// <summary>Script point syntax: "x,y" or "x,y,z"; "@dx,dy" is relative to the prompt's base point.</summary>
-    internal static class ScriptPoint
+    internal static partial class ScriptPoint
     {
         public static bool TryParse(string text, Point3d? basePoint, out Point3d point)
         {
@@ -437,7 +437,7 @@ namespace Autodesk.AutoCAD.EditorInput
     }
 
     /// <summary>Picking and window/crossing selection over the model space of a database.</summary>
-    internal static class Picking
+    internal static partial class Picking
     {
         public static IEnumerable<Entity> Selectable(Database database)
         {

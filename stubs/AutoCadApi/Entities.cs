@@ -31,7 +31,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public abstract class Entity : DBObject
+    public abstract partial class Entity : DBObject
     {
         private string _layer;
         protected Entity() { Color = Color.FromColorIndex(ColorMethod.ByLayer, 256); }
@@ -101,7 +101,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public abstract class Curve : Entity
+    public abstract partial class Curve : Entity
     {
         public abstract Point3d StartPoint { get; set; }
         public abstract Point3d EndPoint { get; set; }
@@ -109,7 +109,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual double Area => 0;
     }
 
-    public sealed class Line : Curve
+    [DrawingKind("LINE")]
+    public sealed partial class Line : Curve
     {
         public Line() { }
         public Line(Point3d start, Point3d end) { StartPoint = start; EndPoint = end; }
@@ -123,7 +124,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void ReadFields(DrawingRecord r) { StartPoint = r.GetPoint("start"); EndPoint = r.GetPoint("end"); }
     }
 
-    public sealed class Circle : Curve
+    [DrawingKind("CIRCLE")]
+    public sealed partial class Circle : Curve
     {
         public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
@@ -144,7 +146,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void ReadFields(DrawingRecord r) { Center = r.GetPoint("center"); Radius = r.GetDouble("radius"); }
     }
 
-    public sealed class Arc : Curve
+    [DrawingKind("ARC")]
+    public sealed partial class Arc : Curve
     {
         public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle)
@@ -175,7 +178,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Light-weight polyline (LWPOLYLINE): 2D vertices with bulges.</summary>
-    public sealed class Polyline : Curve
+    [DrawingKind("LWPOLYLINE")]
+    public sealed partial class Polyline : Curve
     {
         private readonly List<Point2d> _points = new List<Point2d>();
         private readonly List<double> _bulges = new List<double>();
@@ -273,7 +277,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
     public enum AttachmentPoint { TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6, BottomLeft = 7, BottomCenter = 8, BottomRight = 9 }
 
-    public class DBText : Entity
+    [DrawingKind("TEXT")]
+    public partial class DBText : Entity
     {
         public Point3d Position { get; set; }
         public Point3d AlignmentPoint { get; set; }
@@ -338,7 +343,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class MText : Entity
+    [DrawingKind("MTEXT")]
+    public sealed partial class MText : Entity
     {
         public Point3d Location { get; set; }
         public string Contents { get; set; } = "";
@@ -377,7 +383,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public sealed class DBPoint : Entity
+    [DrawingKind("POINT")]
+    public sealed partial class DBPoint : Entity
     {
         public DBPoint() { }
         public DBPoint(Point3d position) { Position = position; }

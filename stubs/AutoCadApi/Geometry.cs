@@ -93,7 +93,7 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
     }
 
-    public sealed class Plane
+    public sealed partial class Plane
     {
         public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
         public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal; }
@@ -163,13 +163,13 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
     }
 
-    public class Point3dCollection : List<Point3d>
+    public partial class Point3dCollection : List<Point3d>
     {
         public Point3dCollection() { }
         public Point3dCollection(Point3d[] points) : base(points) { }
     }
 
-    public class Point2dCollection : List<Point2d>
+    public partial class Point2dCollection : List<Point2d>
     {
         public Point2dCollection() { }
         public Point2dCollection(Point2d[] points) : base(points) { }

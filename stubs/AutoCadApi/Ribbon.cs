@@ -9,12 +9,12 @@ namespace Autodesk.Windows
 {
     public enum RibbonItemSize { Standard = 0, Large = 1 }
 
-    public static class ComponentManager
+    public static partial class ComponentManager
     {
         public static RibbonControl Ribbon { get; } = new RibbonControl();
     }
 
-    public sealed class RibbonControl : INotifyPropertyChanged
+    public sealed partial class RibbonControl : INotifyPropertyChanged
     {
         private RibbonTab _activeTab;
         public RibbonControl() { Tabs = new RibbonTabCollection(this); }
@@ -38,14 +38,14 @@ namespace Autodesk.Windows
         public void UpdateLayout() { }
     }
 
-    public sealed class RibbonTabCollection : Collection<RibbonTab>
+    public sealed partial class RibbonTabCollection : Collection<RibbonTab>
     {
         private readonly RibbonControl _owner;
         internal RibbonTabCollection(RibbonControl owner) { _owner = owner; }
         protected override void InsertItem(int index, RibbonTab item) { item.Owner = _owner; base.InsertItem(index, item); }
     }
 
-    public sealed class RibbonTab
+    public sealed partial class RibbonTab
     {
         private bool _isActive;
         internal RibbonControl Owner;
@@ -67,21 +67,21 @@ namespace Autodesk.Windows
         internal void SetActive(bool value) => _isActive = value;
     }
 
-    public class RibbonPanel
+    public partial class RibbonPanel
     {
         public RibbonPanelSource Source { get; set; }
         public bool IsEnabled { get; set; } = true;
         public bool IsVisible { get; set; } = true;
     }
 
-    public class RibbonPanelSource
+    public partial class RibbonPanelSource
     {
         public string Title { get; set; }
         public string Id { get; set; }
         public Collection<RibbonItem> Items { get; } = new Collection<RibbonItem>();
     }
 
-    public class RibbonItem
+    public partial class RibbonItem
     {
         public string Id { get; set; }
         public string Name { get; set; }
@@ -96,18 +96,18 @@ namespace Autodesk.Windows
         public object ToolTip { get; set; }
     }
 
-    public class RibbonRowPanel : RibbonItem
+    public partial class RibbonRowPanel : RibbonItem
     {
         public Collection<RibbonItem> Items { get; } = new Collection<RibbonItem>();
     }
 
-    public class RibbonRowBreak : RibbonItem { }
+    public partial class RibbonRowBreak : RibbonItem { }
 
-    public class RibbonCommandItem : RibbonItem
+    public partial class RibbonCommandItem : RibbonItem
     {
         public object CommandParameter { get; set; }
         public ICommand CommandHandler { get; set; }
     }
 
-    public class RibbonButton : RibbonCommandItem { }
+    public partial class RibbonButton : RibbonCommandItem { }
 }

@@ -30,7 +30,7 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed class CommandMethodAttribute : Attribute
+    public sealed partial class CommandMethodAttribute : Attribute
     {
         public CommandMethodAttribute(string globalName) : this(null, globalName, null, CommandFlags.Modal) { }
         public CommandMethodAttribute(string globalName, CommandFlags flags) : this(null, globalName, null, flags) { }
@@ -49,14 +49,14 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [AttributeUsage(AttributeTargets.Assembly)]
-    public sealed class ExtensionApplicationAttribute : Attribute
+    public sealed partial class ExtensionApplicationAttribute : Attribute
     {
         public ExtensionApplicationAttribute(Type type) { Type = type; }
         public Type Type { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class CommandClassAttribute : Attribute
+    public sealed partial class CommandClassAttribute : Attribute
     {
         public CommandClassAttribute(Type type) { Type = type; }
         public Type Type { get; }
@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.Runtime
         InvalidPlotInfo = 400,
     }
 
-    public class Exception : System.Exception
+    public partial class Exception : System.Exception
     {
         public Exception() : this(ErrorStatus.NotApplicable) { }
         public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
@@ -98,12 +98,12 @@ namespace Autodesk.AutoCAD.Runtime
         public ErrorStatus ErrorStatus { get; }
     }
 
-    public class RXObject : DisposableWrapper
+    public partial class RXObject : DisposableWrapper
     {
         public static RXClass GetClass(Type type) => RXClass.Get(type);
     }
 
-    public sealed class RXClass
+    public sealed partial class RXClass
     {
         private static readonly System.Collections.Generic.Dictionary<Type, RXClass> Classes = new System.Collections.Generic.Dictionary<Type, RXClass>();
         private RXClass(Type type) { Type = type; }
@@ -121,7 +121,7 @@ namespace Autodesk.AutoCAD.Runtime
         }
     }
 
-    public class DisposableWrapper : IDisposable
+    public partial class DisposableWrapper : IDisposable
     {
         public bool IsDisposed { get; private set; }
         public void Dispose() { if (!IsDisposed) { IsDisposed = true; OnDispose(); } }

@@ -14,7 +14,7 @@ namespace Autodesk.AutoCAD.Windows
     [Flags]
     public enum DockSides { None = 0, Left = 4096, Right = 8192, Top = 16384, Bottom = 32768 }
 
-    public class PaletteSet
+    public partial class PaletteSet
     {
         private readonly List<KeyValuePair<string, Control>> _palettes = new List<KeyValuePair<string, Control>>();
         private bool _visible;
