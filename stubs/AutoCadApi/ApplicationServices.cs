@@ -217,6 +217,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             else if (!Variables.ContainsKey(name) && !string.Equals(name, "RE-INIT", StringComparison.OrdinalIgnoreCase))
                 throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "Unknown system variable " + name);
             else Variables[name] = value;
+            if (string.Equals(name, "RE-INIT", StringComparison.OrdinalIgnoreCase) && (Convert.ToInt32(value) & 16) != 0) HostSession.LoadProgramParameters();
             SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant(), true));
         }
 
