@@ -25,6 +25,7 @@ namespace AcCoreConsoleStandIn
                 if (!form.Visible || !Seen.Add(form)) continue;
                 HostSession.WriteLine("[window] " + form.Text);
                 PrintTexts(form.Controls, "  ");
+                if (RunScriptActions(form)) continue;
                 if (string.Equals(Environment.GetEnvironmentVariable("ACCORECONSOLE_DIALOGS"), "close", StringComparison.OrdinalIgnoreCase))
                 {
                     HostSession.WriteLine("[window closed] " + form.Text);

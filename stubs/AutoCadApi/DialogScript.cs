@@ -1,0 +1,92 @@
+// Part of the AutoCAD stand-in host: lets a script answer a window the way a person would. While a window is
+// open, script lines that start with '>' act on it, in order, before the window is closed or left to a person
+// (an action whose control the newest window lacks is left for the window below it):
+//   >cell <row> <column> <text>   types <text> into the cell of <column> (header text) in the first grid row
+//                                 that shows <row> in one of its cells
+//   >select <item>                picks <item> in the drop-down list that holds it
+//   >click <text>                 presses the button that reads <text>
+// Not AutoCAD.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace AcCoreConsoleStandIn
+{
+    internal static partial class DialogWatcher
+    {
+        /// <summary>Runs the script's actions on the form while they find their control in it (the others are left
+        /// for the window below); returns whether the form was closed by them.</summary>
+        private static bool RunScriptActions(Form form)
+        {
+            while (HostSession.PeekWindowAction(out string action))
+            {
+                string[] words = action.Substring(1).Trim().Split(new[] { ' ' }, 2);
+                Action act = Find(form, words[0].ToLowerInvariant(), words.Length > 1 ? words[1].Trim() : "");
+                if (act == null) return false;
+                HostSession.TakeWindowAction();
+                HostSession.WriteLine("[window action] " + action);
+                act();
+                if (form.IsDisposed || form.DialogResult != DialogResult.None) return true;
+            }
+            return false;
+        }
+
+        private static Action Find(Form form, string verb, string argument)
+        {
+            switch (verb)
+            {
+                case "cell": return FindCell(form, argument);
+                case "select":
+                    ComboBox list = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.Items.Contains(argument));
+                    return list == null ? null : (Action)(() => list.SelectedItem = argument);
+                case "click":
+                    Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text == argument);
+                    return button == null ? null : (Action)button.PerformClick;
+                default: return null;
+            }
+        }
+
+        private static Action FindCell(Form form, string argument)
+        {
+            string[] parts = argument.Split(new[] { ' ' }, 3);
+            string row = parts[0], column = parts.Length > 1 ? parts[1] : "", text = parts.Length > 2 ? parts[2] : "";
+            foreach (DataGridView grid in Controls(form).OfType<DataGridView>())
+            {
+                DataGridViewColumn target = grid.Columns.Cast<DataGridViewColumn>().FirstOrDefault(c => c.HeaderText == column);
+                DataGridViewRow found = grid.Rows.Cast<DataGridViewRow>()
+                    .FirstOrDefault(r => r.Cells.Cast<DataGridViewCell>().Any(c => string.Equals(Convert.ToString(c.Value), row, StringComparison.OrdinalIgnoreCase)));
+                if (target == null || found == null) continue;
+                return () =>
+                {
+                    grid.CurrentCell = found.Cells[target.Index];
+                    if (!grid.BeginEdit(true) || grid.EditingControl == null) { HostSession.WriteLine("  the cell cannot be edited"); return; }
+                    grid.EditingControl.Text = text;
+                    grid.EndEdit();
+                };
+            }
+            return null;
+        }
+
+        private static IEnumerable<Control> Controls(Control parent)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                yield return control;
+                foreach (Control child in Controls(control)) yield return child;
+            }
+        }
+    }
+
+    public static partial class HostSession
+    {
+        /// <summary>The next script line if it is an action on an open window (it starts with '>').</summary>
+        internal static bool PeekWindowAction(out string action)
+        {
+            action = Input.Count > 0 && Input.First.Value.TrimStart().StartsWith(">", StringComparison.Ordinal) ? Input.First.Value.Trim() : null;
+            return action != null;
+        }
+
+        internal static void TakeWindowAction() => Input.RemoveFirst();
+    }
+}
