@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
 using CadRoadReferenceCenterline.CoreSettings;
 using CadRoadReferenceCenterline.Plugin;
+using Exception = System.Exception;
 
 namespace CadRoadReferenceCenterline.Commands
 {

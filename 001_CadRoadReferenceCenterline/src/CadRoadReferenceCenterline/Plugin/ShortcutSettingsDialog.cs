@@ -86,6 +86,7 @@ namespace CadRoadReferenceCenterline.Plugin
         {
             string group = Convert.ToString(_category.SelectedItem);
             List<ShortcutBinding> bindings = ReadBindings();
+            _settings.ShortcutBindings = bindings;
             _grid.Rows.Clear();
             foreach (UserCommandDefinition item
                 in UserCommandCatalog.Assignable.Where(x => group == "全部命令" || x.Category == group))
