@@ -17,7 +17,7 @@ namespace CadRoadReferenceCenterline.RetainingWall
             if (input == null) throw new ArgumentNullException("input");
             input.Validate(geometry.Height);
 
-            if (geometry.WallType == WallType.Balanced)
+            if (geometry.WallType == Domain.RetainingWallType.Balanced)
             {
                 return CalculateBalancedGeometryOnly(geometry, input);
             }

@@ -657,7 +657,7 @@ namespace CadRoadReferenceCenterline.Algorithms
             double titleY = CalculateTitleY(annotations, bodyBounds.MaxY, occupied);
             double titleX = (bodyBounds.MinX + bodyBounds.MaxX) / 2.0;
             occupiedBounds.Add(CreateTextBounds(titleX, titleY, sectionPlan.Label + " 挡土墙断面", annotationTextHeight));
-            if (sectionPlan.Section.WallType == RetainingWallType.Rigid)
+            if (sectionPlan.Section.WallType == RetainingWallType.Balanced)
             {
                 AddSlope(annotations, "UpperBackSlope", dimensions, vertices, 4, 5, 0, sectionScale, annotationTextHeight, occupied, occupiedBounds);
                 AddSlope(annotations, "LowerBackSlope", dimensions, vertices, 6, 7, 1, sectionScale, annotationTextHeight, occupied, occupiedBounds);
@@ -685,7 +685,7 @@ namespace CadRoadReferenceCenterline.Algorithms
             specs.Add(new RetainingWallSectionSemanticDimensionSpec("ToeHeight", 0, 1, RetainingWallDimensionType.Rotated, RetainingWallSectionAnnotationSide.Left, "LeftVertical", 0, 10));
             specs.Add(new RetainingWallSectionSemanticDimensionSpec("TopWidth", 3, 4, RetainingWallDimensionType.Rotated, RetainingWallSectionAnnotationSide.Top, "TopHorizontal", 0, 10));
             specs.Add(new RetainingWallSectionSemanticDimensionSpec("ToeWidth", 1, 2, RetainingWallDimensionType.Rotated, RetainingWallSectionAnnotationSide.Top, "TopHorizontal", 1, 10));
-            if (wallType == RetainingWallType.Rigid)
+            if (wallType == RetainingWallType.Balanced)
             {
                 specs.Add(new RetainingWallSectionSemanticDimensionSpec("BenchWidth", 5, 6, RetainingWallDimensionType.Rotated, RetainingWallSectionAnnotationSide.Top, "TopHorizontal", 0, 10));
                 specs.Add(new RetainingWallSectionSemanticDimensionSpec("UpperWallHeight", 5, 4, RetainingWallDimensionType.Rotated, RetainingWallSectionAnnotationSide.Right, "RightVertical", 0, 10));

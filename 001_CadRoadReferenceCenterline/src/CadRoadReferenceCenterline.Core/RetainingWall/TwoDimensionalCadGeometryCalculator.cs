@@ -14,7 +14,7 @@ namespace CadRoadReferenceCenterline.RetainingWall
         public static BalancedWallGeometryBreakdown Calculate(RetainingWallSection section)
         {
             if (section == null) throw new ArgumentNullException("section");
-            if (section.WallType != RetainingWallType.BalancedWall) throw new ArgumentException("A balanced-wall section is required.", "section");
+            if (section.WallType != RetainingWallType.Balanced) throw new ArgumentException("A balanced-wall section is required.", "section");
             if (!IsFinite(section.Height) || section.Height <= 0) throw new ArgumentOutOfRangeException("section", "Wall height must be positive and finite.");
             IDictionary<string, double> values = section.Dimensions;
             double elevation = RequiredFinite(values, "BenchElevation");
