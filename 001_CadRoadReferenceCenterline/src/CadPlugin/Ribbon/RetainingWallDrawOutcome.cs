@@ -1,0 +1,11 @@
+namespace CadRoadReferenceCenterline.RetainingWall
+{
+    /// <summary>How one RDWALL draw ended.</summary>
+    public enum RetainingWallDrawOutcome
+    {
+        Success,
+        Cancelled,
+        SuccessWithWarning,
+        Failed
+    }
+}
