@@ -1,8 +1,10 @@
 // Part of the AutoCAD stand-in host: prints every window the plug-in opens (title and texts), so a run's output
-// shows it. With ACCORECONSOLE_DIALOGS=close each window is closed (Cancel) once shown, for unattended runs;
-// otherwise a person answers it. Not AutoCAD.
+// shows it. ACCORECONSOLE_PRESS=<button text>[|<button text>...] presses those buttons, in order, in each window that
+// has them (and prints its texts again). With ACCORECONSOLE_DIALOGS=close each window is then closed (Cancel), for
+// unattended runs; otherwise a person answers it. Not AutoCAD.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace AcCoreConsoleStandIn
@@ -24,14 +26,45 @@ namespace AcCoreConsoleStandIn
             {
                 if (!form.Visible || !Seen.Add(form)) continue;
                 HostSession.WriteLine("[window] " + form.Text);
+                // Mono draws a message box's text itself (no control holds it): print it from the form.
+                if (form.GetType().GetProperty("UIAMessage", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) is string message)
+                    HostSession.WriteLine("  Message: " + message);
                 PrintTexts(form.Controls, "  ");
-                if (string.Equals(Environment.GetEnvironmentVariable("ACCORECONSOLE_DIALOGS"), "close", StringComparison.OrdinalIgnoreCase))
+                Press(form);
+                if (form.Visible && string.Equals(Environment.GetEnvironmentVariable("ACCORECONSOLE_DIALOGS"), "close", StringComparison.OrdinalIgnoreCase))
                 {
                     HostSession.WriteLine("[window closed] " + form.Text);
                     form.DialogResult = DialogResult.Cancel;
                     form.Close();
                 }
             }
+        }
+
+        private static void Press(Form form)
+        {
+            string names = Environment.GetEnvironmentVariable("ACCORECONSOLE_PRESS");
+            if (string.IsNullOrEmpty(names)) return;
+            bool pressed = false;
+            foreach (string name in names.Split('|'))
+            {
+                Button button = FindButton(form.Controls, name);
+                if (button == null || !form.Visible) continue;
+                HostSession.WriteLine("[pressed] " + name);
+                button.PerformClick();
+                pressed = true;
+            }
+            if (pressed && form.Visible) PrintTexts(form.Controls, "  ");
+        }
+
+        private static Button FindButton(Control.ControlCollection controls, string text)
+        {
+            foreach (Control control in controls)
+            {
+                if (control is Button button && button.Visible && button.Enabled && button.Text.Replace("&", "") == text) return button;
+                Button inner = FindButton(control.Controls, text);
+                if (inner != null) return inner;
+            }
+            return null;
         }
 
         private static IEnumerable<Form> EnumerateOpenForms()
