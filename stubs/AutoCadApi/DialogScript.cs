@@ -28,6 +28,7 @@ namespace AcCoreConsoleStandIn
                 HostSession.WriteLine("[window action] " + action);
                 act();
                 if (form.IsDisposed || form.DialogResult != DialogResult.None) return true;
+                if (form.Visible) PrintTexts(form.Controls, "  ");
             }
             return false;
         }

@@ -1,8 +1,9 @@
 // Part of the AutoCAD stand-in host: prints every window the plug-in opens (title and texts), so a run's output
-// shows it. With ACCORECONSOLE_DIALOGS=close each window is closed (Cancel) once shown, for unattended runs;
-// otherwise a person answers it. Not AutoCAD.
+// shows it. Script lines that start with '>' act on it (DialogScript.cs). With ACCORECONSOLE_DIALOGS=close each
+// window is then closed (Cancel), for unattended runs; otherwise a person answers it. Not AutoCAD.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace AcCoreConsoleStandIn
@@ -24,9 +25,12 @@ namespace AcCoreConsoleStandIn
             {
                 if (!form.Visible || !Seen.Add(form)) continue;
                 HostSession.WriteLine("[window] " + form.Text);
+                // Mono draws a message box's text itself (no control holds it): print it from the form.
+                if (form.GetType().GetProperty("UIAMessage", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form) is string message)
+                    HostSession.WriteLine("  Message: " + message);
                 PrintTexts(form.Controls, "  ");
                 if (RunScriptActions(form)) continue;
-                if (string.Equals(Environment.GetEnvironmentVariable("ACCORECONSOLE_DIALOGS"), "close", StringComparison.OrdinalIgnoreCase))
+                if (form.Visible && string.Equals(Environment.GetEnvironmentVariable("ACCORECONSOLE_DIALOGS"), "close", StringComparison.OrdinalIgnoreCase))
                 {
                     HostSession.WriteLine("[window closed] " + form.Text);
                     form.DialogResult = DialogResult.Cancel;
