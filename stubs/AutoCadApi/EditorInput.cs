@@ -281,8 +281,11 @@ namespace Autodesk.AutoCAD.EditorInput
                 Keyword keyword = options.Keywords.Match(answer);
                 if (keyword != null) return new PromptPointResult(PromptStatus.Keyword, keyword.GlobalName, Point3d.Origin);
                 if (ScriptPoint.TryParse(answer, options.UseBasePoint ? options.BasePoint : (Point3d?)null, out Point3d p))
+                {
+                    MonitorPick(p);
                     return new PromptPointResult(PromptStatus.OK, "", p);
-                if (options.AllowArbitraryInput) return new PromptPointResult(PromptStatus.Keyword, answer, Point3d.Origin);
+                }
+                if (options.AllowArbitraryInput) return new PromptPointResult(PromptStatus.Other, answer, Point3d.Origin);
                 WriteMessage("\nPoint or option keyword required.");
             }
         }

@@ -291,7 +291,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TextVerticalMode VerticalMode { get; set; }
         public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
         public string TextStyleName => TextStyleId.Target is TextStyleTableRecord s ? s.Name : "Standard";
-        public void AdjustAlignment(Database database) { }
+        /// <summary>Places the insertion point (left end of the baseline) from the alignment point.</summary>
+        public void AdjustAlignment(Database database) { if (!IsDefaultAlignment) Position = OutlinePoints()[0]; }
         internal double ApproximateWidth => TextString.Length * Height * WidthFactor * 0.8;
         internal override IList<Point3d> OutlinePoints()
         {
