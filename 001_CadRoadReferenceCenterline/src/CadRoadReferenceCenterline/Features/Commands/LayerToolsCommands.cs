@@ -55,7 +55,7 @@ namespace CadRoadReferenceCenterline.Commands
                     }
 
                     List<LayerSnapshot> layers = ReadLayers(transaction, document.Database);
-                    bool needsCurrentSwitch = retainedLayerIds.Contains(originalCurrentId);
+                    bool needsCurrentSwitch = !retainedLayerIds.Contains(originalCurrentId);
                     LayerSnapshot replacement = FindUsableRetainedReplacement(layers, originalCurrentId, retainedLayerIds);
                     LayerCurrentSwitchDecision switchDecision = LayerOperationPlan.PlanIsolateCurrentSwitch(needsCurrentSwitch, replacement != null);
                     if (switchDecision == LayerCurrentSwitchDecision.RejectNoReplacement)
