@@ -281,8 +281,11 @@ namespace Autodesk.AutoCAD.EditorInput
                 Keyword keyword = options.Keywords.Match(answer);
                 if (keyword != null) return new PromptPointResult(PromptStatus.Keyword, keyword.GlobalName, Point3d.Origin);
                 if (ScriptPoint.TryParse(answer, options.UseBasePoint ? options.BasePoint : (Point3d?)null, out Point3d p))
+                {
+                    MonitorPick(p);
                     return new PromptPointResult(PromptStatus.OK, "", p);
-                if (options.AllowArbitraryInput) return new PromptPointResult(PromptStatus.Keyword, answer, Point3d.Origin);
+                }
+                if (options.AllowArbitraryInput) return new PromptPointResult(PromptStatus.Other, answer, Point3d.Origin);
                 WriteMessage("\nPoint or option keyword required.");
             }
         }
@@ -345,8 +348,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             while (true)
             {
-                string suffix = options.UseDefaultValue ? " <" + options.DefaultValue.ToString(CultureInfo.InvariantCulture) + ">: " : "";
-                string answer = HostSession.Ask(suffix.Length == 0 ? options.FullMessage : options.FullMessage.TrimEnd(':', ' ', '：') + suffix);
+                string answer = HostSession.Ask(options.FullMessage);
                 if (answer == null) return new PromptDoubleResult(PromptStatus.Cancel, "", 0);
                 if (answer.Length == 0)
                     return options.UseDefaultValue ? new PromptDoubleResult(PromptStatus.OK, "", options.DefaultValue) : new PromptDoubleResult(PromptStatus.None, "", 0);
