@@ -167,8 +167,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static DialogResult ShowModalDialog(IWin32Window owner, Form form, bool persistSizeAndPosition) => Core.Application.ShowModalDialog(owner, form, persistSizeAndPosition);
         public static void ShowAlertDialog(string message) => Core.Application.ShowAlertDialog(message);
 
-        /// <summary>The COM application object. The stand-in has no COM server: a plain object with no members.</summary>
-        public static object AcadApplication { get; } = new object();
+        /// <summary>The COM application object, reached late-bound (see Interop.AcadApplication).</summary>
+        public static object AcadApplication => Interop.AcadApplication.Instance;
     }
 }
 

@@ -39,7 +39,7 @@ namespace AcCoreConsoleStandIn
             foreach (Form form in Application.OpenForms) yield return form;
         }
 
-        private static void PrintTexts(Control.ControlCollection controls, string indent)
+        internal static void PrintTexts(Control.ControlCollection controls, string indent)
         {
             foreach (Control control in controls)
             {
