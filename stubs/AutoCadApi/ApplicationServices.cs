@@ -181,6 +181,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             { "MENUNAME", "" }, { "WSCURRENT", "Drafting & Annotation" }, { "FILEDIA", (short)0 }, { "CMDECHO", (short)1 },
             { "OSMODE", (short)0 }, { "PICKFIRST", (short)1 }, { "TEXTSIZE", 2.5 }, { "DIMSCALE", 1.0 }, { "LTSCALE", 1.0 },
             { "TILEMODE", (short)1 }, { "CTAB", "Model" }, { "INSUNITS", (short)6 }, { "LUPREC", (short)4 },
+            { "LUNITS", (short)2 },
         };
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();

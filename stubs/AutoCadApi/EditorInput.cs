@@ -73,13 +73,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public enum DxfCode { Start = 0, Text = 1, LayerName = 8 }
 
-    public struct TypedValue
-    {
-        public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public short TypeCode { get; }
-        public object Value { get; }
-    }
-
     public sealed partial class SelectionFilter
     {
         public SelectionFilter(TypedValue[] values) { Values = values; }

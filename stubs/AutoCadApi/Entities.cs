@@ -183,6 +183,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<Point2d> _points = new List<Point2d>();
         private readonly List<double> _bulges = new List<double>();
+        private readonly List<double> _startWidths = new List<double>(), _endWidths = new List<double>();
         private bool _closed;
         public Polyline() { }
         public Polyline(int vertices) { }
@@ -191,8 +192,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double ConstantWidth { get; set; }
         public override bool Closed { get => _closed; set => _closed = value; }
         public void AddVertexAt(int index, Point2d point, double bulge, double startWidth, double endWidth)
-        { _points.Insert(index, point); _bulges.Insert(index, bulge); }
-        public void RemoveVertexAt(int index) { _points.RemoveAt(index); _bulges.RemoveAt(index); }
+        { _points.Insert(index, point); _bulges.Insert(index, bulge); _startWidths.Insert(index, startWidth); _endWidths.Insert(index, endWidth); }
+        public void RemoveVertexAt(int index) { _points.RemoveAt(index); _bulges.RemoveAt(index); _startWidths.RemoveAt(index); _endWidths.RemoveAt(index); }
+        public double GetStartWidthAt(int index) => _startWidths[index];
+        public double GetEndWidthAt(int index) => _endWidths[index];
         public Point2d GetPoint2dAt(int index) => _points[index];
         public Point3d GetPoint3dAt(int index) => new Point3d(_points[index].X, _points[index].Y, Elevation);
         public void SetPointAt(int index, Point2d point) => _points[index] = point;
@@ -259,7 +262,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             r.Set("closed", _closed ? "1" : "0");
             if (Elevation != 0) r.SetDouble("elevation", Elevation);
             r.Set("vertices", string.Join(";", _points.Select((p, i) => DrawingRecord.Format(p.X) + "," + DrawingRecord.Format(p.Y) +
-                (_bulges[i] == 0 ? "" : "," + DrawingRecord.Format(_bulges[i])))));
+                (_bulges[i] == 0 && _startWidths[i] == 0 && _endWidths[i] == 0 ? "" : "," + DrawingRecord.Format(_bulges[i])) +
+                (_startWidths[i] == 0 && _endWidths[i] == 0 ? "" : "," + DrawingRecord.Format(_startWidths[i]) + "," + DrawingRecord.Format(_endWidths[i])))));
         }
         internal override void ReadFields(DrawingRecord r)
         {
@@ -268,7 +272,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (string v in (r.Get("vertices") ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 double[] xs = v.Split(',').Select(DrawingRecord.Parse).ToArray();
-                AddVertexAt(_points.Count, new Point2d(xs[0], xs[1]), xs.Length > 2 ? xs[2] : 0, 0, 0);
+                AddVertexAt(_points.Count, new Point2d(xs[0], xs[1]), xs.Length > 2 ? xs[2] : 0, xs.Length > 4 ? xs[3] : 0, xs.Length > 4 ? xs[4] : 0);
             }
         }
     }
