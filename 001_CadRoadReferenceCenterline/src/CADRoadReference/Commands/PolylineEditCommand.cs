@@ -35,6 +35,7 @@ namespace CadRoadReferenceCenterline.Commands
 
             var pointOptions = new PromptPointOptions(
                 "\n请在要删除的节点附近点取，或 [自动(A)]: ");
+            pointOptions.AppendKeywordsToMessage = false;
             pointOptions.Keywords.Add("A");
             PromptPointResult pointResult = editor.GetPoint(pointOptions);
             bool autoCleanup = pointResult.Status == PromptStatus.Keyword &&
