@@ -91,6 +91,24 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         [Fact]
+        public void AreaSumsClosedRegionsLessIslandsAndClosesASmallGapOnlyWithinTheToleranceAsked()
+        {
+            HostRun host = new HostRun();
+            string output = host.Run("RDAREA\n5,10\n30,15\n55,5\nT\n0.1\n55,5\n\n6,11\n", Drawing(
+                LwPolyline("0,0;10,0;10,20;0,20", true),
+                Line("20,0", "40,0"), Line("40,0", "40,20"), Line("40,20", "20,20"), Line("20,20", "20,0"), LwPolyline("25,5;27,5;27,7;25,7", true),
+                LwPolyline("50,0;60,0;60,10;50,10;50,0.05")));
+
+            Assert.Contains("第 1 个区域二维投影面积 = 200（图纸平方单位）。", output);
+            Assert.Contains("第 2 个区域二维投影面积 = 396（图纸平方单位）。", output);
+            Assert.Contains("已跳过该点: 边界未闭合，且不存在唯一、无歧义的微小断口。 可继续点选。", output);
+            Assert.Contains("红色线为临时推断补口，是否接受 [接受(A)/重选(R)] <接受>: ", output);
+            Assert.Contains("第 3 个区域二维投影面积 = 100（图纸平方单位）。", output);
+            Assert.Contains("已跳过该点: 此几何区域已计算，不重复累加。", output);
+            Assert.Contains("区域二维投影面积合计 = 696（图纸平方单位），有效 3 个，跳过 2 个。", output);
+        }
+
+        [Fact]
         public void SamplingPlanCountsTheLongerEdgeInStepsOfTheIntervalWithBothEnds()
         {
             Assert.Equal(11, ReferenceCenterlineSamplingPlan.Create(100, 80, 10).Count);
