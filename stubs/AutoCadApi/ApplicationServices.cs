@@ -201,6 +201,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
                 case "CLAYER":
                     Database db = DocumentManager.MdiActiveDocument?.Database;
                     return db == null ? "0" : ((LayerTableRecord)db.Clayer.GetObject(OpenMode.ForRead)).Name;
+                case "DBMOD": return (short)(DocumentManager.MdiActiveDocument?.Database.Modified == true ? 1 : 0);
                 case "ACADVER": return Version.Major + "." + Version.Minor + "s (LMS Tech)";
             }
             if (Variables.TryGetValue(name, out object value)) return value;

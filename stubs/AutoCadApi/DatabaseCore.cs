@@ -225,6 +225,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (obj.HandleValue == 0 || _objects.ContainsKey(obj.HandleValue)) obj.HandleValue = _nextHandle++;
             else _nextHandle = Math.Max(_nextHandle, obj.HandleValue + 1);
             _objects[obj.HandleValue] = obj;
+            Modified = true;
             TransactionManager.NoteCreated(obj);
             return obj;
         }
@@ -259,6 +260,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!File.Exists(fileName)) throw new AcException(ErrorStatus.FileNotFound, "File not found: " + fileName);
             DrawingFile.Read(this, fileName);
             Filename = Path.GetFullPath(fileName);
+            Modified = false;
         }
 
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password) =>
@@ -270,6 +272,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             DrawingFile.Write(this, fileName);
             Filename = Path.GetFullPath(fileName);
+            Modified = false;
         }
 
         public void SaveAs(string fileName, bool bBakAndRename, DwgVersion version, object security) => SaveAs(fileName, version);
@@ -277,6 +280,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void CloseInput(bool closeFile) { }
 
         internal IEnumerable<DBObject> AllObjects => _objects.Values;
+
+        /// <summary>Changed since it was read or saved (the DBMOD system variable).</summary>
+        internal bool Modified { get; set; }
     }
 
     public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
@@ -314,6 +320,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (mode == OpenMode.ForWrite && !forceOnLockedLayer && obj is Entity entity && entity.IsOnLockedLayer)
                 throw new AcException(ErrorStatus.OnLockedLayer);
             obj.OpenedAs = mode;
+            if (mode == OpenMode.ForWrite && obj.OwnerDatabase != null) obj.OwnerDatabase.Modified = true;
             return obj;
         }
     }

@@ -1,6 +1,7 @@
 // Part of the AutoCAD stand-in host: prints every window the plug-in opens (title and texts), so a run's output
 // shows it. With ACCORECONSOLE_DIALOGS=close each window is closed (Cancel) once shown, for unattended runs;
-// otherwise a person answers it. Not AutoCAD.
+// otherwise a person answers it. Script lines starting with [dialog] answer the window on top first
+// (DialogScript.cs). Not AutoCAD.
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
@@ -10,6 +11,7 @@ namespace AcCoreConsoleStandIn
     internal static partial class DialogWatcher
     {
         private static readonly HashSet<Form> Seen = new HashSet<Form>();
+        private static readonly HashSet<Form> Closed = new HashSet<Form>();
 
         /// <summary>Watches for windows where there is a display to show them on.</summary>
         public static void Install()
@@ -20,17 +22,22 @@ namespace AcCoreConsoleStandIn
 
         private static void OnIdle(object sender, EventArgs e)
         {
-            foreach (Form form in new List<Form>(EnumerateOpenForms()))
+            List<Form> visible = new List<Form>(EnumerateOpenForms()).FindAll(f => f.Visible && !f.IsDisposed);
+            foreach (Form form in visible)
             {
-                if (!form.Visible || !Seen.Add(form)) continue;
+                if (!Seen.Add(form)) continue;
                 HostSession.WriteLine("[window] " + form.Text);
                 PrintTexts(form.Controls, "  ");
-                if (string.Equals(Environment.GetEnvironmentVariable("ACCORECONSOLE_DIALOGS"), "close", StringComparison.OrdinalIgnoreCase))
-                {
-                    HostSession.WriteLine("[window closed] " + form.Text);
-                    form.DialogResult = DialogResult.Cancel;
-                    form.Close();
-                }
+            }
+            if (visible.Count == 0) return;
+            Form top = visible[visible.Count - 1];
+            string action = HostSession.TakeDialogLine();
+            if (action != null) Perform(top, action);
+            else if (string.Equals(Environment.GetEnvironmentVariable("ACCORECONSOLE_DIALOGS"), "close", StringComparison.OrdinalIgnoreCase) && Closed.Add(top))
+            {
+                HostSession.WriteLine("[window closed] " + top.Text);
+                top.DialogResult = DialogResult.Cancel;
+                top.Close();
             }
         }
 

@@ -169,8 +169,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 DrawingRecord r = new DrawingRecord("BLOCK");
                 r.Set("name", block.Name);
                 if (block.Origin != Point3d.Origin) r.SetPoint("origin", block.Origin);
+                if (block.IsFromExternalReference) r.Set("xref", block.PathName);
                 text.Append(r).Append('\n');
-                foreach (Entity entity in block.Entities.Where(e => !e.IsErased)) text.Append(ToRecord(entity)).Append('\n');
+                foreach (Entity entity in block.Entities.Where(e => !e.IsErased && !block.IsFromExternalReference))
+                {
+                    text.Append(ToRecord(entity)).Append('\n');
+                    if (entity is BlockReference insert)
+                        foreach (AttributeReference attribute in insert.AttributeCollection.Items.Where(a => !a.IsErased)) text.Append(ToRecord(attribute)).Append('\n');
+                }
                 text.Append("END\n");
             }
             string folder = Path.GetDirectoryName(Path.GetFullPath(path));
@@ -208,6 +214,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         case "BLOCK":
                             block = (BlockTableRecord)database.BlockTable.Find(r.Get("name")) ?? AddRecord(database.BlockTable, new BlockTableRecord { Name = r.Get("name") });
                             if (r.Has("origin")) block.Origin = r.GetPoint("origin");
+                            if (r.Has("xref")) { block.IsFromExternalReference = true; block.PathName = r.Get("xref"); }
                             break;
                         case "END":
                             block = null;
@@ -216,6 +223,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
                             if (!Kinds.ContainsKey(r.Kind)) throw new FormatException("unknown record kind " + r.Kind);
                             if (block == null) block = (BlockTableRecord)database.BlockTable.Find(BlockTableRecord.ModelSpace);
                             Entity entity = FromRecord(r, database);
+                            if (entity is AttributeReference attribute && block.Entities.LastOrDefault() is BlockReference owner)
+                            {
+                                owner.AttributeCollection.Attach(attribute);
+                                database.Register(attribute);
+                                break;
+                            }
                             block.Entities.Add(entity);
                             entity.Owner = block;
                             database.Register(entity);

@@ -132,6 +132,7 @@ namespace Autodesk.AutoCAD.Geometry
         }
         public Matrix3d PreMultiplyBy(Matrix3d left) => left * this;
         public Matrix3d PostMultiplyBy(Matrix3d right) => this * right;
+        public double[] ToArray() => (double[])M.Clone();
         public Matrix3d Inverse()
         {
             double[] m = M;

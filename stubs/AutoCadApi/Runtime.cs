@@ -88,6 +88,12 @@ namespace Autodesk.AutoCAD.Runtime
         NullObjectPointer = 134,
         WrongObjectType = 156,
         InvalidPlotInfo = 400,
+        AbortedBegin = 401,
+        UserBreak = 402,
+        UserExited = 403,
+        UserRejectedChanges = 404,
+        UserRejectedOperation = 405,
+        UserIgnoredChanges = 406,
     }
 
     public partial class Exception : System.Exception

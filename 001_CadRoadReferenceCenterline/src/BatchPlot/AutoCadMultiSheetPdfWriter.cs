@@ -5,7 +5,6 @@ using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.PlottingServices;
-using Autodesk.AutoCAD.Runtime;
 
 namespace CadRoadReferenceCenterline.BatchPlot
 {
@@ -195,10 +194,10 @@ namespace CadRoadReferenceCenterline.BatchPlot
                 validator.SetPlotConfigurationName(settings, resolved.DeviceName, resolved.CanonicalMediaName);
                 validator.RefreshLists(settings);
                 validator.SetCurrentStyleSheet(settings, resolved.StyleSheetName);
-                validator.SetPlotType(settings, PlotType.Window);
                 validator.SetPlotWindowArea(settings, new Extents2d(task.MinX, task.MinY, task.MaxX, task.MaxY));
+                validator.SetPlotType(settings, PlotType.Window);
                 validator.SetPlotPaperUnits(settings, options.PaperUnit == BatchPlotPaperUnit.Inches ? PlotPaperUnit.Inches : PlotPaperUnit.Millimeters);
-                if (options.ScaleMode == BatchPlotScaleMode.MatchMapScale)
+                if (options.ScaleMode == BatchPlotScaleMode.Fit)
                 {
                     validator.SetUseStandardScale(settings, true);
                     validator.SetStdScaleType(settings, StdScaleType.ScaleToFit);

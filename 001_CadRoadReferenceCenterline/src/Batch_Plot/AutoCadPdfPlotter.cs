@@ -6,7 +6,6 @@ using System.Threading;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.PlottingServices;
-using Autodesk.AutoCAD.Runtime;
 
 namespace CadRoadReferenceCenterline.BatchPlot
 {

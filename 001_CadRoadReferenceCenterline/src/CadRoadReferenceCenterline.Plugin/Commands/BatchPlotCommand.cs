@@ -15,6 +15,7 @@ using CadRoadReferenceCenterline.Plugin;
 using AcadApplication = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using CadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using AcCol = Autodesk.AutoCAD.Colors;
+using Exception = System.Exception;
 
 namespace CadRoadReferenceCenterline.Commands
 {
@@ -440,9 +441,9 @@ namespace CadRoadReferenceCenterline.Commands
             {
                 LogFrameStage(runLog, task.Frame, "Validated", "FRAME_VALIDATED", string.Empty);
             }
-            foreach (var result in preflight.Results)
+            foreach (var preflightResult in preflight.Results)
             {
-                LogTaskResult(runLog, result);
+                LogTaskResult(runLog, preflightResult);
             }
 
             var cadApprovedItems = state.ApprovedDocumentItems;

@@ -31,7 +31,7 @@ namespace CadRoadReferenceCenterline.BatchPlot
         Unconfigured,
         Printer,
         FileOutput,
-        FileOrPublishEngine,
+        FileOrPublishEngine = FileOutput,
         PrinterQueueInteractive
     }
 

@@ -437,6 +437,7 @@ namespace CadRoadReferenceCenterline.BatchPlot
 
         private static bool IsFullyQualifiedWindowsPath(string path)
         {
+            if (Path.DirectorySeparatorChar == '/') { return path.StartsWith("/", StringComparison.Ordinal); }
             if (path.StartsWith("\\\\", StringComparison.Ordinal))
             {
                 string[] machineAndShare = path.Substring(2).Split(
