@@ -168,7 +168,7 @@ namespace CadRoadReferenceCenterline.BatchPlot
 
             reason = (isXref ? "外部参照" : "块参照") +
                 (snapshot.NestingDepth > 0 ? "嵌套深度" + snapshot.NestingDepth.ToString() : "顶层") +
-                "；已验证定义内真实外框(" + snapshot.BorderKind.ToString() + ")；图幅比" + longSide.ToString("0.###") +
+                "；已验证定义内真实外框(" + snapshot.BorderKind.ToString() + ")；图幅比" + aspectRatio.ToString("0.###") +
                 (snapshot.UsesClipBoundary ? "；裁剪边界仅作约束" : string.Empty) + "；已验证有效外框，自动纳入打印";
             candidate = new FrameRecognitionCandidate(snapshot, bounds, confidence, reason);
             return true;
