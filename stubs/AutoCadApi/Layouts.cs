@@ -109,13 +109,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal readonly List<KeyValuePair<string, DBObject>> Items = new List<KeyValuePair<string, DBObject>>();
         public int Count => Items.Count;
-        public bool Contains(string key) => Items.Any(i => string.Equals(i.Key, key, StringComparison.OrdinalIgnoreCase));
-        public ObjectId GetAt(string key)
-        {
-            foreach (KeyValuePair<string, DBObject> item in Items)
-                if (string.Equals(item.Key, key, StringComparison.OrdinalIgnoreCase)) return item.Value.ObjectId;
-            throw new AcException(ErrorStatus.KeyNotFound, "Dictionary key not found: " + key);
-        }
         public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
             Items.Select(i => new DBDictionaryEntry(i.Key, i.Value.ObjectId)).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -112,11 +112,8 @@ namespace Autodesk.AutoCAD.PlottingServices
     public sealed partial class PlotProgressDialog : PlotProgress
     {
         private readonly Dictionary<PlotMessageIndex, string> _messages = new Dictionary<PlotMessageIndex, string>();
-        public PlotProgressDialog(bool preview, int sheets, bool showCancelSheetButton) { Sheets = sheets; }
-        public int Sheets { get; }
-        public bool IsPlotCancelled => false;
+        public PlotProgressDialog(bool preview, int sheets, bool showCancelSheetButton) { }
         public void set_PlotMsgString(PlotMessageIndex index, string message) => _messages[index] = message;
-        public string get_PlotMsgString(PlotMessageIndex index) => _messages.TryGetValue(index, out string m) ? m : "";
         public void OnBeginPlot() { IsVisible = true; }
         public void OnEndPlot() { IsVisible = false; }
     }
@@ -126,7 +123,6 @@ namespace Autodesk.AutoCAD.PlottingServices
         internal static int ActiveEngines;
         public static ProcessPlotState ProcessPlotState => ActiveEngines > 0 ? ProcessPlotState.ForegroundPlotting : ProcessPlotState.NotPlotting;
         public static PlotEngine CreatePublishEngine() => new PlotEngine();
-        public static PlotEngine CreatePreviewEngine(int flags) => new PlotEngine();
     }
 
     /// <summary>Plot, document, page and graphics begin and end in order; a document plotted to file is a PDF.</summary>
@@ -139,8 +135,6 @@ namespace Autodesk.AutoCAD.PlottingServices
         private PlotInfo _pageInfo;
 
         internal PlotEngine() { }
-
-        public bool IsBackgroundPackaging => false;
 
         public void BeginPlot(PlotProgressDialog progress, object parameters)
         {

@@ -1,10 +1,8 @@
 // Stand-in for AutoCAD's external references (Autodesk.AutoCAD.DatabaseServices): a block definition whose BLOCK
 // record names a drawing file (xref=path); resolving reads that drawing and takes its model space as the
-// definition's contents. Not AutoCAD.
+// definition's contents; a missing file leaves it unresolved. Not AutoCAD.
 using System.IO;
 using System.Linq;
-using Autodesk.AutoCAD.Runtime;
-using AcException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
@@ -17,7 +15,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (doNewOnly && xref.Entities.Count > 0) continue;
                 string path = xref.PathName;
                 if (!Path.IsPathRooted(path) && !string.IsNullOrEmpty(Filename)) path = Path.Combine(Path.GetDirectoryName(Filename), path);
-                if (!File.Exists(path)) throw new AcException(ErrorStatus.FileNotFound, "Xref " + xref.Name + " not found: " + xref.PathName);
+                if (!File.Exists(path)) continue;   // stays unresolved (empty), as a missing xref does
                 using (Database source = new Database(false, true))
                 {
                     source.ReadDwgFile(path, FileShare.Read, true, "");

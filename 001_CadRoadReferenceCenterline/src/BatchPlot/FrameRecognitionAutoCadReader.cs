@@ -27,8 +27,10 @@ namespace CadRoadReferenceCenterline.BatchPlot
             var file = new FileInfo(drawingPath);
             var snapshots = new List<FrameRecognitionSourceSnapshot>();
             using (Database database = AutoCadReadOnlyDatabaseOpener.Open(drawingPath))
-            using (Transaction transaction = database.TransactionManager.StartTransaction())
             {
+                database.ResolveXrefs(false, false);
+                using (Transaction transaction = database.TransactionManager.StartTransaction())
+                {
                 var layouts = (DBDictionary)transaction.GetObject(database.LayoutDictionaryId, OpenMode.ForRead);
                 foreach (DBDictionaryEntry entry in layouts)
                 {
@@ -42,7 +44,8 @@ namespace CadRoadReferenceCenterline.BatchPlot
                             Describe(transaction, reference, Matrix3d.Identity, 0, context, snapshots);
                     }
                 }
-                transaction.Commit();
+                    transaction.Commit();
+                }
             }
             var diagnostics = new List<FrameRecognitionDiagnostic>();
             IList<FrameRecognitionCandidate> candidates = FrameRecognitionCore.Recognize(snapshots, options, diagnostics);

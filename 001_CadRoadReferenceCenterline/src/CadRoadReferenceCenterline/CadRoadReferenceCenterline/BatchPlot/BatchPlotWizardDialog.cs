@@ -293,15 +293,17 @@ namespace CadRoadReferenceCenterline.BatchPlot
 
         private void Preview(object sender, EventArgs e)
         {
+            string preview = null;
             OnChange(() =>
             {
                 BatchPlotPreviewPlan plan = _state.BuildPreviewPlan(_state.CaptureExistingOutputPaths());
                 if (!plan.IsValid) throw new InvalidOperationException(string.Join(Environment.NewLine, plan.Errors.ToArray()));
                 string files = plan.OutputPlan == null ? string.Empty : string.Join(Environment.NewLine,
                     plan.OutputPlan.Groups.Select(g => g.TargetPath + "（" + g.Members.Count + " 页）").ToArray());
-                ShowStatus("预览：打印 " + plan.Frames.Count + " 个图框、" + _state.ApprovedDocumentItems.Count + " 个Office文档。"
-                    + (files.Length == 0 ? string.Empty : Environment.NewLine + files));
+                preview = "预览：打印 " + plan.Frames.Count + " 个图框、" + _state.ApprovedDocumentItems.Count + " 个Office文档。"
+                    + (files.Length == 0 ? string.Empty : Environment.NewLine + files);
             }, false);
+            if (preview != null) ShowStatus(preview);
         }
 
         private void ResetDefaults(object sender, EventArgs e)
