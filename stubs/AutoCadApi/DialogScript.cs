@@ -4,6 +4,8 @@
 //   >cell <row> <column> <text>   types <text> into the cell of <column> (header text) in the first grid row
 //                                 that shows <row> in one of its cells
 //   >select <item>                picks <item> in the drop-down list that holds it
+//   >set <control name> <text>    types <text> into that text box, or picks the list item that reads (or holds)
+//                                 <text>; in a checked list it toggles the item's check
 //   >click <text>                 presses the button that reads <text>
 // Not AutoCAD.
 using System;
@@ -41,11 +43,28 @@ namespace AcCoreConsoleStandIn
                 case "select":
                     ComboBox list = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.Items.Contains(argument));
                     return list == null ? null : (Action)(() => list.SelectedItem = argument);
+                case "set": return FindSet(form, argument);
                 case "click":
                     Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text == argument);
                     return button == null ? null : (Action)button.PerformClick;
                 default: return null;
             }
+        }
+
+        private static Action FindSet(Form form, string argument)
+        {
+            string[] parts = argument.Split(new[] { ' ' }, 2);
+            string value = parts.Length > 1 ? parts[1] : "";
+            Control control = form.Controls.Find(parts[0], true).FirstOrDefault();
+            if (control is TextBox) return () => control.Text = value;
+            System.Collections.IList items = control is ComboBox combo ? combo.Items : control is ListBox box ? box.Items : null;
+            if (items == null) return null;
+            int index = Enumerable.Range(0, items.Count).Where(i => items[i].ToString() == value)
+                .Concat(Enumerable.Range(0, items.Count).Where(i => items[i].ToString().Contains(value))).DefaultIfEmpty(-1).First();
+            if (index < 0) return null;
+            if (control is CheckedListBox checkedList) return () => checkedList.SetItemChecked(index, !checkedList.GetItemChecked(index));
+            if (control is ComboBox comboBox) return () => comboBox.SelectedIndex = index;
+            return () => ((ListBox)control).SelectedIndex = index;
         }
 
         private static Action FindCell(Form form, string argument)
