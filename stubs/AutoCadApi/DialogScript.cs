@@ -57,7 +57,7 @@ namespace AcCoreConsoleStandIn
             string value = parts.Length > 1 ? parts[1] : "";
             Control control = form.Controls.Find(parts[0], true).FirstOrDefault();
             if (control is TextBox) return () => control.Text = value;
-            System.Collections.IList items = control is ComboBox combo ? combo.Items : control is ListBox box ? box.Items : null;
+            System.Collections.IList items = control is ComboBox combo ? (System.Collections.IList)combo.Items : control is ListBox box ? box.Items : null;
             if (items == null) return null;
             int index = Enumerable.Range(0, items.Count).Where(i => items[i].ToString() == value)
                 .Concat(Enumerable.Range(0, items.Count).Where(i => items[i].ToString().Contains(value))).DefaultIfEmpty(-1).First();
