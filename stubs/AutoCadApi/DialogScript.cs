@@ -4,7 +4,8 @@
 //   >cell <row> <column> <text>   types <text> into the cell of <column> (header text) in the first grid row
 //                                 that shows <row> in one of its cells
 //   >select <item>                picks <item> in the drop-down list that holds it
-//   >click <text>                 presses the button that reads <text>
+//   >click <text>                 presses the button that reads <text> (a check box is ticked or cleared, a radio
+//                                 button chosen, as a mouse click does)
 // Not AutoCAD.
 using System;
 using System.Collections.Generic;
@@ -42,8 +43,10 @@ namespace AcCoreConsoleStandIn
                     ComboBox list = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.Items.Contains(argument));
                     return list == null ? null : (Action)(() => list.SelectedItem = argument);
                 case "click":
-                    Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text == argument);
-                    return button == null ? null : (Action)button.PerformClick;
+                    ButtonBase button = Controls(form).OfType<ButtonBase>().FirstOrDefault(b => b.Text == argument);
+                    if (button is CheckBox box) return () => box.Checked = !box.Checked;
+                    if (button is RadioButton radio) return () => radio.Checked = true;
+                    return button is Button pressed ? (Action)pressed.PerformClick : null;
                 default: return null;
             }
         }
@@ -61,7 +64,8 @@ namespace AcCoreConsoleStandIn
                 return () =>
                 {
                     grid.CurrentCell = found.Cells[target.Index];
-                    if (!grid.BeginEdit(true) || grid.EditingControl == null) { HostSession.WriteLine("  the cell cannot be edited"); return; }
+                    // A grid that edits on enter is already editing the cell it was moved to.
+                    if (!grid.IsCurrentCellInEditMode && !grid.BeginEdit(true) || grid.EditingControl == null) { HostSession.WriteLine("  the cell cannot be edited"); return; }
                     grid.EditingControl.Text = text;
                     grid.EndEdit();
                 };

@@ -3,7 +3,7 @@
 //   AUTOCAD-STANDIN-DRAWING 1
 //   LAYER  name=0  on=1  frozen=0  locked=0  color=7
 //   STYLE  name=Standard  font=txt
-//   CURRENT  layer=0
+//   CURRENT  layer=0  insunits=Undefined  fingerprint={…}
 //   BLOCK  name=*Model_Space      (entities follow until END)
 //   LINE  handle=20  layer=0  start=0,0,0  end=10,0,0
 //   END
@@ -159,10 +159,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 r.Set("name", style.Name); r.Set("font", style.FileName);
                 if (!string.IsNullOrEmpty(style.BigFontFileName)) r.Set("bigfont", style.BigFontFileName);
                 if (style.TextSize != 0) r.SetDouble("size", style.TextSize);
+                if (style.XScale != 1) r.SetDouble("xscale", style.XScale);
                 text.Append(r).Append('\n');
             }
             DrawingRecord current = new DrawingRecord("CURRENT");
             current.Set("layer", ((LayerTableRecord)database.Clayer.Target).Name);
+            current.Set("insunits", database.Insunits.ToString()); current.Set("fingerprint", database.FingerprintGuid);
             text.Append(current).Append('\n');
             foreach (BlockTableRecord block in database.BlockTable.Records.Where(r => !r.IsErased).Cast<BlockTableRecord>())
             {
@@ -201,9 +203,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         case "STYLE":
                             TextStyleTableRecord style = (TextStyleTableRecord)database.TextStyleTable.Find(r.Get("name")) ?? AddRecord(database.TextStyleTable, new TextStyleTableRecord { Name = r.Get("name") });
                             style.FileName = r.Get("font") ?? "txt"; style.BigFontFileName = r.Get("bigfont") ?? ""; style.TextSize = r.GetDouble("size");
+                            style.XScale = r.Has("xscale") ? r.GetDouble("xscale") : 1;
                             break;
                         case "CURRENT":
                             currentLayer = r.Get("layer");
+                            if (r.Has("insunits")) database.Insunits = (UnitsValue)Enum.Parse(typeof(UnitsValue), r.Get("insunits"));
+                            if (r.Has("fingerprint")) database.FingerprintGuid = r.Get("fingerprint");
                             break;
                         case "BLOCK":
                             block = (BlockTableRecord)database.BlockTable.Find(r.Get("name")) ?? AddRecord(database.BlockTable, new BlockTableRecord { Name = r.Get("name") });

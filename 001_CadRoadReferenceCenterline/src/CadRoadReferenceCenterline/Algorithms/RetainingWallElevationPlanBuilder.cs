@@ -226,7 +226,7 @@ namespace CadRoadReferenceCenterline.Algorithms
             double spacing = holes.GetHorizontalSpacing();
             double half = holes.Size / 2.0;
             double mid = (start + end) / 2.0;
-            double pattern = holes.Pattern == RetainingWallDrainHolePattern.Plum && row % 2 == 1 ? 0.5 : 0.0;
+            double pattern = holes.Pattern == RetainingWallDrainHolePattern.Staggered && row % 2 == 1 ? 0.5 : 0.0;
             for (int i = 0; ; i++)
             {
                 double right = mid + (i + pattern) * spacing;
