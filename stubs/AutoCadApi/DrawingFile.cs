@@ -3,7 +3,8 @@
 //   AUTOCAD-STANDIN-DRAWING 1
 //   LAYER  name=0  on=1  frozen=0  locked=0  color=7
 //   STYLE  name=Standard  font=txt
-//   CURRENT  layer=0  insunits=Undefined  fingerprint={…}
+//   CURRENT  layer=0
+//   DRAWING  insunits=Undefined  fingerprint={…}
 //   BLOCK  name=*Model_Space      (entities follow until END)
 //   LINE  handle=20  layer=0  start=0,0,0  end=10,0,0
 //   END
@@ -164,8 +165,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             DrawingRecord current = new DrawingRecord("CURRENT");
             current.Set("layer", ((LayerTableRecord)database.Clayer.Target).Name);
-            current.Set("insunits", database.Insunits.ToString()); current.Set("fingerprint", database.FingerprintGuid);
             text.Append(current).Append('\n');
+            DrawingRecord units = new DrawingRecord("DRAWING");
+            units.Set("insunits", database.Insunits.ToString()); units.Set("fingerprint", database.FingerprintGuid);
+            text.Append(units).Append('\n');
             foreach (BlockTableRecord block in database.BlockTable.Records.Where(r => !r.IsErased).Cast<BlockTableRecord>())
             {
                 DrawingRecord r = new DrawingRecord("BLOCK");
@@ -207,6 +210,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                             break;
                         case "CURRENT":
                             currentLayer = r.Get("layer");
+                            break;
+                        case "DRAWING":
                             if (r.Has("insunits")) database.Insunits = (UnitsValue)Enum.Parse(typeof(UnitsValue), r.Get("insunits"));
                             if (r.Has("fingerprint")) database.FingerprintGuid = r.Get("fingerprint");
                             break;

@@ -1,6 +1,6 @@
 // Stand-in for AutoCAD's drawing units and identity (Autodesk.AutoCAD.DatabaseServices): INSUNITS and the unit
 // conversion factor, the drawing's fingerprint, the current dimension style id, and copies of text styles. INSUNITS
-// and the fingerprint are kept in the drawing file's CURRENT record. Not AutoCAD.
+// and the fingerprint are kept in the drawing file's DRAWING record. Not AutoCAD.
 using System;
 
 namespace Autodesk.AutoCAD.DatabaseServices

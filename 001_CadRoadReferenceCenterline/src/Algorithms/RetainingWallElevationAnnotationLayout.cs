@@ -418,7 +418,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                 List<double> gaps = new List<double>();
                 for (int index = 1; index < rows.Count; index++)
                 {
-                    gaps.Add(rows[index][0].Y - rows[index - 1][0].Y);
+                    gaps.Add(FindHoleClosestToX(rows[index], segmentCenterX).Y - FindHoleClosestToX(rows[index - 1], segmentCenterX).Y);
                 }
 
                 int pairCount = AreEqualGaps(gaps) ? 1 : gaps.Count;
