@@ -6,7 +6,8 @@
 //   >select <item>                picks <item> in the drop-down list that holds it
 //   >set <control name> <text>    types <text> into that text box, or picks the list item that reads (or holds)
 //                                 <text>; in a checked list it toggles the item's check
-//   >click <text>                 presses the button that reads <text>
+//   >click <text>                 presses the button that reads <text> (a check box is ticked or cleared, a radio
+//                                 button chosen, as a mouse click does)
 // Not AutoCAD.
 using System;
 using System.Collections.Generic;
@@ -45,8 +46,10 @@ namespace AcCoreConsoleStandIn
                     return list == null ? null : (Action)(() => list.SelectedItem = argument);
                 case "set": return FindSet(form, argument);
                 case "click":
-                    Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text == argument);
-                    return button == null ? null : (Action)button.PerformClick;
+                    ButtonBase button = Controls(form).OfType<ButtonBase>().FirstOrDefault(b => b.Text == argument);
+                    if (button is CheckBox box) return () => box.Checked = !box.Checked;
+                    if (button is RadioButton radio) return () => radio.Checked = true;
+                    return button is Button pressed ? (Action)pressed.PerformClick : null;
                 default: return null;
             }
         }
@@ -80,7 +83,8 @@ namespace AcCoreConsoleStandIn
                 return () =>
                 {
                     grid.CurrentCell = found.Cells[target.Index];
-                    if (!grid.BeginEdit(true) || grid.EditingControl == null) { HostSession.WriteLine("  the cell cannot be edited"); return; }
+                    // A grid that edits on enter is already editing the cell it was moved to.
+                    if (!grid.IsCurrentCellInEditMode && !grid.BeginEdit(true) || grid.EditingControl == null) { HostSession.WriteLine("  the cell cannot be edited"); return; }
                     grid.EditingControl.Text = text;
                     grid.EndEdit();
                 };

@@ -4,6 +4,7 @@
 //   LAYER  name=0  on=1  frozen=0  locked=0  color=7
 //   STYLE  name=Standard  font=txt
 //   CURRENT  layer=0
+//   DRAWING  insunits=Undefined  fingerprint={…}
 //   BLOCK  name=*Model_Space      (entities follow until END)
 //   LINE  handle=20  layer=0  start=0,0,0  end=10,0,0
 //   END
@@ -159,11 +160,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 r.Set("name", style.Name); r.Set("font", style.FileName);
                 if (!string.IsNullOrEmpty(style.BigFontFileName)) r.Set("bigfont", style.BigFontFileName);
                 if (style.TextSize != 0) r.SetDouble("size", style.TextSize);
+                if (style.XScale != 1) r.SetDouble("xscale", style.XScale);
                 text.Append(r).Append('\n');
             }
             DrawingRecord current = new DrawingRecord("CURRENT");
             current.Set("layer", ((LayerTableRecord)database.Clayer.Target).Name);
             text.Append(current).Append('\n');
+            DrawingRecord units = new DrawingRecord("DRAWING");
+            units.Set("insunits", database.Insunits.ToString()); units.Set("fingerprint", database.FingerprintGuid);
+            text.Append(units).Append('\n');
             foreach (BlockTableRecord block in database.BlockTable.Records.Where(r => !r.IsErased).Cast<BlockTableRecord>())
             {
                 DrawingRecord r = new DrawingRecord("BLOCK");
@@ -207,9 +212,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         case "STYLE":
                             TextStyleTableRecord style = (TextStyleTableRecord)database.TextStyleTable.Find(r.Get("name")) ?? AddRecord(database.TextStyleTable, new TextStyleTableRecord { Name = r.Get("name") });
                             style.FileName = r.Get("font") ?? "txt"; style.BigFontFileName = r.Get("bigfont") ?? ""; style.TextSize = r.GetDouble("size");
+                            style.XScale = r.Has("xscale") ? r.GetDouble("xscale") : 1;
                             break;
                         case "CURRENT":
                             currentLayer = r.Get("layer");
+                            break;
+                        case "DRAWING":
+                            if (r.Has("insunits")) database.Insunits = (UnitsValue)Enum.Parse(typeof(UnitsValue), r.Get("insunits"));
+                            if (r.Has("fingerprint")) database.FingerprintGuid = r.Get("fingerprint");
                             break;
                         case "BLOCK":
                             block = (BlockTableRecord)database.BlockTable.Find(r.Get("name")) ?? AddRecord(database.BlockTable, new BlockTableRecord { Name = r.Get("name") });
