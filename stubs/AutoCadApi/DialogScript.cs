@@ -7,6 +7,7 @@
 //   >set <control name> <text>    types <text> into that text box, or picks the list item that reads (or holds)
 //                                 <text>; in a checked list it toggles the item's check
 //   >click <text>                 presses the button that reads <text>
+//   >type <text>                  types <text> into the control that has the focus (e.g. a file dialog's file name)
 // Not AutoCAD.
 using System;
 using System.Collections.Generic;
@@ -44,6 +45,10 @@ namespace AcCoreConsoleStandIn
                     ComboBox list = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.Items.Contains(argument));
                     return list == null ? null : (Action)(() => list.SelectedItem = argument);
                 case "set": return FindSet(form, argument);
+                case "type":
+                    Control focused = form.ActiveControl;
+                    while (focused is ContainerControl container && container.ActiveControl != null) focused = container.ActiveControl;
+                    return focused == null ? null : (Action)(() => focused.Text = argument);
                 case "click":
                     Button button = Controls(form).OfType<Button>().FirstOrDefault(b => b.Text == argument);
                     return button == null ? null : (Action)button.PerformClick;
@@ -57,7 +62,7 @@ namespace AcCoreConsoleStandIn
             string value = parts.Length > 1 ? parts[1] : "";
             Control control = form.Controls.Find(parts[0], true).FirstOrDefault();
             if (control is TextBox) return () => control.Text = value;
-            System.Collections.IList items = control is ComboBox combo ? combo.Items : control is ListBox box ? box.Items : null;
+            System.Collections.IList items = control is ComboBox combo ? (System.Collections.IList)combo.Items : control is ListBox box ? box.Items : null;
             if (items == null) return null;
             int index = Enumerable.Range(0, items.Count).Where(i => items[i].ToString() == value)
                 .Concat(Enumerable.Range(0, items.Count).Where(i => items[i].ToString().Contains(value))).DefaultIfEmpty(-1).First();
