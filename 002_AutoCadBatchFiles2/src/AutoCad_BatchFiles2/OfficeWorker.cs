@@ -45,7 +45,7 @@ namespace CadRoadReferenceCenterline.OfficeWorker
             string previousDefaultPrinter = IsPdf(request) ? string.Empty : new System.Drawing.Printing.PrinterSettings().PrinterName;
             Exception exportError = null;
             Exception restoreError = null;
-            PrinterQueueJobSnapshot receipt = null;
+            PrinterQueueJobEvidence receipt = null;
             List<OfficePageSetupEvidence> pageSetupEvidence = new List<OfficePageSetupEvidence>();
             try
             {
@@ -207,7 +207,7 @@ namespace CadRoadReferenceCenterline.OfficeWorker
             }
         }
 
-        private static PrinterQueueJobSnapshot ExportWord(
+        private static PrinterQueueJobEvidence ExportWord(
             OfficeWorkerRequest request,
             IPrinterQueueSubmissionBarrier submissionBarrier,
             List<OfficePageSetupEvidence> evidence)
@@ -241,7 +241,7 @@ namespace CadRoadReferenceCenterline.OfficeWorker
                     Stage("Activate Word document", delegate { ComReflection.Invoke(document, "Activate", new object[0]); });
                     if (IsInteractive(request))
                     {
-                        IList<PrinterQueueJobSnapshot> baseline = submissionBarrier.Snapshot(request.WindowsPrinterQueue);
+                        IList<PrinterQueueJobEvidence> baseline = submissionBarrier.Snapshot(request.WindowsPrinterQueue);
                         using (IPrinterQueueSubmissionMonitor monitor = submissionBarrier.StartMonitoring(
                             request.WindowsPrinterQueue,
                             request.SourcePath,
@@ -290,7 +290,7 @@ namespace CadRoadReferenceCenterline.OfficeWorker
             }
         }
 
-        private static PrinterQueueJobSnapshot ExportExcel(
+        private static PrinterQueueJobEvidence ExportExcel(
             OfficeWorkerRequest request,
             IPrinterQueueSubmissionBarrier submissionBarrier,
             List<OfficePageSetupEvidence> evidence)
@@ -317,7 +317,7 @@ namespace CadRoadReferenceCenterline.OfficeWorker
                         return null;
                     }
                     originalPrinter = Convert.ToString(ComReflection.Get(app, "ActivePrinter"));
-                    IList<PrinterQueueJobSnapshot> baseline = null;
+                    IList<PrinterQueueJobEvidence> baseline = null;
                     IPrinterQueueSubmissionMonitor monitor = null;
                     if (IsInteractive(request))
                     {
