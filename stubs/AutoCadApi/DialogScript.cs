@@ -8,6 +8,7 @@
 //                                 <text>; in a checked list it toggles the item's check
 //   >click <text>                 presses the button that reads <text> (a check box is ticked or cleared, a radio
 //                                 button chosen, as a mouse click does)
+//   >type <text>                  types <text> into the control that has the focus (e.g. a file dialog's file name)
 // Not AutoCAD.
 using System;
 using System.Collections.Generic;
@@ -45,6 +46,10 @@ namespace AcCoreConsoleStandIn
                     ComboBox list = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.Items.Contains(argument));
                     return list == null ? null : (Action)(() => list.SelectedItem = argument);
                 case "set": return FindSet(form, argument);
+                case "type":
+                    Control focused = form.ActiveControl;
+                    while (focused is ContainerControl container && container.ActiveControl != null) focused = container.ActiveControl;
+                    return focused == null ? null : (Action)(() => focused.Text = argument);
                 case "click":
                     ButtonBase button = Controls(form).OfType<ButtonBase>().FirstOrDefault(b => b.Text == argument);
                     if (button is CheckBox box) return () => box.Checked = !box.Checked;

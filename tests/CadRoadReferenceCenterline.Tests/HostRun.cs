@@ -40,6 +40,7 @@ namespace CadRoadReferenceCenterline.Tests
             };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Folder, "config");
             start.EnvironmentVariables["ACCORECONSOLE_DIALOGS"] = "close";
+            start.EnvironmentVariables["XDG_DESKTOP_DIR"] = Folder; // Mono's file dialogs open on the desktop folder, which must exist
             using (Process process = Process.Start(start))
             {
                 string stderr = process.StandardError.ReadToEndAsync().Result;
