@@ -44,7 +44,7 @@ namespace CadRoadReferenceCenterline.RetainingWall
                 session.SourceId,
                 session.CombinationId,
                 conditions));
-            if (ka.CoefficientKa.Status != D30ResultStatus.Pass)
+            if (ka.CoefficientKa.Status != D30ResultStatus.Determined)
             {
                 AddBlockedItems(items, session, ka.CoefficientKa.Reason);
                 return Result(geometry, input, snapshot, applicability, combination, items,
@@ -109,7 +109,7 @@ namespace CadRoadReferenceCenterline.RetainingWall
             foreach (GravityWallActionRecord record in actionRecords) AddActionRecord(items, record);
             AddD30(items, "基底竖向合力 Nd", foundation.VerticalResultant, session, false);
             AddD30(items, "基底中心合力矩 Md", foundation.MomentResultant, session, true);
-            if (foundation.VerticalResultant.Status != D30ResultStatus.Pass || foundation.MomentResultant.Status != D30ResultStatus.Pass)
+            if (foundation.VerticalResultant.Status != D30ResultStatus.Determined || foundation.MomentResultant.Status != D30ResultStatus.Determined)
             {
                 string foundationReason = foundation.VerticalResultant.Reason + " " + foundation.MomentResultant.Reason;
                 AddCannot(items, "基底偏心/基压", "D30-H02-1-4", "-", session, foundationReason, "H.0.2-1 to H.0.2-4");
@@ -414,10 +414,10 @@ namespace CadRoadReferenceCenterline.RetainingWall
 
         private static void AddScalar(IList<RetainingWallCalculationResultItem> items, string name, double? value, string unit, string formulaId, D30ResultStatus status, string reason, WallTraceMetadata trace)
         {
-            WallCalculationResultStatus mapped = status == D30ResultStatus.Pass ? WallCalculationResultStatus.PrototypeUnverified : WallCalculationResultStatus.CannotDetermine;
-            items.Add(new RetainingWallCalculationResultItem(name, status == D30ResultStatus.Pass ? value : null, unit, formulaId,
+            WallCalculationResultStatus mapped = status == D30ResultStatus.Determined ? WallCalculationResultStatus.PrototypeUnverified : WallCalculationResultStatus.CannotDetermine;
+            items.Add(new RetainingWallCalculationResultItem(name, status == D30ResultStatus.Determined ? value : null, unit, formulaId,
                 WallCalculationSourceStatus.CurrentStandard, mapped,
-                status == D30ResultStatus.Pass ? "已计算/非判定" : "无法判定", reason, trace));
+                status == D30ResultStatus.Determined ? "已计算/非判定" : "无法判定", reason, trace));
         }
 
         private static void AddCannot(IList<RetainingWallCalculationResultItem> items, string name, string formulaId, string unit, GravityWallCalculationSessionInput session, string reason, string clause)
