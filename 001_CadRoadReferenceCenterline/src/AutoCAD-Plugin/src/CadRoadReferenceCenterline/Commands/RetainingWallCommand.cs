@@ -122,7 +122,7 @@ namespace CadRoadReferenceCenterline.Commands
             return RetainingWallDrawResult.Succeeded("挡土墙断面已绘制，可继续调整参数并再次绘制。");
         }
 
-        private static IDictionary<string, double> AtlasDimensions(
+        internal static IDictionary<string, double> AtlasDimensions(
             RetainingWallStandardRowSettings row,
             RetainingWallType wallType)
         {
