@@ -43,10 +43,10 @@ namespace CadRoadReferenceCenterline.Tests
             start.EnvironmentVariables["XDG_DESKTOP_DIR"] = Folder; // Mono's file dialogs open on the desktop folder, which must exist
             using (Process process = Process.Start(start))
             {
-                string stderr = process.StandardError.ReadToEndAsync().Result;
+                System.Threading.Tasks.Task<string> stderr = process.StandardError.ReadToEndAsync();
                 Output = process.StandardOutput.ReadToEnd();
                 if (!process.WaitForExit(120000)) { process.Kill(); throw new TimeoutException(Output); }
-                Output += stderr;
+                Output += stderr.Result;
             }
             return Output;
         }
