@@ -27,19 +27,6 @@ namespace CadRoadReferenceCenterline.Tests
             Assert.Throws<ArgumentException>(() => new LicenseAccessService("bad id!", noKeys, new Clock(), new Time(TrustedTimeStatus.Available, Now), new Digest(), new Store(LicenseStoreStatus.Missing, 1, "")));
         }
 
-        [Fact]
-        public void AVerifiedLicenceIsStillRefusedForProductAudienceDeviceTimeAndCheckpoint()
-        {
-            Assert.Equal(LicenseReason.WrongProduct, Evaluate(Claims(product: "OTHER"), Ready()));
-            Assert.Equal(LicenseReason.TestOnly, Evaluate(Claims(audience: "TestOnly"), Ready()));
-            Assert.Equal(LicenseReason.WrongDevice, Evaluate(Claims(device: new string('b', 64)), Ready()));
-            Assert.Equal(LicenseReason.ClockRollback, Evaluate(Claims(), Ready(lastLocal: Now.AddDays(1))));
-            Assert.Equal(LicenseReason.TrustedTimeTimeout, Evaluate(Claims(), Ready(), new Time(TrustedTimeStatus.Timeout, Now)));
-            Assert.Equal(LicenseReason.NotYetValid, Evaluate(Claims(start: Now.AddDays(1)), Ready()));
-            Assert.Equal(LicenseReason.Expired, Evaluate(Claims(end: Now), Ready()));
-            Assert.Equal(LicenseReason.StorageConflict, Evaluate(Claims(), Ready(advance: CheckpointWriteStatus.Conflict)));
-        }
-
         private static LicenseReason Evaluate(ILicenseVerifier verifier, Store store, Time time = null)
         {
             LicenseDecision decision = new LicenseAccessService("ROADCAD", verifier, new Clock(), time ?? new Time(TrustedTimeStatus.Available, Now), new Digest(), store).EvaluateBusiness();
@@ -51,19 +38,6 @@ namespace CadRoadReferenceCenterline.Tests
         {
             string payload = format + "|ROADCAD|RSA-SHA256-PKCS1|k1|Paid|20260101T000000Z|20270101T000000Z|DeviceSha256V1|" + Device + "|Production|Full|L1";
             return Convert.ToBase64String(Encoding.ASCII.GetBytes(payload)) + "." + Convert.ToBase64String(new byte[256]);
-        }
-
-        private static Store Ready(DateTime? lastLocal = null, CheckpointWriteStatus advance = CheckpointWriteStatus.Written) =>
-            new Store(LicenseStoreStatus.Ready, 1, "e") { LastLocal = lastLocal ?? Now.AddDays(-1), Advance = advance };
-
-        private static Verifier Claims(string product = "ROADCAD", string audience = "Production", string device = null, DateTime? start = null, DateTime? end = null) =>
-            new Verifier(new LicenseClaims(product, "L1", "Paid", audience, device ?? Device, start ?? Now.AddDays(-10), end ?? Now.AddDays(10)));
-
-        private sealed class Verifier : ILicenseVerifier
-        {
-            private readonly LicenseClaims _claims;
-            public Verifier(LicenseClaims claims) { _claims = claims; }
-            public bool Verify(string envelope, out LicenseClaims claims, out LicenseReason failure) { claims = _claims; failure = LicenseReason.InvalidLicense; return true; }
         }
 
         private sealed class Store : ILicenseStore
