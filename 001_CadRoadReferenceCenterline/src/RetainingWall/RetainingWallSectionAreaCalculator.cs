@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using CadRoadReferenceCenterline.Algorithms;
+using CadRoadReferenceCenterline.Commands;
 using CadRoadReferenceCenterline.CoreSettings;
 using CadRoadReferenceCenterline.Domain;
 
@@ -15,8 +16,8 @@ namespace CadRoadReferenceCenterline.RetainingWall
             RetainingWallStandardTable.SelectBracket(sorted, height, out var low, out var high);
             RetainingWallSection section = new RetainingWallsSectionBuilder().BuildAtlas(
                 wallType,
-                new RetainingWallAnchor(low.Height, AtlasDimensions(low, wallType)),
-                new RetainingWallAnchor(high.Height, AtlasDimensions(high, wallType)),
+                new RetainingWallAnchor(low.Height, RetainingWallCommand.AtlasDimensions(low, wallType)),
+                new RetainingWallAnchor(high.Height, RetainingWallCommand.AtlasDimensions(high, wallType)),
                 height);
             double twiceArea = 0.0;
             for (int i = 0; i < section.Outline.Count - 1; i++)
@@ -29,27 +30,6 @@ namespace CadRoadReferenceCenterline.RetainingWall
         public static string FormatSquareMetres(double area, CultureInfo culture)
         {
             return area.ToString("0.000", culture);
-        }
-
-        private static IDictionary<string, double> AtlasDimensions(RetainingWallStandardRowSettings row, RetainingWallType wallType)
-        {
-            Dictionary<string, double> dimensions = new Dictionary<string, double>
-            {
-                { "TopWidth", row.TopWidth },
-                { "UpperBackSlope", row.UpperBackSlope },
-                { "BaseSlope", row.GetBaseSlope() },
-                { "ToeHeight", row.ToeHeight },
-                { "ToeWidth", row.ToeWidth },
-                { "ToeSlope", row.ToeSlope },
-                { "FaceSlope", row.FaceSlope }
-            };
-            if (wallType == RetainingWallType.Balanced)
-            {
-                dimensions.Add("BenchWidth", row.BenchWidth);
-                dimensions.Add("BenchElevation", row.GetBenchElevation());
-                dimensions.Add("LowerBackSlope", row.LowerBackSlope);
-            }
-            return dimensions;
         }
     }
 }
