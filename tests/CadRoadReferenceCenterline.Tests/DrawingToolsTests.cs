@@ -82,6 +82,18 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         [Fact]
+        public void AnObjectOnALockedLayerCanBePickedAtThePrompt()
+        {
+            HostRun host = new HostRun();
+            string output = host.Run("RDLAYERUNLOCKOBJECT\n5,30\nRDLAYERSETCURRENT\n5,40\nQSAVE",
+                Drawing("B", new[] { "0", "A", "B", "D!", "E!" }, Line("0", 0), Line("A", 10), Line("B", 20), Line("D", 30), Line("E", 40)));
+
+            Assert.DoesNotContain("Object is on a locked layer.", output);
+            Assert.Equal("on", State(Saved(host), "D"));
+            Assert.Equal("E", Current(Saved(host)));
+        }
+
+        [Fact]
         public void LockingAnObjectOnTheCurrentLayerZeroMovesTheCurrentLayerAway()
         {
             HostRun host = new HostRun();

@@ -65,6 +65,18 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         [Fact]
+        public void AnExportedSectionFileImportsBackWithTheSameArea()
+        {
+            HostRun host = new HostRun();
+            string file = host.PathOf("wall.rwsection");
+            string output = host.Run("RDWALL\n>click 导出断面\n>type " + file + "\n>click Save\n>click 导入断面\n>type " + file + "\n>click Open\n>click 计算面积\n>click 关闭");
+
+            Assert.Contains("Message: 标准断面已通过版本和完整性校验并载入；请检查后绘制。", output);
+            Assert.DoesNotContain("必须填写有效数字", output);
+            Assert.Contains("TextBox: 9.239", output); // as before the export (see above)
+        }
+
+        [Fact]
         public void AHeightOutsideTheRowsGivesTheDialogsMessageAndDrawsNothing()
         {
             HostRun host = new HostRun();

@@ -84,6 +84,20 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         [Fact]
+        public void StaggeredDrainHolesGetVerticalSpacingDimensionsThatMeasureTheirText()
+        {
+            // 梅花形 2.5 m across, 1.2 m up: the holes nearest each segment's middle are 1.25 m apart in X, 1.2 m in Y.
+            HostRun host = new HostRun();
+            new SettingsStore(Path.Combine(host.AppData, "settings.json")).Save(new PluginSettings
+                { RetainingWallElevationDrainHolePattern = 1, RetainingWallElevationDrainHoleHorizontalSpacing = 2.5, RetainingWallElevationDrainHoleVerticalSpacing = 1.2 });
+            host.Run("RDWALLELEVATION\n>click 增加断面\n" + Rows(" 4 104", "10 6 106", "10 8 108") + ">click 绘制泄水孔\n" + Draw(host));
+
+            string[] vertical = Regex.Matches(Saved(host), "ROTATEDDIMENSION\t[^\n]*text=120\t").Cast<Match>().Select(m => m.Value).ToArray();
+            Assert.Equal(2, vertical.Length);
+            Assert.All(vertical, d => Assert.Matches("rotation=1\\.5707963267948966\t.*measurement=12(\\.0000000000000[0-9]*)?\t", d));
+        }
+
+        [Fact]
         public void AnInvalidRowGivesTheDialogsMessageAndNothingIsDrawn()
         {
             HostRun host = new HostRun();

@@ -448,7 +448,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                         new RetainingWallDimensionSlot(
                         outletX,
                         outletY,
-                        aboveX,
+                        outletX, // 梅花形相邻两排孔 X 错开：两端取同一 X，标注才是竖向
                         aboveY,
                         dimensionX,
                         (outletY + aboveY) / 2.0,

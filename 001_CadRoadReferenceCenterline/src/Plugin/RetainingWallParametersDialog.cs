@@ -267,6 +267,7 @@ namespace CadRoadReferenceCenterline.Plugin
             foreach (RetainingWallStandardRowSettings row in draft.Rows) {
                 AddGridRow(row);
             }
+            sectionsGrid.RefreshEdit();
             SetTargetHeight(draft.TargetHeight);
             UpdateDeleteButton();
         }

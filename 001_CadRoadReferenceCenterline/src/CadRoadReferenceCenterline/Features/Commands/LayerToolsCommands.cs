@@ -165,7 +165,7 @@ namespace CadRoadReferenceCenterline.Commands
             if (!CommandPreselection.TrySelectSingle(
                 document,
                 candidate => true,
-                () => document.Editor.GetEntity("\n请选择对象，将其图层设为当前图层: "),
+                () => document.Editor.GetEntity(new PromptEntityOptions("\n请选择对象，将其图层设为当前图层: ") { AllowObjectOnLockedLayer = true }),
                 out entityId))
             {
                 return;
@@ -328,6 +328,7 @@ namespace CadRoadReferenceCenterline.Commands
             PromptEntityOptions options = new PromptEntityOptions("\n请选择要" + actionName + "其图层的对象: ");
             options.SetRejectMessage("\n只能选择 CAD 图形对象。");
             options.AddAllowedClass(typeof(Entity), false);
+            options.AllowObjectOnLockedLayer = true;
             ObjectId entityId;
             if (!CommandPreselection.TrySelectSingle(
                 document,
