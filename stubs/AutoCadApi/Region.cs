@@ -104,7 +104,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return regions;
         }
 
-        private static void AddLoop(DBObjectCollection regions, List<Point3d> pts)
+        internal static void AddLoop(DBObjectCollection regions, List<Point3d> pts)
         {
             PathD path = new PathD(pts.Take(pts.Count - 1).Select(p => new PointD(p.X, p.Y)));
             double area = Clipper.Area(path);

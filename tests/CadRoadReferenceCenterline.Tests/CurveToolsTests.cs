@@ -109,6 +109,19 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         [Fact]
+        public void AreaTracesTheSmallestLoopOfCurvesThatMeetOrCrossMidSpan()
+        {
+            HostRun host = new HostRun();
+            string output = host.Run("RDAREA\n10,10\n110,5\n130,15\n\n", Drawing(
+                LwPolyline("0,0;40,0;40,20;0,20", true), Line("20,0", "20,20"),
+                LwPolyline("100,0;140,0;140,20;100,20", true), Line("120,-5", "120,25"), Line("95,10", "145,10")));
+
+            Assert.Contains("第 1 个区域二维投影面积 = 400（图纸平方单位）。", output);
+            Assert.Contains("第 2 个区域二维投影面积 = 200（图纸平方单位）。", output);
+            Assert.Contains("第 3 个区域二维投影面积 = 200（图纸平方单位）。", output);
+        }
+
+        [Fact]
         public void SamplingPlanCountsTheLongerEdgeInStepsOfTheIntervalWithBothEnds()
         {
             Assert.Equal(11, ReferenceCenterlineSamplingPlan.Create(100, 80, 10).Count);
