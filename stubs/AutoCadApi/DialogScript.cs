@@ -1,11 +1,13 @@
 // Part of the AutoCAD stand-in host: lets a script answer a window the way a person would. While a window is
 // open, script lines that start with '>' act on it, in order, before the window is closed or left to a person
 // (an action whose control the newest window lacks is left for the window below it):
-//   >cell <row> <column> <text>   types <text> into the cell of <column> (header text) in the first grid row
-//                                 that shows <row> in one of its cells
-//   >select <item>                picks <item> in the drop-down list that holds it
+//   >cell <row> <column> <text>   types <text> into the cell of <column> (header text, line breaks read as spaces)
+//                                 in the first grid row that shows <row> in one of its cells or, when none does,
+//                                 in row number <row> (0 = first row, the new row included); a drop-down cell
+//                                 gets the item of its list that reads <text>
+//   >select <item>                picks the item that reads <item> in the drop-down list that shows it
 //   >set <control name> <text>    types <text> into that text box, or picks the list item that reads (or holds)
-//                                 <text>; in a checked list it toggles the item's check
+//                                 <text> as the list shows it; in a checked list it toggles the item's check
 //   >click <text>                 presses the button that reads <text> (a check box is ticked or cleared, a radio
 //                                 button chosen, as a mouse click does)
 //   >type <text>                  types <text> into the control that has the focus (e.g. a file dialog's file name)
@@ -43,8 +45,8 @@ namespace AcCoreConsoleStandIn
             {
                 case "cell": return FindCell(form, argument);
                 case "select":
-                    ComboBox list = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.Items.Contains(argument));
-                    return list == null ? null : (Action)(() => list.SelectedItem = argument);
+                    ComboBox list = Controls(form).OfType<ComboBox>().FirstOrDefault(c => c.Items.Cast<object>().Any(i => c.GetItemText(i) == argument));
+                    return list == null ? null : (Action)(() => list.SelectedIndex = list.Items.Cast<object>().Select(list.GetItemText).ToList().IndexOf(argument));
                 case "set": return FindSet(form, argument);
                 case "type":
                     Control focused = form.ActiveControl;
@@ -67,8 +69,9 @@ namespace AcCoreConsoleStandIn
             if (control is TextBox) return () => control.Text = value;
             System.Collections.IList items = control is ComboBox combo ? (System.Collections.IList)combo.Items : control is ListBox box ? box.Items : null;
             if (items == null) return null;
-            int index = Enumerable.Range(0, items.Count).Where(i => items[i].ToString() == value)
-                .Concat(Enumerable.Range(0, items.Count).Where(i => items[i].ToString().Contains(value))).DefaultIfEmpty(-1).First();
+            string Shown(int i) => ((ListControl)control).GetItemText(items[i]);
+            int index = Enumerable.Range(0, items.Count).Where(i => Shown(i) == value)
+                .Concat(Enumerable.Range(0, items.Count).Where(i => Shown(i).Contains(value))).DefaultIfEmpty(-1).First();
             if (index < 0) return null;
             if (control is CheckedListBox checkedList) return () => checkedList.SetItemChecked(index, !checkedList.GetItemChecked(index));
             if (control is ComboBox comboBox) return () => comboBox.SelectedIndex = index;
@@ -77,17 +80,23 @@ namespace AcCoreConsoleStandIn
 
         private static Action FindCell(Form form, string argument)
         {
-            string[] parts = argument.Split(new[] { ' ' }, 3);
-            string row = parts[0], column = parts.Length > 1 ? parts[1] : "", text = parts.Length > 2 ? parts[2] : "";
+            string[] parts = argument.Split(new[] { ' ' }, 2);
+            string row = parts[0], rest = parts.Length > 1 ? parts[1] : "";
+            string Header(DataGridViewColumn c) => c.HeaderText.Replace("\r\n", " ").Replace('\n', ' ');
             foreach (DataGridView grid in Controls(form).OfType<DataGridView>())
             {
-                DataGridViewColumn target = grid.Columns.Cast<DataGridViewColumn>().FirstOrDefault(c => c.HeaderText == column);
+                DataGridViewColumn target = grid.Columns.Cast<DataGridViewColumn>().Where(c => rest == Header(c) || rest.StartsWith(Header(c) + " ", StringComparison.Ordinal))
+                    .OrderByDescending(c => Header(c).Length).FirstOrDefault();
                 DataGridViewRow found = grid.Rows.Cast<DataGridViewRow>()
-                    .FirstOrDefault(r => r.Cells.Cast<DataGridViewCell>().Any(c => string.Equals(Convert.ToString(c.Value), row, StringComparison.OrdinalIgnoreCase)));
+                    .FirstOrDefault(r => r.Cells.Cast<DataGridViewCell>().Any(c => string.Equals(Convert.ToString(c.Value), row, StringComparison.OrdinalIgnoreCase)))
+                    ?? (int.TryParse(row, out int number) && number >= 0 && number < grid.Rows.Count ? grid.Rows[number] : null);
                 if (target == null || found == null) continue;
+                string text = rest.Length > Header(target).Length ? rest.Substring(Header(target).Length + 1) : "";
                 return () =>
                 {
                     grid.CurrentCell = found.Cells[target.Index];
+                    // Mono's grid does not always start editing a drop-down cell from code: the item is picked from its list instead.
+                    if (grid.CurrentCell is DataGridViewComboBoxCell list) { list.Value = list.Items.Cast<object>().FirstOrDefault(i => Convert.ToString(i) == text) ?? text; return; }
                     // A grid that edits on enter is already editing the cell it was moved to.
                     if (!grid.IsCurrentCellInEditMode && !grid.BeginEdit(true) || grid.EditingControl == null) { HostSession.WriteLine("  the cell cannot be edited"); return; }
                     grid.EditingControl.Text = text;

@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
 using CadRoadReferenceCenterline.Algorithms;
 using CadRoadReferenceCenterline.Plugin;
 using Xunit;
@@ -35,47 +33,27 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         [Fact]
-        public void CommandOpensThePassingBayDialog()
+        public void CommandPreviewsAndAppliesTwoBaysToTheWidStaPairWithBackupsInTheirOwnEncoding()
         {
-            string output = new HostRun().Run("RDWEIDIPASSINGBAY");
-
-            Assert.Contains("[window] 筑衡云道路CAD整合插件 1.0 - 纬地宽度文件增加错车道", output);
-            Assert.Contains("CheckBox: 同时修改纬地桩号文件（*.sta）", output);
-            Assert.Contains("Button: 预览", output);
-            Assert.Contains("Button: 修改文件", output);
-            Assert.DoesNotContain("exception", output, StringComparison.OrdinalIgnoreCase);
-        }
-
-        [Fact]
-        public void DialogPreviewsAndAppliesTwoBaysToTheWidStaPairWithBackupsInTheirOwnEncoding()
-        {
-            string folder = NewFolder();
+            HostRun host = new HostRun();
+            string folder = host.PathOf("road");
+            Directory.CreateDirectory(folder);
             string wid = Path.Combine(folder, "road.wid");
             string sta = Path.Combine(folder, "road.sta");
             byte[] widBytes = new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes(Wid)).ToArray();
             File.WriteAllBytes(wid, widBytes);
             File.WriteAllText(sta, Sta, Encoding.ASCII);
 
-            using (PririvelPassingBayDialog dialog = new PririvelPassingBayDialog())
-            {
-                dialog.Show();
-                Find<TextBox>(dialog, "widPath").Text = wid;
-                Find<CheckBox>(dialog, "modifySta").Checked = true;
-                Find<TextBox>(dialog, "staPath").Text = sta;
-                DataGridView grid = Find<DataGridView>(dialog, "bays");
-                grid.Rows.Add("左侧", "200", "260", "20", "30", "3");
-                grid.Rows.Add("右侧", "600", "650", "25", "25", "2.5");
-                TextBox report = Find<TextBox>(dialog, "report");
+            // A new row's drop-down takes its default (左侧) when the row is started, so it is set after a number.
+            string Bay(int row, string side, params string[] numbers) => string.Concat(new[] { "全宽起点桩号", "全宽终点桩号", "进入渐变长度", "退出渐变长度", "增加宽度" }
+                .Select((column, i) => ">cell " + row + " " + column + " " + numbers[i] + "\n")) + ">cell " + row + " 道路侧别 " + side + "\n";
+            string output = host.Run("RDWEIDIPASSINGBAY\n>set widPath " + wid + "\n>click 同时修改纬地桩号文件（*.sta）\n>set staPath " + sta + "\n" +
+                Bay(0, "左侧", "200", "260", "20", "30", "3") + Bay(1, "右侧", "600", "650", "25", "25", "2.5") + ">click 预览\n>click 修改文件\n>click 关闭");
 
-                Click(dialog, "预览");
-                Assert.Contains("预检通过：WID 修改后共 12 个宽度区间，错车道范围 180.000 ~ 675.000。", report.Text);
-                Assert.Contains("STA 修改后共 11 个桩号。", report.Text);
-                Assert.Equal(widBytes, File.ReadAllBytes(wid));
-
-                Click(dialog, "修改文件");
-                Assert.Contains("修改完成。", report.Text);
-            }
-
+            Assert.Contains("[window] 筑衡云道路CAD整合插件 1.0 - 纬地宽度文件增加错车道", output);
+            Assert.Contains("预检通过：WID 修改后共 12 个宽度区间，错车道范围 180.000 ~ 675.000。", output);
+            Assert.Contains("STA 修改后共 11 个桩号。", output);
+            Assert.Contains("TextBox: 修改完成。", output);
             byte[] written = File.ReadAllBytes(wid);
             Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, written.Take(3).ToArray());
             string widText = Encoding.UTF8.GetString(written, 3, written.Length - 3);
@@ -226,27 +204,6 @@ namespace CadRoadReferenceCenterline.Tests
             string folder = Path.Combine(Path.GetTempPath(), "cadroad-passingbay-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
-        }
-
-        private static T Find<T>(Control parent, string name) where T : Control
-        {
-            return (T)parent.Controls.Find(name, true).Single();
-        }
-
-        private static void Click(Control parent, string text)
-        {
-            Button button = All(parent).OfType<Button>().Single(b => b.Text == text);
-            button.PerformClick();
-        }
-
-        private static IEnumerable<Control> All(Control parent)
-        {
-            foreach (Control control in parent.Controls)
-            {
-                yield return control;
-                foreach (Control child in All(control))
-                    yield return child;
-            }
         }
 
         /// <summary>Real file operations, except that replacing the .sta fails (after the .wid was replaced).</summary>

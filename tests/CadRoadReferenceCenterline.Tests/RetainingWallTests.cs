@@ -54,14 +54,14 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         [Fact]
-        public void DrawsTheBalancedSectionWithItsBench()
+        public void DrawsTheBalancedSectionChosenInTheWindowWithItsBench()
         {
             HostRun host = new HostRun();
-            new SettingsStore(Path.Combine(host.AppData, "settings.json")).Save(new PluginSettings { LastWallType = "Balanced" });
-            RunPressing(host, "绘制");
+            host.Run("RDWALL\n>select 衡重式挡土墙\n>cell 8 墙高 H (m) 9\n>cell 9 衡重台宽 (m) 1.6\n>click 绘制\n100,50\nSAVEAS\n" + host.PathOf("out.dwg"));
 
-            // As above, plus the bench at (2 + 4) / 2 = 3 m, 1.25 m wide, and the lower back 1:0.2 over 3 m.
-            AssertVertices(new[,] { { 100, 50 }, { 100, 50.35 }, { 100.7, 50.35 }, { 101.265, 56 }, { 102.165, 56 }, { 102.465, 53 }, { 103.715, 53 }, { 104.315, 50 } }, Polyline(host));
+            // Rows 4 m and 9 m (bench 1.6 m), H = 6 m: 0.4 of the way, e.g. toe 0.34 × 0.68, top 0.88, upper wall 2.8 m
+            // (back 1:0.1), the bench at 3.2 m, 1.24 m wide, and the lower back 1:0.2 over 3.2 m.
+            AssertVertices(new[,] { { 100, 50 }, { 100, 50.34 }, { 100.68, 50.34 }, { 101.246, 56 }, { 102.126, 56 }, { 102.406, 53.2 }, { 103.646, 53.2 }, { 104.286, 50 } }, Polyline(host));
         }
 
         [Fact]
