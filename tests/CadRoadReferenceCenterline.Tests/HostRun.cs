@@ -22,12 +22,13 @@ namespace CadRoadReferenceCenterline.Tests
         public string AppData => Path.Combine(Folder, "config", "CadRoadReferenceCenterline");
         public string PathOf(string name) => Path.Combine(Folder, name);
 
-        /// <summary>Writes the drawing (if given) and the script, loads the plug-in first, runs, and returns stdout.</summary>
-        public string Run(string script, string drawing = null, string version = null)
+        /// <summary>Writes the drawing (if given) and the script, loads the plug-in first (unless a bundle loads it), runs,
+        /// and returns stdout.</summary>
+        public string Run(string script, string drawing = null, string version = null, bool netload = true)
         {
             string drawingPath = PathOf("drawing.dwg");
             if (drawing != null) File.WriteAllText(drawingPath, drawing, new UTF8Encoding(false));
-            File.WriteAllText(PathOf("script.scr"), "NETLOAD\n" + Plugin + "\n" + script + "\n", new UTF8Encoding(false));
+            File.WriteAllText(PathOf("script.scr"), (netload ? "NETLOAD\n" + Plugin + "\n" : "") + script + "\n", new UTF8Encoding(false));
             string args = "\"" + Path.Combine(Root, "bin", "accoreconsole.exe") + "\" /i \"" + drawingPath + "\" /s \"" + PathOf("script.scr") + "\"" +
                 (version == null ? "" : " /v " + version);
             ProcessStartInfo start = new ProcessStartInfo("mono", args)

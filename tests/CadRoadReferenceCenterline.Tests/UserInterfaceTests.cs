@@ -53,6 +53,18 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         [Fact]
+        public void ABundleStartedPlugInFindsTheOfficeWorkerBesideItInTheBundle()
+        {
+            HostRun host = WithBundle();
+            File.WriteAllText(host.PathOf("report.docx"), "Word is needed to open this");
+            string output = host.Run("RDBATCHPLOT\n>set device DWG To PDF.pc3\n>set media ISO_full_bleed_A3_(420.00_x_297.00_MM)\n>set styleSheet monochrome.ctb\n" +
+                ">click 添加Office文档...\n>type " + host.PathOf("report.docx") + "\n>click Open\n>click 关闭", netload: false);
+
+            Assert.Contains("report.docx 不可输出：", output); // the worker's own answer: Office cannot be had here
+            Assert.DoesNotContain("CadRoadReferenceCenterline.OfficeWorker.exe", output);
+        }
+
+        [Fact]
         public void OnAutoCad2012TheBundleMenuIsMappedIntoTheMainCuiThenUnloaded()
         {
             HostRun host = WithBundle();
