@@ -27,7 +27,7 @@ namespace CadRoadReferenceCenterline.Commands
                 {
                     if (args != null && args.Context != null && args.Context.PointComputed)
                     {
-                        preview.Show(first.Value, args.Context.ComputedPoint, editor.CurrentUserCoordinateSystem);
+                        preview.Show(first.Value.TransformBy(editor.CurrentUserCoordinateSystem), args.Context.ComputedPoint, editor.CurrentUserCoordinateSystem);
                     }
                 };
                 editor.PointMonitor += monitor;
@@ -50,9 +50,8 @@ namespace CadRoadReferenceCenterline.Commands
             try
             {
                 Matrix3d ucsToWorld = editor.CurrentUserCoordinateSystem;
-                Matrix3d worldToUcs = ucsToWorld.Inverse();
-                Point3d first2 = first.Value.TransformBy(worldToUcs);
-                Point3d second2 = second.Value.TransformBy(worldToUcs);
+                Point3d first2 = first.Value;
+                Point3d second2 = second.Value;
                 TextRectangleCenter center;
                 if (!TextRectangleCenterCalculator.TryCalculate(first2.X, first2.Y, first2.Z, second2.X, second2.Y, second2.Z, out center))
                 {
