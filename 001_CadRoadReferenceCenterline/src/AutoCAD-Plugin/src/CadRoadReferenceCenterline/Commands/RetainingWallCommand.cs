@@ -93,6 +93,8 @@ namespace CadRoadReferenceCenterline.Commands
                             point.Value.Y + section.Outline[index].Y), 0.0, 0.0, 0.0);
                     }
                     polyline.Closed = true;
+                    polyline.Elevation = point.Value.Z;
+                    polyline.TransformBy(editor.CurrentUserCoordinateSystem);
                     polyline.LayerId = document.Database.Clayer;
                     current.AppendEntity(polyline);
                     transaction.AddNewlyCreatedDBObject(polyline, true);
