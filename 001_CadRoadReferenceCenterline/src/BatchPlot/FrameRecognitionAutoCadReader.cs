@@ -65,7 +65,9 @@ namespace CadRoadReferenceCenterline.BatchPlot
             {
                 var entity = transaction.GetObject(id, OpenMode.ForRead) as Entity;
                 if (entity == null || entity is AttributeDefinition || !IsVisible(transaction, entity)) continue;
-                Extents3d bounds = entity.GetTransformedCopy(transform).GeometricExtents;
+                Extents3d bounds;
+                using (Entity copy = entity.GetTransformedCopy(transform))
+                    bounds = copy.GeometricExtents;
                 extents.Add(bounds.MinPoint);
                 extents.Add(bounds.MaxPoint);
                 var line = entity as Line;
