@@ -160,6 +160,27 @@ namespace CadRoadReferenceCenterline.Tests
             Assert.Equal(new double[] { 100, 200, 300 }, PageWidths(host.PathOf("out/批量Office输出.pdf")));
         }
 
+        [Fact]
+        public void OneFilePerDocumentKeepsDotsInTheNameAndGivesSameNamedDocumentsFilesOfTheirOwn()
+        {
+            var host = new HostRun();
+            var items = new[] { "a/图 v1.2.docx", "b/图 v1.2.xlsx" }.Select((name, i) =>
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(host.PathOf(name)));
+                File.WriteAllText(host.PathOf(name), name);
+                return new BatchPrintItem(i + 1, BatchPrintSourceSnapshot.Capture(host.PathOf(name)), new[] { new BatchPrintPageToken("document", name, 0) },
+                    Path.GetFileNameWithoutExtension(name), true);
+            }).ToList();
+
+            MixedBatchPrintPlanResult plan = MixedBatchPrintPlanner.Build(items, new MixedBatchPrintPlanOptions
+            {
+                Mode = PdfOutputPlanMode.OnePerDrawing, OutputDirectory = host.PathOf("out"),
+                ExportPolicy = new DocumentExportPolicy(DocumentExportFormat.Pdf, string.Empty, ".pdf")
+            });
+
+            Assert.Equal(new[] { "图 v1.2.pdf", "图 v1.2_2.pdf" }, plan.Groups.Select(g => Path.GetFileName(g.TargetPath)));
+        }
+
         // ── The protocol and the ownership of Office processes ───────────
 
         [Fact]

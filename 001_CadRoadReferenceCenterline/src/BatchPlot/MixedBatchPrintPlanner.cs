@@ -229,6 +229,8 @@ namespace CadRoadReferenceCenterline.BatchPlot
                 return new MixedBatchPrintPlanResult(groups, errors);
             }
 
+            HashSet<string> targets = new HashSet<string>(
+                StringComparer.OrdinalIgnoreCase);
             foreach (BatchPrintItem item in approved)
             {
                 string baseName = string.IsNullOrEmpty(item.SuggestedFileName)
@@ -236,12 +238,21 @@ namespace CadRoadReferenceCenterline.BatchPlot
                         item.Source.FullPath)
                     : item.SuggestedFileName;
                 string extension = options.ExportPolicy.OutputExtension;
-                groups.Add(new MixedBatchPrintPlanGroup(
-                    interactivePrinter ? string.Empty : System.IO.Path.Combine(
+                string target = interactivePrinter ? string.Empty : System.IO.Path.Combine(
                         directory,
                         BatchPlotFileNames.AddPrefix(
                             EnsureExtension(baseName, extension),
-                            options.FileNamePrefix)),
+                            options.FileNamePrefix));
+                for (int index = 2; !interactivePrinter && !targets.Add(target); index++)
+                {
+                    target = System.IO.Path.Combine(
+                        directory,
+                        BatchPlotFileNames.AddPrefix(
+                            EnsureExtension(baseName + "_" + index, extension),
+                            options.FileNamePrefix));
+                }
+                groups.Add(new MixedBatchPrintPlanGroup(
+                    target,
                     new List<BatchPrintItem> { item },
                     false));
             }
@@ -257,8 +268,7 @@ namespace CadRoadReferenceCenterline.BatchPlot
                     extension,
                     StringComparison.OrdinalIgnoreCase))
             {
-                return System.IO.Path.GetFileNameWithoutExtension(name)
-                    + extension;
+                return name + extension;
             }
             return name;
         }
