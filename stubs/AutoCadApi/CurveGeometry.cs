@@ -387,6 +387,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed partial class Polyline
     {
+        /// <summary>The stand-in's polylines lie in planes parallel to XY.</summary>
+        public Vector3d Normal => Vector3d.ZAxis;
         internal override IList<CurveSpan> Spans() =>
             VertexSpans(Enumerable.Range(0, NumberOfVertices).Select(GetPoint3dAt).ToList(), _bulges, Closed);
 

@@ -90,8 +90,11 @@ namespace CadRoadReferenceCenterline.Commands
                         vertexPoints.Add(new Point2D(point.X, point.Y));
                     }
 
+                    Point3d pickedPoint = pointResult.Value
+                        .TransformBy(editor.CurrentUserCoordinateSystem)
+                        .TransformBy(Matrix3d.WorldToPlane(polyline.Normal));
                     PolylineVertexDeletionPlan plan = PolylineVertexDeletionPlan.Create(
-                        vertexPoints, polyline.Closed, new Point2D(pointResult.Value.X, pointResult.Value.Y));
+                        vertexPoints, polyline.Closed, new Point2D(pickedPoint.X, pickedPoint.Y));
                     if (!plan.CanDelete)
                     {
                         editor.WriteMessage(DescribeRejection(plan.Decision));
