@@ -167,22 +167,38 @@ namespace CadRoadReferenceCenterline.CadIO
             while (pending.Count > 0)
             {
                 Point2D current = chain[chain.Count - 1];
+                Point2D head = chain[0];
                 int bestIndex = -1;
                 bool reverse = false;
+                bool prepend = false;
                 double bestDistance = double.MaxValue;
                 for (int i = 0; i < pending.Count; i++)
                 {
                     double d1 = current.DistanceTo(pending[i][0]);
                     double d2 = current.DistanceTo(pending[i][pending[i].Count - 1]);
-                    if (d1 < bestDistance) { bestDistance = d1; bestIndex = i; reverse = false; }
-                    if (d2 < bestDistance) { bestDistance = d2; bestIndex = i; reverse = true; }
+                    double d3 = head.DistanceTo(pending[i][pending[i].Count - 1]);
+                    double d4 = head.DistanceTo(pending[i][0]);
+                    if (d1 < bestDistance) { bestDistance = d1; bestIndex = i; reverse = false; prepend = false; }
+                    if (d2 < bestDistance) { bestDistance = d2; bestIndex = i; reverse = true; prepend = false; }
+                    if (d3 < bestDistance) { bestDistance = d3; bestIndex = i; reverse = false; prepend = true; }
+                    if (d4 < bestDistance) { bestDistance = d4; bestIndex = i; reverse = true; prepend = true; }
                 }
                 List<Point2D> next = pending[bestIndex];
                 pending.RemoveAt(bestIndex);
                 if (reverse) next.Reverse();
-                foreach (Point2D p in next)
+                if (prepend)
                 {
-                    if (chain[chain.Count - 1].DistanceTo(p) > 1e-6) chain.Add(p);
+                    for (int j = next.Count - 1; j >= 0; j--)
+                    {
+                        if (chain[0].DistanceTo(next[j]) > 1e-6) chain.Insert(0, next[j]);
+                    }
+                }
+                else
+                {
+                    foreach (Point2D p in next)
+                    {
+                        if (chain[chain.Count - 1].DistanceTo(p) > 1e-6) chain.Add(p);
+                    }
                 }
             }
             return chain;
