@@ -339,7 +339,7 @@ namespace CadRoadReferenceCenterline.RetainingWall
         }
         private static bool KnownKind(D30EffectKind value)
         {
-            return value == D30EffectKind.Unknown || value == D30EffectKind.ActiveEarthPressure
+            return value == D30EffectKind.ActiveEarthPressure
                 || value == D30EffectKind.PassiveEarthPressure || value == D30EffectKind.Buoyancy
                 || value == D30EffectKind.StaticWaterPressure || value == D30EffectKind.HydrodynamicPressure
                 || value == D30EffectKind.Other;
@@ -349,7 +349,7 @@ namespace CadRoadReferenceCenterline.RetainingWall
         private static bool KnownBasis(D30ValueBasis value)
         { return value == D30ValueBasis.Standard || value == D30ValueBasis.Design; }
         private static bool KnownDirection(D30EffectDirection value)
-        { return value == D30EffectDirection.Unknown || value == D30EffectDirection.Unfavorable; }
+        { return value == D30EffectDirection.Unfavorable; }
         private static bool Missing(string value)
         { return string.IsNullOrEmpty(value) || value.Trim().Length == 0; }
         private static bool IsFinite(double value)
