@@ -55,7 +55,7 @@ namespace CadRoadReferenceCenterline.Commands
                             WriteFreshPointPrompt(editor, prompt.TextHeight);
                             continue;
                         }
-                        var pointDecision = observation.Classify(result.Value);
+                        var pointDecision = observation.Classify(result.Value.TransformBy(editor.CurrentUserCoordinateSystem));
                         if (pointDecision.Kind == CoordinateAnnotationPointInputKind.InlineTextHeight)
                         {
                             if (prompt.CanAcceptInlineTextHeight && prompt.SubmitInlineTextHeight(pointDecision.TextHeight))
@@ -167,13 +167,9 @@ namespace CadRoadReferenceCenterline.Commands
             try
             {
                 ucsToWorld = editor.CurrentUserCoordinateSystem;
-                var worldToUcs = ucsToWorld.Inverse();
-                var localMarkedPoint = markedPoint.TransformBy(worldToUcs);
-                var localPointerStart = pointResult.Value.TransformBy(worldToUcs);
-                var localOrientationPointer = orientationResult.Value.TransformBy(worldToUcs);
-                markedLayoutPoint = ToLayoutPoint(localMarkedPoint);
-                pointerStartLayoutPoint = ToLayoutPoint(localPointerStart);
-                orientationLayoutPoint = ToLayoutPoint(localOrientationPointer);
+                markedLayoutPoint = ToLayoutPoint(markedPoint);
+                pointerStartLayoutPoint = ToLayoutPoint(pointResult.Value);
+                orientationLayoutPoint = ToLayoutPoint(orientationResult.Value);
                 var deltaX = orientationLayoutPoint.X - pointerStartLayoutPoint.X;
                 var deltaY = orientationLayoutPoint.Y - pointerStartLayoutPoint.Y;
                 var pointerLength = Math.Sqrt(deltaX * deltaX + deltaY * deltaY);
