@@ -84,6 +84,22 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         [Fact]
+        public void InAMillimetreDrawingAnElevationBlocksHeightIsReadInMetres()
+        {
+            HostRun host = new HostRun();
+            string site = "AUTOCAD-STANDIN-DRAWING 1\nDRAWING\tinsunits=Millimeters\nBLOCK\tname=*Model_Space\n" +
+                "LWPOLYLINE\thandle=20\tlayer=0\tclosed=0\tvertices=0,0;10000,0;20000,0\n" +
+                "POINT\thandle=21\tlayer=0\tposition=-5000,-15000,100000\nPOINT\thandle=22\tlayer=0\tposition=25000,-15000,102000\n" +
+                "POINT\thandle=23\tlayer=0\tposition=25000,15000,104000\nINSERT\thandle=25\tlayer=0\tblock=GCD\tposition=-5000,15000,0\n" +
+                "ATTRIB\thandle=26\tlayer=0\tposition=-5000,15000,0\theight=2.5\ttag=height\ttext=102\nEND\nBLOCK\tname=GCD\nEND\n";
+            host.Run("RDWALLELEVATION\n>click 输出沿墙及对应断面的地面线\n>click 识别定位线\n5000,0\n500,0\n5000,3000\n" +
+                Rows(" 4 104", " 6 106", " 8 108") + ">click 从地形读取地面线\nW -6000,-16000 26000,16000\n\n" + Draw(host), site);
+
+            // The block's 102 m stands where the metre drawing above has a point at 102 m: the same ground, 101.333 m at (0,0).
+            Assert.Matches("LWPOLYLINE\t[^\n]*closed=0\tvertices=0,13\\.33333", Saved(host));
+        }
+
+        [Fact]
         public void StaggeredDrainHolesGetVerticalSpacingDimensionsThatMeasureTheirText()
         {
             // 梅花形 2.5 m across, 1.2 m up: the holes nearest each segment's middle are 1.25 m apart in X, 1.2 m in Y.

@@ -430,7 +430,7 @@ namespace CadRoadReferenceCenterline.Commands
             point = new TerrainPoint3D(
                 insertion.X / drawingUnitsPerMetre,
                 insertion.Y / drawingUnitsPerMetre,
-                heightAttribute / drawingUnitsPerMetre);
+                heightAttribute);
             return true;
         }
 
