@@ -279,6 +279,8 @@ namespace CadRoadReferenceCenterline.Tests
             Assert.Equal(1, state.SetRecognitionModeAndInvalidate(BatchPlotRecognitionMode.Deep));
             Assert.Equal(new[] { "/d/a.dwg" }, state.GetRecognitionInputPaths());
             Assert.Empty(state.Frames);
+            state.ApplyDirectRecognitionResults(new[] { Recognised("/d/a.dwg", "A1:Model:0,0", "A2:Model:500,0") });
+            Assert.Equal(new[] { "A2" }, state.GetOrderedExecutionFrames().Select(f => f.EntityHandle));   // A1 stays excluded
         }
 
         // ── Output plan: grouping, names and collisions ──────────────────

@@ -876,6 +876,10 @@ namespace CadRoadReferenceCenterline.BatchPlot
             }
             for (int i = 0; i < _documentItems.Count; i++)
             {
+                if (!_documentItems[i].IsApproved && _documentItems[i].Pages.Count == 0)
+                {
+                    continue;
+                }
                 _documentItems[i] = _documentItems[i].WithApproval(true);
             }
             _manualRanks.Clear();
@@ -1304,7 +1308,8 @@ namespace CadRoadReferenceCenterline.BatchPlot
                 MaxX = candidate.Bounds.MaxX,
                 MaxY = candidate.Bounds.MaxY,
                 Confidence = candidate.Confidence,
-                Print = candidate.SourceSnapshot.HasVerifiedOuterBorder,
+                Print = candidate.SourceSnapshot.HasVerifiedOuterBorder
+                    && !_excludedFrameKeys.Contains(CandidateIdentity(candidate)),
                 Note = candidate.Reason,
                 SourceFileLength = candidate.SourceSnapshot.SourceFileLength,
                 SourceLastWriteTimeUtc = candidate.SourceSnapshot.SourceLastWriteTimeUtc
