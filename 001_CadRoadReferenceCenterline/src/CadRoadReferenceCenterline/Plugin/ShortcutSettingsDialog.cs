@@ -180,11 +180,19 @@ namespace CadRoadReferenceCenterline.Plugin
                 {
                     return;
                 }
-                using (System.IO.Stream stream = System.IO.File.Create(dialog.FileName))
+                try
                 {
-                    new System.Runtime.Serialization.Json.DataContractJsonSerializer(
-                        typeof(ShortcutExportFile)).WriteObject(
-                        stream, new ShortcutExportFile() { Bindings = ReadBindings() });
+                    using (System.IO.Stream stream = System.IO.File.Create(dialog.FileName))
+                    {
+                        new System.Runtime.Serialization.Json.DataContractJsonSerializer(
+                            typeof(ShortcutExportFile)).WriteObject(
+                            stream, new ShortcutExportFile() { Bindings = ReadBindings() });
+                    }
+                }
+                catch (Exception exception)
+                {
+                    MessageBox.Show("导出失败：" + exception.Message, Text,
+                        MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
         }
