@@ -207,6 +207,7 @@ namespace CadRoadReferenceCenterline.Plugin
         private readonly FlowLayoutPanel _tabHost;
         private readonly ToolTip _toolTip;
         private readonly DocumentPreviewPopup _preview;
+        private Font _newButtonFont;
 
         public DrawingAreaDocumentTabsBar(Action<Document> activate, Action<Document> close,
             Action newDocument)
@@ -240,7 +241,13 @@ namespace CadRoadReferenceCenterline.Plugin
         {
             if (IsDisposed) return;
             _tabHost.SuspendLayout();
+            _toolTip.RemoveAll();
+            Control[] oldControls = new Control[_tabHost.Controls.Count];
+            _tabHost.Controls.CopyTo(oldControls, 0);
             _tabHost.Controls.Clear();
+            foreach (Control oldControl in oldControls) oldControl.Dispose();
+            if (_newButtonFont != null) _newButtonFont.Dispose();
+            _newButtonFont = new Font(Font.FontFamily, 12F);
             foreach (TabEntry entry in entries)
             {
                 bool active = ReferenceEquals(entry.Document, activeDocument);
@@ -311,7 +318,7 @@ namespace CadRoadReferenceCenterline.Plugin
                 FlatAppearance = { BorderSize = 0 },
                 BackColor = BackColor,
                 ForeColor = Color.Gainsboro,
-                Font = new Font(Font.FontFamily, 12F),
+                Font = _newButtonFont,
                 TabStop = false,
                 UseVisualStyleBackColor = false,
             };
@@ -330,6 +337,11 @@ namespace CadRoadReferenceCenterline.Plugin
                 _preview.Dispose();
             }
             base.Dispose(disposing);
+            if (disposing && _newButtonFont != null)
+            {
+                _newButtonFont.Dispose();
+                _newButtonFont = null;
+            }
         }
 
         private void UpdateScrollState()
