@@ -86,6 +86,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
         public Vector3d CrossProduct(Vector3d v) => new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public Vector3d TransformBy(Matrix3d m) => m.Apply(new Point3d(X, Y, Z)) - m.Apply(Point3d.Origin);
+        public Vector3d RotateBy(double angle, Vector3d axis) => TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
         public static Vector3d operator *(Vector3d v, double s) => new Vector3d(v.X * s, v.Y * s, v.Z * s);
         public static Vector3d operator *(double s, Vector3d v) => v * s;
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -120,6 +121,7 @@ namespace Autodesk.AutoCAD.Geometry
             return Displacement(center - Point3d.Origin) * r * Displacement(Point3d.Origin - center);
         }
         public static Matrix3d WorldToPlane(Vector3d normal) => Identity;
+        public static Matrix3d PlaneToWorld(Vector3d normal) => Identity;
         public static Matrix3d WorldToPlane(Plane plane) => Displacement(Point3d.Origin - plane.PointOnPlane);
         public static Matrix3d PlaneToWorld(Plane plane) => Displacement(plane.PointOnPlane - Point3d.Origin);
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)

@@ -173,7 +173,7 @@ namespace CadRoadReferenceCenterline.Tests
             string saved = Saved(host);
             Assert.Contains("已将 3 个单行文字合并为一个多行文字。", output);
             Assert.Contains("MTEXT\thandle=", saved);
-            Assert.Contains("layer=T\tlocation=0,10,0\theight=2.5\tattach=TopLeft\tstyle=Standard\ttext=第一行\\\\P第二行 右", saved);
+            Assert.Contains("layer=T\tlocation=0,12.5,0\theight=2.5\tattach=TopLeft\tstyle=Standard\ttext=第一行\\\\P第二行 右", saved);
             Assert.DoesNotContain("text=第一行\n", saved);
             Assert.Contains("所选文字的图层、颜色、线型、文字样式、高度、旋转或法向不一致", output);
             Assert.Contains("text=BIG", saved);

@@ -251,11 +251,12 @@ namespace CadRoadReferenceCenterline.Commands
 
         private static MText CreateMText(DBText first, string contents)
         {
+            Vector3d up = Vector3d.YAxis.RotateBy(first.Rotation, Vector3d.ZAxis).TransformBy(Matrix3d.PlaneToWorld(first.Normal));
             var mtext = new MText
             {
                 Attachment = AttachmentPoint.TopLeft,
                 Normal = first.Normal,
-                Location = first.Position,
+                Location = first.Position + up * first.Height,
                 TextHeight = first.Height,
                 TextStyleId = first.TextStyleId,
             };
