@@ -49,7 +49,7 @@ namespace CadRoadReferenceCenterline.BatchPlot
 
         public static IList<BatchPlotFrame> Read(string path)
         {
-            string[] lines = File.ReadAllLines(path, Encoding.UTF8);
+            string[] lines = SplitRecords(File.ReadAllText(path, Encoding.UTF8));
             if (lines.Length == 0 || !string.Equals(lines[0].Trim(), Header, StringComparison.Ordinal))
             {
                 throw new InvalidDataException("Batch plot plan header is missing or has been changed.");
@@ -115,6 +115,39 @@ namespace CadRoadReferenceCenterline.BatchPlot
                 return value;
             }
             return "\"" + value.Replace("\"", "\"\"") + "\"";
+        }
+
+        private static string[] SplitRecords(string text)
+        {
+            var records = new List<string>();
+            var builder = new StringBuilder();
+            bool quoted = false;
+            for (int index = 0; index < text.Length; index++)
+            {
+                char value = text[index];
+                if (value == '"')
+                {
+                    quoted = !quoted;
+                }
+                if (!quoted && (value == '\r' || value == '\n'))
+                {
+                    records.Add(builder.ToString());
+                    builder.Length = 0;
+                    if (value == '\r' && index + 1 < text.Length && text[index + 1] == '\n')
+                    {
+                        index++;
+                    }
+                }
+                else
+                {
+                    builder.Append(value);
+                }
+            }
+            if (builder.Length > 0)
+            {
+                records.Add(builder.ToString());
+            }
+            return records.ToArray();
         }
 
         private static IList<string> ParseLine(string line)
