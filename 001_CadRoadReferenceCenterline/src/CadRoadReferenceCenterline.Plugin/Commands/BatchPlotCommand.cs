@@ -110,9 +110,8 @@ namespace CadRoadReferenceCenterline.Commands
                 throw new InvalidOperationException("对角点拾取失败。");
 
             var ucsToWcs = editor.CurrentUserCoordinateSystem;
-            var wcsToUcs = ucsToWcs.Inverse();
-            var firstUcs = first.Value.TransformBy(wcsToUcs);
-            var secondUcs = second.Value.TransformBy(wcsToUcs);
+            var firstUcs = first.Value;
+            var secondUcs = second.Value;
             if (!BatchPlotWindowGeometry.IsNonDegenerateUcsRectangle(
                     firstUcs.X,
                     firstUcs.Y,
