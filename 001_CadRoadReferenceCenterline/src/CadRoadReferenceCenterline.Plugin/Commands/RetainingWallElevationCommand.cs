@@ -63,7 +63,7 @@ namespace CadRoadReferenceCenterline.Commands
                     throw new InvalidOperationException("已勾选地面线，但定位线识别结果不可用。");
                 var insertion = editor.GetPoint("\n请选择挡土墙立面插入点: ");
                 if (insertion.Status != PromptStatus.OK) return;
-                DrawPlan(document, plan, quantities, groundPlan, mirrorSections, insertion.Value);
+                DrawPlan(document, plan, quantities, groundPlan, mirrorSections, insertion.Value.TransformBy(editor.CurrentUserCoordinateSystem));
                 editor.WriteMessage(
                     "\n挡土墙立面及对应断面已绘制。" +
                     (quantities == null ? string.Empty : " 工程量表已按平均断面法输出。") +
@@ -100,12 +100,13 @@ namespace CadRoadReferenceCenterline.Commands
             {
                 var result = editor.GetPoint("\n请在定位线任意一侧点取挡土侧: ");
                 if (result.Status != PromptStatus.OK) return null;
+                var picked = result.Value.TransformBy(editor.CurrentUserCoordinateSystem);
                 try
                 {
                     return RetainingWallAlignmentSideSelector.Select(
                         alignment,
-                        result.Value.X / drawingUnitsPerMetre,
-                        result.Value.Y / drawingUnitsPerMetre);
+                        picked.X / drawingUnitsPerMetre,
+                        picked.Y / drawingUnitsPerMetre);
                 }
                 catch (ArgumentException exception)
                 {
@@ -600,7 +601,7 @@ namespace CadRoadReferenceCenterline.Commands
                     if (alignment == null || alignment.Status != PromptStatus.OK) return null;
                     var start = _editor.GetPoint("\n请在线上或线附近点取挡墙起点，系统将自动采用较近端点并确定方向: ");
                     if (start.Status != PromptStatus.OK) return null;
-                    var capture = CaptureAlignment(_document.Database, alignment.ObjectId, start.Value, _drawingUnitsPerMetre);
+                    var capture = CaptureAlignment(_document.Database, alignment.ObjectId, start.Value.TransformBy(_editor.CurrentUserCoordinateSystem), _drawingUnitsPerMetre);
                     var side = PromptForRetainedSide(_editor, capture.Samples, _drawingUnitsPerMetre);
                     if (side == null) return null;
                     _recognizedAlignmentId = alignment.ObjectId;
