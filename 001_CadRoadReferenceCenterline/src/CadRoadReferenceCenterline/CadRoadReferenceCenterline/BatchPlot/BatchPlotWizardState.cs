@@ -1497,11 +1497,11 @@ namespace CadRoadReferenceCenterline.BatchPlot
             int removed = 0;
             for (int index = _drawings.Count - 1; index >= 0; index--)
             {
-                BatchPlotWizardDrawing drupdrawing = _drawings[index];
-                if (!ContainsEquivalentPath(requested, drupdrawing.Path)) continue;
-                RemoveAllSessionArtifacts(drupdrawing.Path);
+                BatchPlotWizardDrawing drawing = _drawings[index];
+                if (!ContainsEquivalentPath(requested, drawing.Path)) continue;
+                RemoveAllSessionArtifacts(drawing.Path);
                 _drawings.RemoveAt(index);
-                RemoveSourceOrderIfUnused(drupdrawing.Path);
+                RemoveSourceOrderIfUnused(drawing.Path);
                 removed++;
             }
             if (removed > 0) MarkBatchChanged();
