@@ -23,8 +23,8 @@ namespace CadRoadReferenceCenterline.Tests
 
         private const string Sta = "HINTCAD5.84_STA_SHUJU\n0.000 1\n200.000 2\n500.000 3\n1000.000 4\n";
 
-        private static readonly PririvelPassingBayRequest LeftBay = new PririvelPassingBayRequest(PririvelRoadSide.Left, 200, 260, 20, 30, 3);
-        private static readonly PririvelPassingBayRequest RightBay = new PririvelPassingBayRequest(PririvelRoadSide.Right, 600, 650, 25, 2.5);
+        private static readonly WeidiPassingBayRequest LeftBay = new WeidiPassingBayRequest(WeidiRoadSide.Left, 200, 260, 20, 30, 3);
+        private static readonly WeidiPassingBayRequest RightBay = new WeidiPassingBayRequest(WeidiRoadSide.Right, 600, 650, 25, 2.5);
 
         private static string Row(double station, double carriageway)
         {
@@ -81,22 +81,22 @@ namespace CadRoadReferenceCenterline.Tests
             string folder = NewFolder();
             string wid = Path.Combine(folder, "road.wid");
             File.WriteAllText(wid, Wid);
-            var overlapping = new[] { RightBay, new PririvelPassingBayRequest(PririvelRoadSide.Left, 530, 560, 20, 1) };
+            var overlapping = new[] { RightBay, new WeidiPassingBayRequest(WeidiRoadSide.Left, 530, 560, 20, 1) };
 
-            PririvelPassingBayFilePreflightResult preview = PririvelPassingBayFileService.PreviewExistingFile(wid, overlapping);
+            WeidiPassingBayFilePreflightResult preview = WeidiPassingBayFileService.PreviewExistingFile(wid, overlapping);
 
             Assert.True(preview.Success);
-            PririvelWidthVariationWarning warning = Assert.Single(preview.Warnings);
+            WeidiWidthVariationWarning warning = Assert.Single(preview.Warnings);
             Assert.Equal(
-                new object[] { 2, PririvelRoadSide.Left, PririvelWidthVariationKind.Widening, 510.0, 520.0, 500.0, 520.0, 3.5, 4.5 },
+                new object[] { 2, WeidiRoadSide.Left, WeidiWidthVariationKind.Widening, 510.0, 520.0, 500.0, 520.0, 3.5, 4.5 },
                 new object[] { warning.RowNumber, warning.Side, warning.Kind, warning.OverlapStartStation, warning.OverlapEndStation,
                     warning.VariationStartStation, warning.VariationEndStation, warning.OriginalStartWidth, warning.OriginalEndWidth });
 
-            PririvelPassingBayFileResult refused = PririvelPassingBayFileService.ModifyExistingFile(wid, overlapping, preview.SourceFingerprint, false);
+            WeidiPassingBayFileResult refused = WeidiPassingBayFileService.ModifyExistingFile(wid, overlapping, preview.SourceFingerprint, false);
             Assert.Equal("错车道疑似与同侧已有宽度渐变重叠，尚未获得用户明确确认；未修改文件。", refused.Diagnostic);
             Assert.Equal(Wid, File.ReadAllText(wid));
 
-            PririvelPassingBayFileResult applied = PririvelPassingBayFileService.ModifyExistingFile(wid, overlapping, preview.SourceFingerprint, true);
+            WeidiPassingBayFileResult applied = WeidiPassingBayFileService.ModifyExistingFile(wid, overlapping, preview.SourceFingerprint, true);
             Assert.True(applied.Success, applied.Diagnostic);
             // Split inside the widening at 510 (interpolated 4.0), then the bay's ramp is added on top.
             Assert.StartsWith("0:3.5 500:3.5 | 500:3.5 510:4 | 510:4 520:5 | 520:5 530:5.5 | 530:5.5 560:5.5 | 560:5.5 580:4.5",
@@ -116,27 +116,27 @@ namespace CadRoadReferenceCenterline.Tests
             string txt = Path.Combine(folder, "road.txt");
             File.WriteAllText(txt, Wid);
 
-            var cases = new (string Wid, PririvelPassingBayRequest[] Bays, string Message)[]
+            var cases = new (string Wid, WeidiPassingBayRequest[] Bays, string Message)[]
             {
                 (txt, new[] { LeftBay }, "只能选择现有的 *.wid 纬地宽度文件。"),
-                (wid, new[] { new PririvelPassingBayRequest(PririvelRoadSide.Right, 980, 995, 10, 2) },
+                (wid, new[] { new WeidiPassingBayRequest(WeidiRoadSide.Right, 980, 995, 10, 2) },
                     "第 1 行错车道（含渐变段 970.000 ~ 1005.000）超出纬地宽度文件右侧桩号范围 0.000 ~ 1000.000。"),
-                (wid, new[] { LeftBay, RightBay, new PririvelPassingBayRequest(PririvelRoadSide.Left, 300, 320, 20, 1) },
+                (wid, new[] { LeftBay, RightBay, new WeidiPassingBayRequest(WeidiRoadSide.Left, 300, 320, 20, 1) },
                     "第 1 行与第 3 行同侧错车道范围重叠。"),
-                (wid, new[] { new PririvelPassingBayRequest(PririvelRoadSide.Left, 300, 300, 20, 1) },
+                (wid, new[] { new WeidiPassingBayRequest(WeidiRoadSide.Left, 300, 300, 20, 1) },
                     "第 1 行错车道的进入渐变长度、全宽段长度和退出渐变长度都必须大于 0。"),
-                (wid, new PririvelPassingBayRequest[0], "错车道表格至少需要一行有效数据。"),
+                (wid, new WeidiPassingBayRequest[0], "错车道表格至少需要一行有效数据。"),
             };
             foreach (var item in cases)
             {
-                Assert.Equal(item.Message, PririvelPassingBayFileService.PreviewExistingFiles(item.Wid, sta, item.Bays).Diagnostic);
-                Assert.Equal(item.Message, PririvelPassingBayFileService.ModifyExistingFiles(item.Wid, sta, item.Bays, null, null, true).Diagnostic);
+                Assert.Equal(item.Message, WeidiPassingBayFileService.PreviewExistingFiles(item.Wid, sta, item.Bays).Diagnostic);
+                Assert.Equal(item.Message, WeidiPassingBayFileService.ModifyExistingFiles(item.Wid, sta, item.Bays, null, null, true).Diagnostic);
             }
 
-            PririvelPassingBayFileSetPreflightResult preview = PririvelPassingBayFileService.PreviewExistingFiles(wid, sta, new[] { LeftBay });
+            WeidiPassingBayFileSetPreflightResult preview = WeidiPassingBayFileService.PreviewExistingFiles(wid, sta, new[] { LeftBay });
             File.AppendAllText(sta, "1200.000 5\n");
             Assert.Equal("预检后源 WID 或 STA 已发生变化；请重新检查并确认，两文件均未修改。",
-                PririvelPassingBayFileService.ModifyExistingFiles(wid, sta, new[] { LeftBay }, preview.WidFingerprint, preview.StaFingerprint, true).Diagnostic);
+                WeidiPassingBayFileService.ModifyExistingFiles(wid, sta, new[] { LeftBay }, preview.WidFingerprint, preview.StaFingerprint, true).Diagnostic);
 
             Assert.Equal(Wid, File.ReadAllText(wid));
             Assert.Equal(Sta + "1200.000 5\n", File.ReadAllText(sta));
@@ -152,7 +152,7 @@ namespace CadRoadReferenceCenterline.Tests
             File.WriteAllText(wid, Wid);
             File.WriteAllText(sta, Sta);
 
-            PririvelPassingBayFileSetResult result = PririvelPassingBayFileService.ModifyExistingFiles(
+            WeidiPassingBayFileSetResult result = WeidiPassingBayFileService.ModifyExistingFiles(
                 wid, sta, new[] { LeftBay }, null, null, false, new StaReplaceFails());
 
             Assert.False(result.Success);
@@ -175,7 +175,7 @@ namespace CadRoadReferenceCenterline.Tests
         [InlineData("HINTCAD5.84_WID_SHUJU\nY\n0 0 3.5 0 0.75 0.5 0\n10 0 3.5 0 0.75 0.5 0\nY\n", "纬地宽度文件第 5 行重复出现右侧数据块。")]
         public void ValidateRefusesMalformedWidthFiles(string content, string message)
         {
-            PririvelPassingBayTransformResult result = PririvelWidthPassingBayTransformer.Validate(content);
+            WeidiPassingBayTransformResult result = WeidiWidthPassingBayTransformer.Validate(content);
 
             Assert.False(result.IsSuccess);
             Assert.Equal(message, result.Diagnostic);
@@ -186,7 +186,7 @@ namespace CadRoadReferenceCenterline.Tests
         {
             string leftOnly = Wid.Substring(0, Wid.IndexOf("Y", StringComparison.Ordinal));
 
-            PririvelWidthVariationAnalysisResult result = PririvelWidthPassingBayTransformer.AnalyzeWidthVariations(leftOnly, new[] { RightBay });
+            WeidiWidthVariationAnalysisResult result = WeidiWidthPassingBayTransformer.AnalyzeWidthVariations(leftOnly, new[] { RightBay });
 
             Assert.Equal("纬地宽度文件没有右侧宽度数据，无法增加第 1 行错车道。", result.Diagnostic);
         }
@@ -207,9 +207,9 @@ namespace CadRoadReferenceCenterline.Tests
         }
 
         /// <summary>Real file operations, except that replacing the .sta fails (after the .wid was replaced).</summary>
-        private sealed class StaReplaceFails : IPririvelPassingBayFileOperations
+        private sealed class StaReplaceFails : IWeidiPassingBayFileOperations
         {
-            private readonly PhysicalPririvelPassingBayFileOperations _files = new PhysicalPririvelPassingBayFileOperations();
+            private readonly PhysicalWeidiPassingBayFileOperations _files = new PhysicalWeidiPassingBayFileOperations();
             public DateTime Now => _files.Now;
             public string GetFullPath(string path) => _files.GetFullPath(path);
             public bool Exists(string path) => _files.Exists(path);

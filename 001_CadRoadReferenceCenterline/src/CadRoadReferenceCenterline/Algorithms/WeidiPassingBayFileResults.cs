@@ -3,14 +3,14 @@ using System.Collections.Generic;
 
 namespace CadRoadReferenceCenterline.Algorithms
 {
-    public sealed class PririvelPassingBayFilePreflightResult
+    public sealed class WeidiPassingBayFilePreflightResult
     {
-        internal PririvelPassingBayFilePreflightResult(
+        internal WeidiPassingBayFilePreflightResult(
             bool success,
             string diagnostic,
             string sourcePath,
             string sourceFingerprint,
-            PririvelWidthVariationAnalysisResult analysis)
+            WeidiWidthVariationAnalysisResult analysis)
         {
             Success = success;
             Diagnostic = diagnostic ?? string.Empty;
@@ -23,20 +23,20 @@ namespace CadRoadReferenceCenterline.Algorithms
         public string Diagnostic { get; private set; }
         public string SourcePath { get; private set; }
         public string SourceFingerprint { get; private set; }
-        public PririvelWidthVariationAnalysisResult Analysis { get; private set; }
-        public IList<PririvelWidthVariationWarning> Warnings => Analysis == null
-            ? (IList<PririvelWidthVariationWarning>)new PririvelWidthVariationWarning[0]
+        public WeidiWidthVariationAnalysisResult Analysis { get; private set; }
+        public IList<WeidiWidthVariationWarning> Warnings => Analysis == null
+            ? (IList<WeidiWidthVariationWarning>)new WeidiWidthVariationWarning[0]
             : Analysis.Warnings;
     }
 
-    public sealed class PririvelPassingBayFileResult
+    public sealed class WeidiPassingBayFileResult
     {
-        internal PririvelPassingBayFileResult(
+        internal WeidiPassingBayFileResult(
             bool success,
             string diagnostic,
             string sourcePath,
             string backupPath,
-            PririvelPassingBayTransformResult transform)
+            WeidiPassingBayTransformResult transform)
         {
             Success = success;
             Diagnostic = diagnostic ?? string.Empty;
@@ -49,11 +49,11 @@ namespace CadRoadReferenceCenterline.Algorithms
         public string Diagnostic { get; private set; }
         public string SourcePath { get; private set; }
         public string BackupPath { get; private set; }
-        public PririvelPassingBayTransformResult Transform { get; private set; }
+        public WeidiPassingBayTransformResult Transform { get; private set; }
     }
 
     /// <summary>File system calls of the WID/STA pair flow.</summary>
-    internal interface IPririvelPassingBayFileOperations
+    internal interface IWeidiPassingBayFileOperations
     {
         DateTime Now { get; }
         string GetFullPath(string path);

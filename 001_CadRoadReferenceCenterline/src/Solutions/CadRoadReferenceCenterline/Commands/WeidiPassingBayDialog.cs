@@ -8,7 +8,7 @@ using CadRoadReferenceCenterline.Algorithms;
 namespace CadRoadReferenceCenterline.Plugin
 {
     /// <summary>纬地宽度文件增加错车道：选择 WID（及 STA）、录入错车道、预检、确认警告后修改文件。</summary>
-    internal sealed class PririvelPassingBayDialog : Form
+    internal sealed class WeidiPassingBayDialog : Form
     {
         private const string LeftSide = "左侧";
         private const string RightSide = "右侧";
@@ -20,11 +20,11 @@ namespace CadRoadReferenceCenterline.Plugin
         private readonly DataGridView _grid = new DataGridView() { Name = "bays", Dock = DockStyle.Fill };
         private readonly TextBox _report = new TextBox() { Name = "report", Dock = DockStyle.Bottom, Height = 150, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
         private readonly CheckBox _approveWarnings = new CheckBox() { Name = "approveWarnings", Text = "已核对并确认宽度渐变重叠警告", AutoSize = true };
-        private IList<PririvelPassingBayRequest> _previewRequests;
+        private IList<WeidiPassingBayRequest> _previewRequests;
         private string _widFingerprint;
         private string _staFingerprint;
 
-        internal PririvelPassingBayDialog()
+        internal WeidiPassingBayDialog()
         {
             Text = "筑衡云道路CAD整合插件 1.0 - 纬地宽度文件增加错车道";
             Width = 860;
@@ -104,7 +104,7 @@ namespace CadRoadReferenceCenterline.Plugin
         private void Preview(object sender, EventArgs e)
         {
             ClearPreview(sender, e);
-            List<PririvelPassingBayRequest> requests;
+            List<WeidiPassingBayRequest> requests;
             string error;
             if (!TryReadRequests(out requests, out error))
             {
@@ -115,11 +115,11 @@ namespace CadRoadReferenceCenterline.Plugin
             try
             {
                 StringBuilder text = new StringBuilder();
-                PririvelWidthVariationAnalysisResult analysis;
+                WeidiWidthVariationAnalysisResult analysis;
                 if (_modifySta.Checked)
                 {
-                    PririvelPassingBayFileSetPreflightResult result =
-                        PririvelPassingBayFileService.PreviewExistingFiles(_widPath.Text, _staPath.Text, requests);
+                    WeidiPassingBayFileSetPreflightResult result =
+                        WeidiPassingBayFileService.PreviewExistingFiles(_widPath.Text, _staPath.Text, requests);
                     if (!result.Success)
                     {
                         _report.Text = "预检失败：" + result.Diagnostic + "\r\n文件未修改。";
@@ -132,8 +132,8 @@ namespace CadRoadReferenceCenterline.Plugin
                 }
                 else
                 {
-                    PririvelPassingBayFilePreflightResult result =
-                        PririvelPassingBayFileService.PreviewExistingFile(_widPath.Text, requests);
+                    WeidiPassingBayFilePreflightResult result =
+                        WeidiPassingBayFileService.PreviewExistingFile(_widPath.Text, requests);
                     if (!result.Success)
                     {
                         _report.Text = "预检失败：" + result.Diagnostic + "\r\n文件未修改。";
@@ -147,11 +147,11 @@ namespace CadRoadReferenceCenterline.Plugin
                     + Number(analysis.Transform.EnvelopeStartStation) + " ~ " + Number(analysis.Transform.EnvelopeEndStation) + "。\r\n");
                 if (analysis.Warnings.Count > 0)
                     text.Append("警告 ").Append(analysis.Warnings.Count).Append(" 条（勾选确认后才能修改）：\r\n");
-                foreach (PririvelWidthVariationWarning warning in analysis.Warnings)
+                foreach (WeidiWidthVariationWarning warning in analysis.Warnings)
                 {
                     text.Append("第 ").Append(warning.RowNumber).Append(" 行（")
-                        .Append(warning.Side == PririvelRoadSide.Left ? LeftSide : RightSide).Append("）与已有宽度")
-                        .Append(warning.Kind == PririvelWidthVariationKind.Widening ? "加宽" : "收窄").Append("渐变 ")
+                        .Append(warning.Side == WeidiRoadSide.Left ? LeftSide : RightSide).Append("）与已有宽度")
+                        .Append(warning.Kind == WeidiWidthVariationKind.Widening ? "加宽" : "收窄").Append("渐变 ")
                         .Append(Number(warning.VariationStartStation)).Append(" ~ ").Append(Number(warning.VariationEndStation))
                         .Append("（").Append(Number(warning.OriginalStartWidth)).Append(" → ").Append(Number(warning.OriginalEndWidth))
                         .Append("）在 ").Append(Number(warning.OverlapStartStation)).Append(" ~ ")
@@ -178,7 +178,7 @@ namespace CadRoadReferenceCenterline.Plugin
             {
                 if (_modifySta.Checked)
                 {
-                    PririvelPassingBayFileSetResult result = PririvelPassingBayFileService.ModifyExistingFiles(
+                    WeidiPassingBayFileSetResult result = WeidiPassingBayFileService.ModifyExistingFiles(
                         _widPath.Text, _staPath.Text, _previewRequests, _widFingerprint, _staFingerprint, _approveWarnings.Checked);
                     _report.Text = result.Success
                         ? "修改完成。\r\nWID 备份：" + result.WidBackupPath + "\r\nSTA 备份：" + result.StaBackupPath
@@ -186,7 +186,7 @@ namespace CadRoadReferenceCenterline.Plugin
                 }
                 else
                 {
-                    PririvelPassingBayFileResult result = PririvelPassingBayFileService.ModifyExistingFile(
+                    WeidiPassingBayFileResult result = WeidiPassingBayFileService.ModifyExistingFile(
                         _widPath.Text, _previewRequests, _widFingerprint, _approveWarnings.Checked);
                     _report.Text = result.Success
                         ? "修改完成。\r\nWID 备份：" + result.BackupPath
@@ -200,9 +200,9 @@ namespace CadRoadReferenceCenterline.Plugin
             ClearPreview(sender, e);
         }
 
-        private bool TryReadRequests(out List<PririvelPassingBayRequest> requests, out string error)
+        private bool TryReadRequests(out List<WeidiPassingBayRequest> requests, out string error)
         {
-            requests = new List<PririvelPassingBayRequest>();
+            requests = new List<WeidiPassingBayRequest>();
             error = string.Empty;
             foreach (DataGridViewRow row in _grid.Rows)
             {
@@ -218,10 +218,10 @@ namespace CadRoadReferenceCenterline.Plugin
                         return false;
                     }
                 }
-                PririvelRoadSide side = Convert.ToString(row.Cells["side"].Value) == RightSide
-                    ? PririvelRoadSide.Right
-                    : PririvelRoadSide.Left;
-                requests.Add(new PririvelPassingBayRequest(side, values[0], values[1], values[2], values[3], values[4]));
+                WeidiRoadSide side = Convert.ToString(row.Cells["side"].Value) == RightSide
+                    ? WeidiRoadSide.Right
+                    : WeidiRoadSide.Left;
+                requests.Add(new WeidiPassingBayRequest(side, values[0], values[1], values[2], values[3], values[4]));
             }
             return true;
         }

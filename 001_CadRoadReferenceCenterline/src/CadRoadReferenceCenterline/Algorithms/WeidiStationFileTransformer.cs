@@ -4,11 +4,11 @@ using System.Text;
 
 namespace CadRoadReferenceCenterline.Algorithms
 {
-    public static partial class PririvelPassingBayFileService
+    public static partial class WeidiPassingBayFileService
     {
-        public static PririvelPassingBayFilePreflightResult PreviewExistingFile(
+        public static WeidiPassingBayFilePreflightResult PreviewExistingFile(
             string sourcePath,
-            IList<PririvelPassingBayRequest> requests)
+            IList<WeidiPassingBayRequest> requests)
         {
             if (sourcePath == null || sourcePath.Trim().Length == 0)
                 return PreflightFailure("纬地宽度文件路径不能为空。", sourcePath);
@@ -26,13 +26,13 @@ namespace CadRoadReferenceCenterline.Algorithms
             if (!TryDetectEncoding(bytes, out encoding, out preambleLength, out diagnostic))
                 return PreflightFailure(diagnostic, fullPath);
 
-            PririvelWidthVariationAnalysisResult analysis =
-                PririvelWidthPassingBayTransformer.AnalyzeWidthVariations(
+            WeidiWidthVariationAnalysisResult analysis =
+                WeidiWidthPassingBayTransformer.AnalyzeWidthVariations(
                     encoding.GetString(bytes, preambleLength, bytes.Length - preambleLength),
                     requests);
             if (!analysis.IsSuccess)
             {
-                return new PririvelPassingBayFilePreflightResult(
+                return new WeidiPassingBayFilePreflightResult(
                     false,
                     analysis.Diagnostic,
                     fullPath,
@@ -40,7 +40,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                     analysis);
             }
 
-            return new PririvelPassingBayFilePreflightResult(
+            return new WeidiPassingBayFilePreflightResult(
                 true,
                 string.Empty,
                 fullPath,
@@ -48,16 +48,16 @@ namespace CadRoadReferenceCenterline.Algorithms
                 analysis);
         }
 
-        public static PririvelPassingBayFileResult ModifyExistingFile(
+        public static WeidiPassingBayFileResult ModifyExistingFile(
             string sourcePath,
-            IList<PririvelPassingBayRequest> requests)
+            IList<WeidiPassingBayRequest> requests)
         {
             return ModifyExistingFile(sourcePath, requests, null, false);
         }
 
-        public static PririvelPassingBayFileResult ModifyExistingFile(
+        public static WeidiPassingBayFileResult ModifyExistingFile(
             string sourcePath,
-            IList<PririvelPassingBayRequest> requests,
+            IList<WeidiPassingBayRequest> requests,
             string expectedSourceFingerprint,
             bool approveWidthVariationWarnings)
         {
@@ -86,8 +86,8 @@ namespace CadRoadReferenceCenterline.Algorithms
                 return Failure(diagnostic, fullPath, null);
 
             string source = encoding.GetString(originalBytes, preambleLength, originalBytes.Length - preambleLength);
-            PririvelWidthVariationAnalysisResult variationAnalysis =
-                PririvelWidthPassingBayTransformer.AnalyzeWidthVariations(source, requests);
+            WeidiWidthVariationAnalysisResult variationAnalysis =
+                WeidiWidthPassingBayTransformer.AnalyzeWidthVariations(source, requests);
             if (!variationAnalysis.IsSuccess)
                 return Failure(variationAnalysis.Diagnostic, fullPath, null, variationAnalysis.Transform);
             if (variationAnalysis.Warnings.Count > 0 && !approveWidthVariationWarnings)
@@ -98,7 +98,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                     null,
                     variationAnalysis.Transform);
             }
-            PririvelPassingBayTransformResult transform = variationAnalysis.Transform;
+            WeidiPassingBayTransformResult transform = variationAnalysis.Transform;
 
             byte[] outputBytes = Encode(encoding, transform.Content);
             string temporaryPath = System.IO.Path.Combine(
@@ -110,7 +110,7 @@ namespace CadRoadReferenceCenterline.Algorithms
             {
                 WriteNewAndFlush(temporaryPath, outputBytes);
                 byte[] writtenBytes = System.IO.File.ReadAllBytes(temporaryPath);
-                PririvelPassingBayTransformResult temporaryValidation = PririvelWidthPassingBayTransformer.Validate(
+                WeidiPassingBayTransformResult temporaryValidation = WeidiWidthPassingBayTransformer.Validate(
                     encoding.GetString(writtenBytes, encoding.GetPreamble().Length, writtenBytes.Length - encoding.GetPreamble().Length));
                 if (!temporaryValidation.IsSuccess)
                 {
@@ -136,7 +136,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                     return Failure("源文件替换后的字节校验失败，已恢复原文件。", fullPath, backupPath);
                 }
 
-                return new PririvelPassingBayFileResult(true, string.Empty, fullPath, backupPath, transform);
+                return new WeidiPassingBayFileResult(true, string.Empty, fullPath, backupPath, transform);
             }
             catch (Exception exception)
             {
@@ -363,29 +363,29 @@ namespace CadRoadReferenceCenterline.Algorithms
             catch { }
         }
 
-        private static PririvelPassingBayFileResult Failure(string diagnostic, string sourcePath, string backupPath)
+        private static WeidiPassingBayFileResult Failure(string diagnostic, string sourcePath, string backupPath)
         {
             return Failure(diagnostic, sourcePath, backupPath, null);
         }
 
-        private static PririvelPassingBayFileResult Failure(
+        private static WeidiPassingBayFileResult Failure(
             string diagnostic,
             string sourcePath,
             string backupPath,
-            PririvelPassingBayTransformResult transform)
+            WeidiPassingBayTransformResult transform)
         {
-            return new PririvelPassingBayFileResult(false, diagnostic, sourcePath, backupPath, transform);
+            return new WeidiPassingBayFileResult(false, diagnostic, sourcePath, backupPath, transform);
         }
 
-        private static PririvelPassingBayFilePreflightResult PreflightFailure(string diagnostic, string sourcePath)
+        private static WeidiPassingBayFilePreflightResult PreflightFailure(string diagnostic, string sourcePath)
         {
-            return new PririvelPassingBayFilePreflightResult(false, diagnostic, sourcePath, string.Empty, null);
+            return new WeidiPassingBayFilePreflightResult(false, diagnostic, sourcePath, string.Empty, null);
         }
     }
 
-    public sealed class PririvelStationTransformResult
+    public sealed class WeidiStationTransformResult
     {
-        internal PririvelStationTransformResult(bool success, string content, string diagnostic, int stationCount)
+        internal WeidiStationTransformResult(bool success, string content, string diagnostic, int stationCount)
         {
             Success = success;
             Content = content ?? string.Empty;

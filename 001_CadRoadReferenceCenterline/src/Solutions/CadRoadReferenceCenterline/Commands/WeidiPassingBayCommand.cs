@@ -6,12 +6,12 @@ namespace CadRoadReferenceCenterline.Commands
     /// <summary>
     /// 会车分段设置命令入口。
     /// </summary>
-    public sealed class PririvelPassingBayCommand
+    public sealed class WeidiPassingBayCommand
     {
         [CommandMethod("RDWEIDIPASSINGBAY", CommandFlags.Modal)]
         public void Run()
         {
-            using (PririvelPassingBayDialog dialog = new PririvelPassingBayDialog())
+            using (WeidiPassingBayDialog dialog = new WeidiPassingBayDialog())
             {
                 dialog.ShowDialog();
             }

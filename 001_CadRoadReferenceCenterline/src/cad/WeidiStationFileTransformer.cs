@@ -6,18 +6,18 @@ using System.Text;
 namespace CadRoadReferenceCenterline.Algorithms
 {
     /// <summary>Pure station-file transform; no AutoCAD or WinForms dependencies.</summary>
-    public static class PririvelStationFileTransformer
+    public static class WeidiStationFileTransformer
     {
         public const string SupportedHeader = "HINTCAD5.84_STA_SHUJU";
 
-        public static PririvelStationTransformResult Validate(string content)
+        public static WeidiStationTransformResult Validate(string content)
         {
             return TransformCore(content, null);
         }
 
-        public static PririvelStationTransformResult Transform(
+        public static WeidiStationTransformResult Transform(
             string content,
-            IList<PririvelPassingBayRequest> requests)
+            IList<WeidiPassingBayRequest> requests)
         {
             if (requests == null || requests.Count == 0)
                 return Failure("错车道表格至少需要一行有效数据。");
@@ -25,9 +25,9 @@ namespace CadRoadReferenceCenterline.Algorithms
             return TransformCore(content, requests);
         }
 
-        private static PririvelStationTransformResult TransformCore(
+        private static WeidiStationTransformResult TransformCore(
             string content,
-            IList<PririvelPassingBayRequest> requests)
+            IList<WeidiPassingBayRequest> requests)
         {
             if (content == null)
                 return Failure("纬地桩号文件内容不能为空。");
@@ -92,7 +92,7 @@ namespace CadRoadReferenceCenterline.Algorithms
             {
                 for (int row = 0; row < requests.Count; row++)
                 {
-                    PririvelPassingBayRequest request = requests[row];
+                    WeidiPassingBayRequest request = requests[row];
                     if (request == null)
                         return Failure("第 " + (row + 1) + " 行错车道参数为空。");
 
@@ -137,7 +137,7 @@ namespace CadRoadReferenceCenterline.Algorithms
             if (endsWithNewline)
                 output.Append(newline);
 
-            return new PririvelStationTransformResult(
+            return new WeidiStationTransformResult(
                 true,
                 output.ToString(),
                 string.Empty,
@@ -173,16 +173,16 @@ namespace CadRoadReferenceCenterline.Algorithms
                 || content.EndsWith("\r", StringComparison.Ordinal);
         }
 
-        private static PririvelStationTransformResult Failure(string diagnostic)
+        private static WeidiStationTransformResult Failure(string diagnostic)
         {
-            return new PririvelStationTransformResult(false, string.Empty, diagnostic, 0);
+            return new WeidiStationTransformResult(false, string.Empty, diagnostic, 0);
         }
     }
 
-    public sealed class PririvelPassingBayRequest
+    public sealed class WeidiPassingBayRequest
     {
-        public PririvelPassingBayRequest(
-            PririvelRoadSide side,
+        public WeidiPassingBayRequest(
+            WeidiRoadSide side,
             double fullWidthStartStation,
             double fullWidthEndStation,
             double transitionLength,
@@ -197,8 +197,8 @@ namespace CadRoadReferenceCenterline.Algorithms
         {
         }
 
-        public PririvelPassingBayRequest(
-            PririvelRoadSide side,
+        public WeidiPassingBayRequest(
+            WeidiRoadSide side,
             double fullWidthStartStation,
             double fullWidthEndStation,
             double entryTransitionLength,
@@ -213,7 +213,7 @@ namespace CadRoadReferenceCenterline.Algorithms
             AddedWidth = addedWidth;
         }
 
-        public PririvelRoadSide Side { get; private set; }
+        public WeidiRoadSide Side { get; private set; }
         public double FullWidthStartStation { get; private set; }
         public double FullWidthEndStation { get; private set; }
         public double EntryTransitionLength { get; private set; }
@@ -221,10 +221,10 @@ namespace CadRoadReferenceCenterline.Algorithms
         public double AddedWidth { get; private set; }
     }
 
-    public sealed class PririvelPassingBayTransformResult
+    public sealed class WeidiPassingBayTransformResult
     {
-        internal PririvelPassingBayTransformResult(
-            PririvelPassingBayStatus status,
+        internal WeidiPassingBayTransformResult(
+            WeidiPassingBayStatus status,
             string content,
             string diagnostic,
             int outputSegmentCount,
@@ -239,21 +239,21 @@ namespace CadRoadReferenceCenterline.Algorithms
             EnvelopeEndStation = envelopeEndStation;
         }
 
-        public PririvelPassingBayStatus Status { get; private set; }
+        public WeidiPassingBayStatus Status { get; private set; }
         public string Content { get; private set; }
         public string Diagnostic { get; private set; }
         public int OutputSegmentCount { get; private set; }
         public double EnvelopeStartStation { get; private set; }
         public double EnvelopeEndStation { get; private set; }
-        public bool IsSuccess { get { return Status == PririvelPassingBayStatus.Success; } }
+        public bool IsSuccess { get { return Status == WeidiPassingBayStatus.Success; } }
     }
 
-    public sealed class PririvelWidthVariationWarning
+    public sealed class WeidiWidthVariationWarning
     {
-        internal PririvelWidthVariationWarning(
+        internal WeidiWidthVariationWarning(
             int rowNumber,
-            PririvelRoadSide side,
-            PririvelWidthVariationKind kind,
+            WeidiRoadSide side,
+            WeidiWidthVariationKind kind,
             double overlapStartStation,
             double overlapEndStation,
             double variationStartStation,
@@ -273,8 +273,8 @@ namespace CadRoadReferenceCenterline.Algorithms
         }
 
         public int RowNumber { get; private set; }
-        public PririvelRoadSide Side { get; private set; }
-        public PririvelWidthVariationKind Kind { get; private set; }
+        public WeidiRoadSide Side { get; private set; }
+        public WeidiWidthVariationKind Kind { get; private set; }
         public double OverlapStartStation { get; private set; }
         public double OverlapEndStation { get; private set; }
         public double VariationStartStation { get; private set; }
@@ -283,18 +283,18 @@ namespace CadRoadReferenceCenterline.Algorithms
         public double OriginalEndWidth { get; private set; }
     }
 
-    public sealed class PririvelWidthVariationAnalysisResult
+    public sealed class WeidiWidthVariationAnalysisResult
     {
-        internal PririvelWidthVariationAnalysisResult(
-            PririvelPassingBayTransformResult transform,
-            IList<PririvelWidthVariationWarning> warnings)
+        internal WeidiWidthVariationAnalysisResult(
+            WeidiPassingBayTransformResult transform,
+            IList<WeidiWidthVariationWarning> warnings)
         {
             Transform = transform;
-            Warnings = warnings ?? new PririvelWidthVariationWarning[0];
+            Warnings = warnings ?? new WeidiWidthVariationWarning[0];
         }
 
-        public PririvelPassingBayTransformResult Transform { get; private set; }
-        public IList<PririvelWidthVariationWarning> Warnings { get; private set; }
+        public WeidiPassingBayTransformResult Transform { get; private set; }
+        public IList<WeidiWidthVariationWarning> Warnings { get; private set; }
         public bool IsSuccess { get { return Transform != null && Transform.IsSuccess; } }
         public string Diagnostic { get { return Transform == null ? string.Empty : Transform.Diagnostic; } }
     }

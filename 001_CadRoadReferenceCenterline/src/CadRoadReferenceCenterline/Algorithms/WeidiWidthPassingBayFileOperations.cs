@@ -5,21 +5,21 @@ using System.Text;
 
 namespace CadRoadReferenceCenterline.Algorithms
 {
-    public static partial class PririvelPassingBayFileService
+    public static partial class WeidiPassingBayFileService
     {
-        public static PririvelPassingBayFileSetPreflightResult PreviewExistingFiles(
+        public static WeidiPassingBayFileSetPreflightResult PreviewExistingFiles(
             string widPath,
             string staPath,
-            IList<PririvelPassingBayRequest> requests)
+            IList<WeidiPassingBayRequest> requests)
         {
-            return PreviewExistingFiles(widPath, staPath, requests, new PhysicalPririvelPassingBayFileOperations());
+            return PreviewExistingFiles(widPath, staPath, requests, new PhysicalWeidiPassingBayFileOperations());
         }
 
-        internal static PririvelPassingBayFileSetPreflightResult PreviewExistingFiles(
+        internal static WeidiPassingBayFileSetPreflightResult PreviewExistingFiles(
             string widPath,
             string staPath,
-            IList<PririvelPassingBayRequest> requests,
-            IPririvelPassingBayFileOperations operations)
+            IList<WeidiPassingBayRequest> requests,
+            IWeidiPassingBayFileOperations operations)
         {
             string widFullPath;
             string staFullPath;
@@ -44,11 +44,11 @@ namespace CadRoadReferenceCenterline.Algorithms
                 string widSource = widEncoding.GetString(widBytes, widPreambleLength, widBytes.Length - widPreambleLength);
                 string staSource = staEncoding.GetString(staBytes, staPreambleLength, staBytes.Length - staPreambleLength);
 
-                PririvelWidthVariationAnalysisResult widAnalysis =
-                    PririvelWidthPassingBayTransformer.AnalyzeWidthVariations(widSource, requests);
+                WeidiWidthVariationAnalysisResult widAnalysis =
+                    WeidiWidthPassingBayTransformer.AnalyzeWidthVariations(widSource, requests);
                 if (!widAnalysis.IsSuccess)
                 {
-                    return new PririvelPassingBayFileSetPreflightResult(
+                    return new WeidiPassingBayFileSetPreflightResult(
                         false,
                         widAnalysis.Diagnostic,
                         widFullPath,
@@ -59,10 +59,10 @@ namespace CadRoadReferenceCenterline.Algorithms
                         null);
                 }
 
-                PririvelStationTransformResult staTransform = PririvelStationFileTransformer.Transform(staSource, requests);
+                WeidiStationTransformResult staTransform = WeidiStationFileTransformer.Transform(staSource, requests);
                 if (!staTransform.Success)
                 {
-                    return new PririvelPassingBayFileSetPreflightResult(
+                    return new WeidiPassingBayFileSetPreflightResult(
                         false,
                         staTransform.Diagnostic,
                         widFullPath,
@@ -73,7 +73,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                         staTransform);
                 }
 
-                return new PririvelPassingBayFileSetPreflightResult(
+                return new WeidiPassingBayFileSetPreflightResult(
                     true,
                     string.Empty,
                     widFullPath,
@@ -89,10 +89,10 @@ namespace CadRoadReferenceCenterline.Algorithms
             }
         }
 
-        public static PririvelPassingBayFileSetResult ModifyExistingFiles(
+        public static WeidiPassingBayFileSetResult ModifyExistingFiles(
             string widPath,
             string staPath,
-            IList<PririvelPassingBayRequest> requests,
+            IList<WeidiPassingBayRequest> requests,
             string expectedWidFingerprint,
             string expectedStaFingerprint,
             bool approveWidthVariationWarnings)
@@ -104,17 +104,17 @@ namespace CadRoadReferenceCenterline.Algorithms
                 expectedWidFingerprint,
                 expectedStaFingerprint,
                 approveWidthVariationWarnings,
-                new PhysicalPririvelPassingBayFileOperations());
+                new PhysicalWeidiPassingBayFileOperations());
         }
 
-        internal static PririvelPassingBayFileSetResult ModifyExistingFiles(
+        internal static WeidiPassingBayFileSetResult ModifyExistingFiles(
             string widPath,
             string staPath,
-            IList<PririvelPassingBayRequest> requests,
+            IList<WeidiPassingBayRequest> requests,
             string expectedWidFingerprint,
             string expectedStaFingerprint,
             bool approveWidthVariationWarnings,
-            IPririvelPassingBayFileOperations operations)
+            IWeidiPassingBayFileOperations operations)
         {
             string widFullPath;
             string staFullPath;
@@ -128,8 +128,8 @@ namespace CadRoadReferenceCenterline.Algorithms
             Encoding staEncoding;
             int widPreambleLength;
             int staPreambleLength;
-            PririvelWidthVariationAnalysisResult widAnalysis;
-            PririvelStationTransformResult staTransform;
+            WeidiWidthVariationAnalysisResult widAnalysis;
+            WeidiStationTransformResult staTransform;
             try
             {
                 widBytes = operations.ReadAllBytes(widFullPath);
@@ -152,7 +152,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                 string widSource = widEncoding.GetString(widBytes, widPreambleLength, widBytes.Length - widPreambleLength);
                 string staSource = staEncoding.GetString(staBytes, staPreambleLength, staBytes.Length - staPreambleLength);
 
-                widAnalysis = PririvelWidthPassingBayTransformer.AnalyzeWidthVariations(widSource, requests);
+                widAnalysis = WeidiWidthPassingBayTransformer.AnalyzeWidthVariations(widSource, requests);
                 if (!widAnalysis.IsSuccess)
                     return PairFailure(widAnalysis.Diagnostic, widFullPath, staFullPath, null, null, widAnalysis.Transform);
                 if (widAnalysis.Warnings.Count > 0 && !approveWidthVariationWarnings)
@@ -164,7 +164,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                         widTransform: widAnalysis.Transform);
                 }
 
-                staTransform = PririvelStationFileTransformer.Transform(staSource, requests);
+                staTransform = WeidiStationFileTransformer.Transform(staSource, requests);
                 if (!staTransform.Success)
                     return PairFailure(staTransform.Diagnostic, widFullPath, staFullPath, null, null, widAnalysis.Transform, staTransform);
             }
@@ -211,7 +211,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                 if (!FileMatches(operations, widFullPath, widOutput) || !FileMatches(operations, staFullPath, staOutput))
                     throw new IOException("替换后最终字节验证失败。");
 
-                return new PririvelPassingBayFileSetResult(
+                return new WeidiPassingBayFileSetResult(
                     true,
                     string.Empty,
                     widFullPath,
@@ -261,7 +261,7 @@ namespace CadRoadReferenceCenterline.Algorithms
         private static bool TryResolvePair(
             string widPath,
             string staPath,
-            IPririvelPassingBayFileOperations operations,
+            IWeidiPassingBayFileOperations operations,
             out string widFullPath,
             out string staFullPath,
             out string diagnostic)
@@ -322,7 +322,7 @@ namespace CadRoadReferenceCenterline.Algorithms
             byte[] expected,
             Encoding encoding,
             bool isWid,
-            IPririvelPassingBayFileOperations operations)
+            IWeidiPassingBayFileOperations operations)
         {
             byte[] actual = operations.ReadAllBytes(temporaryPath);
             if (!ByteArraysEqual(expected, actual))
@@ -332,13 +332,13 @@ namespace CadRoadReferenceCenterline.Algorithms
             string content = encoding.GetString(actual, preambleLength, actual.Length - preambleLength);
             if (isWid)
             {
-                var validation = PririvelWidthPassingBayTransformer.Validate(content);
+                var validation = WeidiWidthPassingBayTransformer.Validate(content);
                 if (!validation.IsSuccess)
                     throw new IOException("WID 临时文件复验失败：" + validation.Diagnostic);
             }
             else
             {
-                var validation = PririvelStationFileTransformer.Validate(content);
+                var validation = WeidiStationFileTransformer.Validate(content);
                 if (!validation.Success)
                     throw new IOException("STA 临时文件复验失败：" + validation.Diagnostic);
             }
@@ -347,7 +347,7 @@ namespace CadRoadReferenceCenterline.Algorithms
         private static string CreatePairBackup(
             string sourcePath,
             byte[] originalBytes,
-            IPririvelPassingBayFileOperations operations)
+            IWeidiPassingBayFileOperations operations)
         {
             string directory = Path.GetDirectoryName(sourcePath);
             string extension = Path.GetExtension(sourcePath);
@@ -371,7 +371,7 @@ namespace CadRoadReferenceCenterline.Algorithms
         }
 
         private static void RestoreIfNeeded(
-            IPririvelPassingBayFileOperations operations,
+            IWeidiPassingBayFileOperations operations,
             string sourcePath,
             byte[] originalBytes,
             string label,
@@ -398,7 +398,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                 || string.Equals(ComputeFingerprint(bytes), expectedFingerprint, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static bool FileMatches(IPririvelPassingBayFileOperations operations, string path, byte[] expected)
+        private static bool FileMatches(IWeidiPassingBayFileOperations operations, string path, byte[] expected)
         {
             try
             {
@@ -417,7 +417,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                 "." + Path.GetFileName(sourcePath) + ".tmp-" + Guid.NewGuid().ToString("N"));
         }
 
-        private static void SafeDelete(IPririvelPassingBayFileOperations operations, string path)
+        private static void SafeDelete(IWeidiPassingBayFileOperations operations, string path)
         {
             try
             {
@@ -430,9 +430,9 @@ namespace CadRoadReferenceCenterline.Algorithms
             }
         }
 
-        private static PririvelPassingBayFileSetPreflightResult PairPreflightFailure(string diagnostic, string widPath, string staPath)
+        private static WeidiPassingBayFileSetPreflightResult PairPreflightFailure(string diagnostic, string widPath, string staPath)
         {
-            return new PririvelPassingBayFileSetPreflightResult(
+            return new WeidiPassingBayFileSetPreflightResult(
                 false,
                 diagnostic,
                 widPath,
@@ -443,16 +443,16 @@ namespace CadRoadReferenceCenterline.Algorithms
                 null);
         }
 
-        private static PririvelPassingBayFileSetResult PairFailure(
+        private static WeidiPassingBayFileSetResult PairFailure(
             string diagnostic,
             string widPath,
             string staPath,
             string widBackupPath = null,
             string staBackupPath = null,
-            PririvelPassingBayTransformResult widTransform = null,
-            PririvelStationTransformResult staTransform = null)
+            WeidiPassingBayTransformResult widTransform = null,
+            WeidiStationTransformResult staTransform = null)
         {
-            return new PririvelPassingBayFileSetResult(
+            return new WeidiPassingBayFileSetResult(
                 false,
                 diagnostic,
                 widPath,
@@ -464,17 +464,17 @@ namespace CadRoadReferenceCenterline.Algorithms
         }
     }
 
-    public sealed class PririvelPassingBayFileSetPreflightResult
+    public sealed class WeidiPassingBayFileSetPreflightResult
     {
-        internal PririvelPassingBayFileSetPreflightResult(
+        internal WeidiPassingBayFileSetPreflightResult(
             bool success,
             string diagnostic,
             string widPath,
             string staPath,
             string widFingerprint,
             string staFingerprint,
-            PririvelWidthVariationAnalysisResult widAnalysis,
-            PririvelStationTransformResult staTransform)
+            WeidiWidthVariationAnalysisResult widAnalysis,
+            WeidiStationTransformResult staTransform)
         {
             Success = success;
             Diagnostic = diagnostic ?? string.Empty;
@@ -492,24 +492,24 @@ namespace CadRoadReferenceCenterline.Algorithms
         public string StaPath { get; private set; }
         public string WidFingerprint { get; private set; }
         public string StaFingerprint { get; private set; }
-        public PririvelWidthVariationAnalysisResult WidAnalysis { get; private set; }
-        public PririvelStationTransformResult StaTransform { get; private set; }
-        public IList<PririvelWidthVariationWarning> Warnings => WidAnalysis == null
-            ? (IList<PririvelWidthVariationWarning>)new PririvelWidthVariationWarning[0]
+        public WeidiWidthVariationAnalysisResult WidAnalysis { get; private set; }
+        public WeidiStationTransformResult StaTransform { get; private set; }
+        public IList<WeidiWidthVariationWarning> Warnings => WidAnalysis == null
+            ? (IList<WeidiWidthVariationWarning>)new WeidiWidthVariationWarning[0]
             : WidAnalysis.Warnings;
     }
 
-    public sealed class PririvelPassingBayFileSetResult
+    public sealed class WeidiPassingBayFileSetResult
     {
-        internal PririvelPassingBayFileSetResult(
+        internal WeidiPassingBayFileSetResult(
             bool success,
             string diagnostic,
             string widPath,
             string staPath,
             string widBackupPath,
             string staBackupPath,
-            PririvelPassingBayTransformResult widTransform,
-            PririvelStationTransformResult staTransform)
+            WeidiPassingBayTransformResult widTransform,
+            WeidiStationTransformResult staTransform)
         {
             Success = success;
             Diagnostic = diagnostic ?? string.Empty;
@@ -527,11 +527,11 @@ namespace CadRoadReferenceCenterline.Algorithms
         public string StaPath { get; private set; }
         public string WidBackupPath { get; private set; }
         public string StaBackupPath { get; private set; }
-        public PririvelPassingBayTransformResult WidTransform { get; private set; }
-        public PririvelStationTransformResult StaTransform { get; private set; }
+        public WeidiPassingBayTransformResult WidTransform { get; private set; }
+        public WeidiStationTransformResult StaTransform { get; private set; }
     }
 
-    internal sealed class PhysicalPririvelPassingBayFileOperations : IPririvelPassingBayFileOperations
+    internal sealed class PhysicalWeidiPassingBayFileOperations : IWeidiPassingBayFileOperations
     {
         public DateTime Now => DateTime.Now;
         public string GetFullPath(string path) { return Path.GetFullPath(path); }

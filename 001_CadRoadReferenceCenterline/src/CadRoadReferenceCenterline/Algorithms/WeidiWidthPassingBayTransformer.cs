@@ -15,20 +15,20 @@ namespace CadRoadReferenceCenterline.Algorithms
     /// between the full-width stations and ramps down over the exit transition. The result's envelope is the
     /// bays' extent including transitions (for Validate, the file's station range).
     /// </summary>
-    public static class PririvelWidthPassingBayTransformer
+    public static class WeidiWidthPassingBayTransformer
     {
         public const string SupportedHeader = "HINTCAD5.84_WID_SHUJU";
         private const int FieldCount = 7;
         private const int CarriagewayField = 2;
 
-        public static PririvelPassingBayTransformResult Validate(string content)
+        public static WeidiPassingBayTransformResult Validate(string content)
         {
             return AnalyzeCore(content, null).Transform;
         }
 
-        public static PririvelWidthVariationAnalysisResult AnalyzeWidthVariations(
+        public static WeidiWidthVariationAnalysisResult AnalyzeWidthVariations(
             string content,
-            IList<PririvelPassingBayRequest> requests)
+            IList<WeidiPassingBayRequest> requests)
         {
             if (requests == null || requests.Count == 0)
                 return Failure("错车道表格至少需要一行有效数据。");
@@ -36,9 +36,9 @@ namespace CadRoadReferenceCenterline.Algorithms
             return AnalyzeCore(content, requests);
         }
 
-        private static PririvelWidthVariationAnalysisResult AnalyzeCore(
+        private static WeidiWidthVariationAnalysisResult AnalyzeCore(
             string content,
-            IList<PririvelPassingBayRequest> requests)
+            IList<WeidiPassingBayRequest> requests)
         {
             if (content == null)
                 return Failure("纬地宽度文件内容不能为空。");
@@ -68,7 +68,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                 {
                     if (pending != null)
                         return Failure(at + "之前的区间缺少终点行；宽度行必须成对出现。");
-                    PririvelRoadSide side = line == "Z" ? PririvelRoadSide.Left : PririvelRoadSide.Right;
+                    WeidiRoadSide side = line == "Z" ? WeidiRoadSide.Left : WeidiRoadSide.Right;
                     if (Find(sides, side) != null)
                         return Failure(at + "重复出现" + SideName(side) + "数据块。");
                     current = new WidthSide(side);
@@ -122,7 +122,7 @@ namespace CadRoadReferenceCenterline.Algorithms
 
             decimal envelopeStart = decimal.MaxValue;
             decimal envelopeEnd = decimal.MinValue;
-            List<PririvelWidthVariationWarning> warnings = new List<PririvelWidthVariationWarning>();
+            List<WeidiWidthVariationWarning> warnings = new List<WeidiWidthVariationWarning>();
             if (requests == null)
             {
                 foreach (WidthSide side in sides)
@@ -136,7 +136,7 @@ namespace CadRoadReferenceCenterline.Algorithms
                 decimal[][] keys = new decimal[requests.Count][];
                 for (int row = 0; row < requests.Count; row++)
                 {
-                    PririvelPassingBayRequest request = requests[row];
+                    WeidiPassingBayRequest request = requests[row];
                     string at = "第 " + (row + 1) + " 行错车道";
                     if (request == null)
                         return Failure(at + "参数为空。");
@@ -196,10 +196,10 @@ namespace CadRoadReferenceCenterline.Algorithms
                         decimal overlapEnd = Math.Min(segment.End.Station, keys[row][3]);
                         if (startWidth == endWidth || overlapStart >= overlapEnd)
                             continue;
-                        warnings.Add(new PririvelWidthVariationWarning(
+                        warnings.Add(new WeidiWidthVariationWarning(
                             row + 1,
                             request.Side,
-                            endWidth > startWidth ? PririvelWidthVariationKind.Widening : PririvelWidthVariationKind.Narrowing,
+                            endWidth > startWidth ? WeidiWidthVariationKind.Widening : WeidiWidthVariationKind.Narrowing,
                             (double)overlapStart,
                             (double)overlapEnd,
                             (double)segment.Start.Station,
@@ -221,7 +221,7 @@ namespace CadRoadReferenceCenterline.Algorithms
             int segmentCount = 0;
             foreach (WidthSide side in sides)
             {
-                output.Append(newline).Append(side.Side == PririvelRoadSide.Left ? "Z" : "Y");
+                output.Append(newline).Append(side.Side == WeidiRoadSide.Left ? "Z" : "Y");
                 foreach (WidthSegment segment in side.Segments)
                 {
                     output.Append(newline).Append(FormatRow(segment.Start));
@@ -232,9 +232,9 @@ namespace CadRoadReferenceCenterline.Algorithms
             if (endsWithNewline)
                 output.Append(newline);
 
-            return new PririvelWidthVariationAnalysisResult(
-                new PririvelPassingBayTransformResult(
-                    PririvelPassingBayStatus.Success,
+            return new WeidiWidthVariationAnalysisResult(
+                new WeidiPassingBayTransformResult(
+                    WeidiPassingBayStatus.Success,
                     output.ToString(),
                     string.Empty,
                     segmentCount,
@@ -320,14 +320,14 @@ namespace CadRoadReferenceCenterline.Algorithms
             return decimal.Round(value, 3, MidpointRounding.AwayFromZero);
         }
 
-        private static WidthSide Find(List<WidthSide> sides, PririvelRoadSide side)
+        private static WidthSide Find(List<WidthSide> sides, WeidiRoadSide side)
         {
             return sides.Find(item => item.Side == side);
         }
 
-        private static string SideName(PririvelRoadSide side)
+        private static string SideName(WeidiRoadSide side)
         {
-            return side == PririvelRoadSide.Left ? "左侧" : "右侧";
+            return side == WeidiRoadSide.Left ? "左侧" : "右侧";
         }
 
         private static string DetectNewline(string content)
@@ -338,10 +338,10 @@ namespace CadRoadReferenceCenterline.Algorithms
             return content.IndexOf('\r') >= 0 ? "\r" : Environment.NewLine;
         }
 
-        private static PririvelWidthVariationAnalysisResult Failure(string diagnostic)
+        private static WeidiWidthVariationAnalysisResult Failure(string diagnostic)
         {
-            return new PririvelWidthVariationAnalysisResult(
-                new PririvelPassingBayTransformResult(PririvelPassingBayStatus.Failed, string.Empty, diagnostic, 0, 0, 0),
+            return new WeidiWidthVariationAnalysisResult(
+                new WeidiPassingBayTransformResult(WeidiPassingBayStatus.Failed, string.Empty, diagnostic, 0, 0, 0),
                 null);
         }
 
@@ -372,13 +372,13 @@ namespace CadRoadReferenceCenterline.Algorithms
 
         private sealed class WidthSide
         {
-            public WidthSide(PririvelRoadSide side)
+            public WidthSide(WeidiRoadSide side)
             {
                 Side = side;
                 Segments = new List<WidthSegment>();
             }
 
-            public PririvelRoadSide Side { get; private set; }
+            public WeidiRoadSide Side { get; private set; }
             public List<WidthSegment> Segments { get; private set; }
             public decimal Start { get { return Segments[0].Start.Station; } }
             public decimal End { get { return Segments[Segments.Count - 1].End.Station; } }

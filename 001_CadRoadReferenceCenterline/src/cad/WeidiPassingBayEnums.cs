@@ -1,20 +1,20 @@
 namespace CadRoadReferenceCenterline.Algorithms
 {
     /// <summary>错车道所在道路侧别（纬地宽度文件 Z / Y 数据块）。</summary>
-    public enum PririvelRoadSide
+    public enum WeidiRoadSide
     {
         Left,
         Right
     }
 
-    public enum PririvelPassingBayStatus
+    public enum WeidiPassingBayStatus
     {
         Success,
         Failed
     }
 
     /// <summary>同侧已有宽度渐变的方向。</summary>
-    public enum PririvelWidthVariationKind
+    public enum WeidiWidthVariationKind
     {
         Widening,
         Narrowing
