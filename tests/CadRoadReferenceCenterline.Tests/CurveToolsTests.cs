@@ -8,7 +8,7 @@ using Xunit;
 
 namespace CadRoadReferenceCenterline.Tests
 {
-    /// <summary>RDCENTERLINE, RDDELETEVERTEX, RDMERGECURVES, RDMERGE2DPOLYLINE and RDAREA (issue 6) and the rules beneath them.</summary>
+    /// <summary>RDCENTERLINE, RDDELETEVERTEX, RDMERGECURVES, RDMERGE2DPOLYLINE and RDAREA and the rules beneath them.</summary>
     public class CurveToolsTests
     {
         private static string Drawing(params string[] entities) =>

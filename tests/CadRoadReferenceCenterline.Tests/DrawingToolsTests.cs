@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CadRoadReferenceCenterline.Tests
 {
-    /// <summary>Layer tools, text tools, RDCALCSUM and RDCOORDMARK (issue 5), run through the host on drawings of their own.</summary>
+    /// <summary>Layer tools, text tools, RDCALCSUM and RDCOORDMARK, run through the host on drawings of their own.</summary>
     public class DrawingToolsTests
     {
         private static string Drawing(string currentLayer, string[] layers, params string[] entities) =>

@@ -5,7 +5,7 @@ using CadRoadReferenceCenterline.Domain;
 namespace CadRoadReferenceCenterline.RetainingWall
 {
     /// <summary>
-    /// W5a-1 combines only complete, paired D30 H.0.3(1) N/M actions with a representative
+    /// Combines only complete, paired D30 H.0.3(1) N/M actions with a representative
     /// unit-width gravity section. It does not expose or implement Ra, shear, rebar,
     /// longitudinal-stability, overall or formal design results.
     /// </summary>
